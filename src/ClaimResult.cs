@@ -7,15 +7,8 @@ using UnityEngine;
 namespace AwayFromHome
 {
     /// <summary>Outcome of a claim.</summary>
-    public readonly struct ClaimResult
+    public readonly partial struct ClaimResult
     {
-        public readonly int Claimed;
-        public readonly bool HasSmelter;
 
-        public ClaimResult(int claimed, bool hasSmelter)
-        {
-            Claimed = claimed;
-            HasSmelter = hasSmelter;
-        }
     }
 }

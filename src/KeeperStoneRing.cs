@@ -10,7 +10,7 @@ namespace AwayFromHome
     /// It copies the look of the stock workbench's boundary outline (CraftingStation.m_areaMarker):
     /// the segment prefab and ground mask of its CircleProjector.
     /// </summary>
-    public sealed class KeeperStoneRing : MonoBehaviour
+    public sealed partial class KeeperStoneRing : MonoBehaviour
     {
         /// <summary>Segments in the circle.</summary>
         private const int Segments = 64;
@@ -19,21 +19,10 @@ namespace AwayFromHome
         private const float HideAfter = 0.5f;
 
         /// <summary>
-        /// The look is copied into statics shared by every stone's ring. Each new marker reads
-        /// them, so a harvest made before any stone is shown serves them all.
-        /// </summary>
-        private static GameObject _segmentPrefab;
-        private static LayerMask _mask;
-        private static bool _searched;
-        private GameObject _marker;
-        private PenProjector _projector;
-        private ZNetView _nview;
-        private float _hideAt;
-        private bool _shown;
-
-        /// <summary>
         /// Copies the workbench outline's look off a vanilla prefab, once per session: its segment prefab
         /// and its ground mask.
+        /// Borrows the ground outline segment and its mask from a vanilla crafting
+        /// station's area marker, so the leash is drawn with the game's own effect.
         /// </summary>
         public static void HarvestTemplate()
         {
@@ -53,6 +42,8 @@ namespace AwayFromHome
                     _searched = false;
                     return;
                 }
+                // The first crafting station whose area marker has a CircleProjector with a
+                // segment prefab wins, so prefab order decides which look is used.
                 foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
                 {
                     // This compares as Unity objects so a destroyed prefab also counts as null.
@@ -89,47 +80,6 @@ namespace AwayFromHome
             }
         }
 
-        /// <summary>
-        /// Shows the pen's boundary around the stone. It stops on its own a moment after it stops being
-        /// asked (<see cref="Update"/>).
-        /// </summary>
-        public void Show(PenArea pen)
-        {
-            try
-            {
-                // With no local player there is no one to draw for.
-                if (Player.m_localPlayer == null)
-                {
-                    return;
-                }
-                if (pen.IsNone)
-                {
-                    Hide();
-                    return;
-                }
-                if (!EnsureMarker())
-                {
-                    return;
-                }
-
-                // Set the pen every call, so the outline follows the latest one.
-                _projector.Pen = pen;
-                if (!_shown)
-                {
-                    _marker.SetActive(true);
-                    _shown = true;
-                }
-                // Every call pushes the deadline forward. A call at 10.0 s keeps the circle until
-                // 10.5 s unless another call comes first.
-                _hideAt = Time.time + HideAfter;
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError(
-                    $"AwayFromHome: drawing the leash outline failed (non-fatal, cosmetic only). Reason: {e}");
-            }
-        }
-
         public void Hide()
         {
             if (!_shown || _marker == null)
@@ -159,35 +109,14 @@ namespace AwayFromHome
 
             // The marker is a separate object, not a child of the stone, so OnDestroy must remove
             // it.
+            // The marker has no parent and lives in world space, which is why OnDestroy has to
+            // remove it with the stone.
             _marker = new GameObject("AFH_LeashOutline");
             _projector = _marker.AddComponent<PenProjector>();
             _projector.SegmentPrefab = _segmentPrefab;
             _projector.Mask = _mask;
             _projector.SegmentCount = Segments;
             return true;
-        }
-
-        private void Update()
-        {
-            // While the stone's leash panel is open, keep showing its pen.
-            if (_nview == null)
-            {
-                _nview = GetComponent<ZNetView>();
-            }
-            if (_nview != null && _nview.IsValid()
-                && KeeperUIManager.LeashPanelSite == _nview.GetZDO().m_uid)
-            {
-                // Show is called every frame while the panel is open, which keeps moving _hideAt
-                // ahead. The branch below only takes over after the panel closes.
-                Show(KeeperUIManager.LeashPanelPen(transform.position));
-                return;
-            }
-
-            // Otherwise the circle goes once it has not been asked for a moment.
-            if (_shown && Time.time >= _hideAt)
-            {
-                Hide();
-            }
         }
 
         /// <summary>
@@ -207,14 +136,8 @@ namespace AwayFromHome
     /// Traces the circumference of a PenArea with copies of one ground-outline segment, each rotated
     /// to the tangent of the circle. The copies are children of this object.
     /// </summary>
-    internal sealed class PenProjector : MonoBehaviour
+    internal sealed partial class PenProjector : MonoBehaviour
     {
-        public GameObject SegmentPrefab;
-        public LayerMask Mask;
-        public int SegmentCount = 64;
-        public PenArea Pen;
-
-        private readonly List<GameObject> _segments = new List<GameObject>();
 
         private void Update()
         {
@@ -235,7 +158,11 @@ namespace AwayFromHome
                 {
                     // The fraction runs over [0, 1). With 64 segments, segment 16 sits at 0.25 of
                     // the way round.
+                    // Segment i sits at fraction i/n of the perimeter; with 64 segments, segment
+                    // 16 sits at 0.25, a quarter of the way round.
                     Vector3 p = Pen.PerimeterPoint((float)i / n);
+                    // Ground height on the same mask as the vanilla outline; with no hit
+                    // the segment keeps the perimeter height.
                     // The ray starts 500 m above the point and is 1000 m long, so it finds ground
                     // from 500 m above down to 500 m below. If it hits nothing, the perimeter's
                     // own height is kept.
@@ -250,6 +177,9 @@ namespace AwayFromHome
 
                 // Tangent of the circle at each segment, from its neighbours, so the row of
                 // segments reads as one continuous ring.
+                // A second pass is needed because all positions must be set first: each segment
+                // faces along the line from its previous to its next neighbour, wrapping at both
+                // ends, and a near-zero direction keeps the old rotation.
                 for (int i = 0; i < n; i++)
                 {
                     // Indices wrap, so segment 0 uses segment n-1 as its previous neighbour and
@@ -270,6 +200,8 @@ namespace AwayFromHome
             catch (Exception e)
             {
                 // One failure switches the outline off so it does not spam the log every Update.
+                // Switching the projector off stops its Update, so a lasting fault is logged once
+                // instead of on every frame.
                 enabled = false;
                 Plugin.Log.LogError(
                     $"AwayFromHome: the leash outline failed and has been switched off for this stone "
@@ -281,6 +213,9 @@ namespace AwayFromHome
         private bool EnsureSegments()
         {
             // The ring is rebuilt whenever SegmentCount changes, not only the first time.
+            // Rebuilds only when the count differs from SegmentCount; new segments are children of
+            // the projector and start at its position until Update moves them. A count of 0 or
+            // less returns false, and nothing is drawn.
             if (_segments.Count == SegmentCount)
             {
                 return true;

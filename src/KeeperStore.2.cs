@@ -9,25 +9,17 @@ namespace AwayFromHome
     /// <c>m_rootObjectOverride</c> names the stone's ZNetView, so the store is tied to the stone.
     /// Empty stores are not auto-destroyed.
     /// </summary>
-    public sealed class KeeperStore : MonoBehaviour
+    public sealed partial class KeeperStore : MonoBehaviour
     {
         /// <summary>Store footprint: four wide, two high.</summary>
         public const int Width = 4;
         public const int Height = 2;
-
-        private const string ChildName = "AFH_Store";
 
         /// <summary>
         /// The chest look is shared by every store and harvested once. A store built before the
         /// harvest keeps Container defaults.
         /// </summary>
         private static Sprite _bkg;
-        private static EffectList _openEffects;
-        private static EffectList _closeEffects;
-        private static bool _harvested;
-
-        private Container _container;
-        private ZNetView _nview;
 
         public Container Container
         {
@@ -37,9 +29,13 @@ namespace AwayFromHome
         /// <summary>
         /// Takes a chest's look (inventory background and open/close effects) off a vanilla
         /// container, once per session.
+        /// Borrow a vanilla Container's inventory background and open/close effects
+        /// once, so our slots look right. Cosmetic, fail-quiet.
         /// </summary>
         public static void HarvestChestLook()
         {
+            // Set before the scan so that a miss is not retried, and cleared only when ZNetScene
+            // is not up yet.
             if (_harvested)
             {
                 return;
@@ -60,6 +56,8 @@ namespace AwayFromHome
                     {
                         continue;
                     }
+                    // Takes the first container prefab that has a background; its effects are
+                    // copied even when null, and Configure applies only the non-null ones.
                     Container c = prefab.GetComponent<Container>();
                     // The first container with a background wins, in the order of ZNetScene's
                     // prefab list.
@@ -86,6 +84,8 @@ namespace AwayFromHome
 
         private void Start()
         {
+            // An active child is adopted unchanged and is not resized; only a missing or
+            // inactive child goes through Configure below.
             try
             {
                 _nview = GetComponent<ZNetView>();
@@ -108,7 +108,11 @@ namespace AwayFromHome
                 // SetActive(true). By then every field below is already in place.
                 child.SetActive(false);
                 child.transform.SetParent(transform, false);
+                // An inactive child copied from the prefab template already has a Container, which
+                // is reconfigured instead of being replaced.
                 Container c = child.AddComponent<Container>();
+                // A store whose saved items sit beyond the configured width is kept
+                // wide enough that none of them is out of reach.
                 // The container's items are saved in the stone's zdo, which is what
                 // StoredItemCount reads.
                 c.m_rootObjectOverride = _nview;
@@ -131,6 +135,8 @@ namespace AwayFromHome
                 {
                     c.m_closeEffects = _closeEffects;
                 }
+                // Activated only after Configure, so that the Container's Awake sees the final
+                // root and size.
                 child.SetActive(true);
                 _container = c;
             }
@@ -144,8 +150,10 @@ namespace AwayFromHome
         }
 
         /// <summary>How many item rows a Keeper Stone's zdo holds, read from its saved items.</summary>
+        /// Item count of a Keeper Stone's store, read straight from the ZDO blob.
         public static int StoredItemCount(ZDO stone)
         {
+            // Unlike ItemCount, this reads the saved blob and needs no live store.
             if (stone == null)
             {
                 return 0;
@@ -173,19 +181,6 @@ namespace AwayFromHome
             }
         }
 
-        /// <summary>How many items this store holds right now.</summary>
-        public int ItemCount()
-        {
-            try
-            {
-                Inventory inv = _container != (UnityEngine.Object)null ? _container.GetInventory() : null;
-                return inv != null ? inv.NrOfItems() : 0;
-            }
-            catch
-            {
-                return 0;
-            }
-        }
     }
 
     /// <summary>
@@ -193,16 +188,11 @@ namespace AwayFromHome
     /// store: ore first, then fuel. Runs on the stone's owner every <see cref="TickSeconds"/>.
     /// Items reserved for feeding are not taken.
     /// </summary>
-    public sealed class KeeperSupply : MonoBehaviour
+    public sealed partial class KeeperSupply : MonoBehaviour
     {
-        /// <summary>Seconds between supply ticks.</summary>
-        private const float TickSeconds = 2f;
 
         /// <summary>Seconds between producer scans.</summary>
         private const float RescanSeconds = 15f;
-
-        /// <summary>Per producer, per tick, for ore and for fuel each.</summary>
-        private const int PerProducerPerTick = 2;
 
         /// <summary>The whole tick, spread over producers.</summary>
         private const int MaxTransfersPerTick = 12;
@@ -214,18 +204,6 @@ namespace AwayFromHome
         /// before use.
         /// </summary>
         private readonly List<Smelter> _producers = new List<Smelter>();
-        private float _rescanAt;
-        private int _cursor;
-        private int _lastReported = -1;
-
-        /// <summary>Whether a prefab holds a producer, judged once per prefab per session.</summary>
-        private static readonly Dictionary<int, bool> ProducerByPrefab = new Dictionary<int, bool>();
-
-        /// <summary>Reused list for the zdo scan.</summary>
-        private static readonly List<ZDO> Scratch = new List<ZDO>();
-
-        /// <summary>Item names a producer must not be given (kept for feeding).</summary>
-        private static readonly HashSet<string> Reserved = new HashSet<string>();
 
         /// <summary>Producers the last scan found.</summary>
         public int ProducerCount
@@ -233,178 +211,16 @@ namespace AwayFromHome
             get { return _producers.Count; }
         }
 
-        private void Start()
-        {
-            _nview = GetComponent<ZNetView>();
-            _store = GetComponent<KeeperStore>();
-            if (_nview == null || !_nview.IsValid())
-            {
-                return;
-            }
-            // The first tick comes 2 s after Start, then one every 2 s.
-            InvokeRepeating(nameof(Tick), TickSeconds, TickSeconds);
-        }
-
-        private void Tick()
-        {
-            try
-            {
-                if (!Configuration.restockProduction.Value)
-                {
-                    return;
-                }
-                if (_nview == null || !_nview.IsValid())
-                {
-                    return;
-                }
-
-                // Owner only.
-                if (!_nview.IsOwner())
-                {
-                    return;
-                }
-
-                float reach = Configuration.productionReachMeters.Value;
-                if (reach <= 0f)
-                {
-                    return;
-                }
-
-                Inventory store = _store != null && _store.Container != (UnityEngine.Object)null
-                    ? _store.Container.GetInventory()
-                    : null;
-                if (store == null || store.NrOfItems() == 0)
-                {
-                    // Nothing to give: only keep the scan current.
-                    if (UnityEngine.Time.time >= _rescanAt)
-                    {
-                        // Even with nothing to give, the scan is kept fresh so ProducerCount stays
-                        // current.
-                        Rescan(reach);
-                    }
-                    return;
-                }
-
-                if (UnityEngine.Time.time >= _rescanAt)
-                {
-                    Rescan(reach);
-                }
-                if (_producers.Count == 0)
-                {
-                    return;
-                }
-
-                Reserved.Clear();
-                ZDO own = _nview.GetZDO();
-                if (own != null && Configuration.autoFeed.Value)
-                {
-                    KeeperFeeder.CollectEdibleNames(transform.position, KeeperFeeder.FeedRange(own), Reserved);
-                }
-
-                int budget = MaxTransfersPerTick;
-                int touched = 0;
-                int n = _producers.Count;
-                // The starting producer rotates by one each tick. When the budget runs out early,
-                // the same producers do not always go first.
-                for (int i = 0; i < n && budget > 0; i++)
-                {
-                    Smelter s = _producers[(_cursor + i) % n];
-                    int moved = TopUp(s, store, budget);
-                    budget -= moved;
-                    if (moved > 0)
-                    {
-                        touched++;
-                    }
-                }
-                _cursor++;
-
-                if (touched > 0 && Configuration.verboseLogging.Value)
-                {
-                    Plugin.Log.LogInfo(
-                        $"AwayFromHome: the Keeper Stone restocked {touched} of {n} producer(s) from its own slots.");
-                }
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError(
-                    $"AwayFromHome: the Keeper Stone's supply run failed a tick (non-fatal, it will try "
-                    + $"again). Reason: {e}");
-            }
-        }
-
-        /// <summary>
-        /// Moves ore and fuel into one producer and returns how many items were moved.
-        /// <paramref name="budget"/> is how many moves are left this tick.
-        /// </summary>
-        private int TopUp(Smelter s, Inventory inv, int budget)
-        {
-            if (s == (UnityEngine.Object)null)
-            {
-                return 0;
-            }
-            ZNetView nview = s.m_nview;
-            // Ore and fuel are only sent to producers this peer owns. Other producers are skipped.
-            if (nview == (UnityEngine.Object)null || !nview.IsValid() || !nview.IsOwner())
-            {
-                return 0;
-            }
-            int touched = 0;
-
-            // Ore first.
-            int cap = s.GetQueueSize();
-            // The queue count is advanced locally for each ore sent rather than re-read. With a
-            // queue of 8 and m_maxOre 10, at most 2 ore are added.
-            for (int took = 0; cap < s.m_maxOre && took < PerProducerPerTick && touched < budget; cap++, took++, touched++)
-            {
-                ItemDrop.ItemData item = FirstAcceptedOre(s, inv);
-                if (item == null)
-                {
-                    break;
-                }
-                // GetItem matches the shared name, but RPC_AddOre is sent the drop prefab's name.
-                string name = item.m_dropPrefab.name;
-                inv.RemoveItem(item, 1);
-                nview.InvokeRPC("RPC_AddOre", name);
-            }
-
-            // Then fuel, one per step, never past the ceiling.
-            if (s.m_fuelItem != (UnityEngine.Object)null
-                && s.m_fuelItem.m_itemData != null
-                && s.m_fuelItem.m_itemData.m_shared != null)
-            {
-                string fuel = s.m_fuelItem.m_itemData.m_shared.m_name;
-                if (!Reserved.Contains(fuel))
-                {
-                    float cur = s.GetFuel();
-                    // Fuel is added only while a whole unit fits. With m_maxFuel 10, fuel at 8.5
-                    // takes one unit and fuel at 9.5 takes none.
-                    for (int took = 0;
-                         cur <= s.m_maxFuel - 1f && took < PerProducerPerTick && touched < budget;
-                         cur++, took++, touched++)
-                    {
-                        ItemDrop.ItemData item = inv.GetItem(fuel, -1, false);
-                        if (item == null)
-                        {
-                            break;
-                        }
-                        inv.RemoveOneItem(item);
-                        // RPC_AddFuel takes no item name. It always adds the producer's own fuel
-                        // item.
-                        nview.InvokeRPC("RPC_AddFuel");
-                    }
-                }
-            }
-
-            // Ore and fuel moves are counted together against the tick's budget.
-            return touched;
-        }
-
         /// <summary>
         /// The first item in the store this producer will accept, in the order of its conversions.
         /// Reserved names are skipped.
         /// </summary>
+        /// <summary>First item the smelter both EXISTS as in this store and is ALLOWED to take.</summary>
         private static ItemDrop.ItemData FirstAcceptedOre(Smelter s, Inventory inv)
         {
+            // Walks the conversions in the station's own list order, so when the store holds
+            // several accepted ores the earliest listed one goes first; null ends TopUp's ore
+            // loop.
             if (s.m_conversion == null)
             {
                 return null;
@@ -440,11 +256,16 @@ namespace AwayFromHome
         /// Looks for producers in the stone's zone and its neighbours, within <paramref name="reach"/>,
         /// judging each zdo by its prefab (<see cref="IsProducerPrefab"/>) before looking up its instance.
         /// </summary>
+        // Producers within reach: the stone's zone and the ring of zones around it.
         private void Rescan(float reach)
         {
             // The next scan time is set before anything can return or throw, so a failed scan
             // waits 15 s instead of retrying every tick.
+            // The next rescan time is set first, so a failed scan still waits the full 15 seconds
+            // before retrying.
             _rescanAt = UnityEngine.Time.time + RescanSeconds;
+            // The list is emptied before the scan; when the game systems are missing it stays
+            // empty and Tick sends nothing.
             _producers.Clear();
             if (ZDOMan.instance == null || ZoneSystem.instance == null || ZNetScene.instance == null)
             {
@@ -455,9 +276,14 @@ namespace AwayFromHome
                 Vector3 at = transform.position;
                 // This compares squared distances, so no square root is needed. A reach of 20 m
                 // compares against 400.
+                // Distances are compared squared, so a 20 m reach becomes 400.
                 float r2 = reach * reach;
                 Scratch.Clear();
+                // The zone search only gathers candidates; the distance test below is what
+                // enforces reach.
                 ZoneCompat.FindSector(ZoneSystem.GetZone(at), 1, 0, Scratch);
+        // The cached prefab check runs before the instance lookup, and a ZDO with no
+        // loaded instance is skipped.
 
                 foreach (ZDO zdo in Scratch)
                 {
@@ -485,6 +311,7 @@ namespace AwayFromHome
             }
             catch (Exception e)
             {
+                // A scan that throws part-way leaves no half-filled list behind.
                 _producers.Clear();
                 Plugin.Log.LogError(
                     $"AwayFromHome: looking for producers near a Keeper Stone failed (non-fatal, nothing "
@@ -513,6 +340,7 @@ namespace AwayFromHome
         {
             int prefab = zdo.GetPrefab();
             bool known;
+            // The cache is filled the first time a prefab hash is seen and is never invalidated.
             if (ProducerByPrefab.TryGetValue(prefab, out known))
             {
                 return known;
@@ -524,6 +352,7 @@ namespace AwayFromHome
                     ? ZNetScene.instance.GetPrefab(prefab)
                     : null;
                 // This also counts a Smelter on an inactive child of the prefab.
+                // The true argument includes inactive children in the search.
                 producer = go != (UnityEngine.Object)null && go.GetComponentInChildren<Smelter>(true) != (UnityEngine.Object)null;
             }
             catch (Exception e)

@@ -15,7 +15,7 @@ namespace AwayFromHome
     /// An ordinary vanilla Container child on the Keeper Stone, storing its items
     /// on the stone's ZDO.
     /// </summary>
-    public sealed class KeeperStore : MonoBehaviour
+    public sealed partial class KeeperStore : MonoBehaviour
     {
         // The size is a server-wide config value, clamped to MinSize..MaxSize.
         public const int DefaultWidth = 4; // 4x2, the classic chest
@@ -36,7 +36,6 @@ namespace AwayFromHome
         /// The dormant store template placed on the Keeper Stone prefab.
         /// </summary>
         private static Container _template;
-        private static Sprite _bkg;
         private static EffectList _openEffects;
         private static EffectList _closeEffects;
         private static bool _harvested;
@@ -58,42 +57,6 @@ namespace AwayFromHome
         public static int ConfiguredHeight
         {
             get { return Mathf.Clamp(Configuration.storeHeight != null ? Configuration.storeHeight.Value : DefaultHeight, MinSize, MaxSize); }
-        }
-
-        public Container Container { get { return _container; } }
-
-        /// <summary>
-        /// Borrow a vanilla Container's inventory background and open/close effects
-        /// once, so our slots look right. Cosmetic, fail-quiet.
-        /// </summary>
-        public static void HarvestChestLook()
-        {
-            // Set before the scan so that a miss is not retried, and cleared only when ZNetScene
-            // is not up yet.
-            if (_harvested) return;
-            _harvested = true;
-            try
-            {
-                if (ZNetScene.instance == null) { _harvested = false; return; }
-                foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
-                {
-                    if (prefab == null) continue;
-                    // Takes the first container prefab that has a background; its effects are
-                    // copied even when null, and Configure applies only the non-null ones.
-                    Container candidate = prefab.GetComponent<Container>();
-                    if (candidate == null || candidate.m_bkg == null) continue;
-                    _bkg = candidate.m_bkg;
-                    _openEffects = candidate.m_openEffects;
-                    _closeEffects = candidate.m_closeEffects;
-                    Plugin.Log.LogInfo("AwayFromHome: took the Keeper Stone's inventory look from '" + prefab.name + "'.");
-                    return;
-                }
-                Plugin.Log.LogWarning("AwayFromHome: found no vanilla container to copy an inventory background from - the Keeper Stone's slots will look plain, but they work.");
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError("AwayFromHome: harvesting the chest look failed (non-fatal, cosmetic only). Reason: " + e);
-            }
         }
 
         /// <summary>
@@ -152,61 +115,6 @@ namespace AwayFromHome
             catch (Exception e)
             {
                 Plugin.Log.LogError("AwayFromHome: resizing the store template failed (non-fatal). Reason: " + e);
-            }
-        }
-
-        private void Start()
-        {
-            try
-            {
-                _nview = GetComponent<ZNetView>();
-                if (_nview == null || !_nview.IsValid()) return; // ghost - no ZDO, nothing to store into
-
-                Transform existingTransform = transform.Find(ChildName);
-                Container child = existingTransform != null ? existingTransform.GetComponent<Container>() : null;
-                // An active child is adopted unchanged and is not resized; only a missing or
-                // inactive child goes through Configure below.
-                if (child != null && existingTransform.gameObject.activeSelf)
-                {
-                    _container = child; // already active: leave it as it is
-                    return;
-                }
-
-                GameObject host;
-                if (existingTransform == null)
-                {
-                    host = new GameObject(ChildName);
-                    host.SetActive(false); // configure before the Container wakes
-                    host.transform.SetParent(transform, false);
-                }
-                else
-                {
-                    host = existingTransform.gameObject;
-                    host.SetActive(false);
-                }
-
-                // An inactive child copied from the prefab template already has a Container, which
-                // is reconfigured instead of being replaced.
-                Container store = child != null ? child : host.AddComponent<Container>();
-                // A store whose saved items sit beyond the configured width is kept
-                // wide enough that none of them is out of reach.
-                int effectiveWidth = EffectiveWidth(ConfiguredWidth,
-                    ReadExtent(_nview.GetZDO().GetByteArray(ZDOVars.s_items)));
-                if (effectiveWidth > ConfiguredWidth)
-                {
-                    Plugin.Log.LogInfo("AwayFromHome: a Keeper Stone has items out to column " + effectiveWidth
-                        + " - kept " + effectiveWidth + " wide (StoreWidth is " + ConfiguredWidth + "), so nothing in its store is lost.");
-                }
-                Configure(store, _nview, effectiveWidth, ConfiguredHeight);
-                // Activated only after Configure, so that the Container's Awake sees the final
-                // root and size.
-                host.SetActive(true);
-
-                _container = store;
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError("AwayFromHome: building the Keeper Stone's store failed (non-fatal - the stone still keeps the site, it just has no slots). Reason: " + e);
             }
         }
 
@@ -286,15 +194,6 @@ namespace AwayFromHome
         }
 
         /// <summary>
-        /// Item count of a Keeper Stone's store, read straight from the ZDO blob.
-        /// </summary>
-        public static int StoredItemCount(ZDO stone)
-        {
-            // Unlike ItemCount, this reads the saved blob and needs no live store.
-            return stone == null ? 0 : ReadExtent(stone.GetByteArray(ZDOVars.s_items)).Count;
-        }
-
-        /// <summary>
         /// The store's inventory, reloaded from the ZDO first when possible.
         /// </summary>
         public Inventory FreshInventory()
@@ -323,6 +222,7 @@ namespace AwayFromHome
         }
 
         /// <summary>Non-destructive peek at the store's item count (0 if unknown/empty).</summary>
+        /// <summary>How many items this store holds right now.</summary>
         public int ItemCount()
         {
             try

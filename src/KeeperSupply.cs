@@ -23,11 +23,12 @@ namespace AwayFromHome
     /// pen. If the store empties, everything else carries on untouched.
     /// </para>
     /// </summary>
-    public sealed class KeeperSupply : MonoBehaviour
+    public sealed partial class KeeperSupply : MonoBehaviour
     {
         /// <summary>
         /// Interval for both the first Tick and each repeat, as passed to InvokeRepeating in Start.
         /// </summary>
+        /// <summary>Seconds between supply ticks.</summary>
         private const float TickSeconds = 2f;
         /// <summary>
         /// Counts every refused hand-over across all stones in the process and only ever grows; the
@@ -39,20 +40,17 @@ namespace AwayFromHome
         /// but not logged; Tick resets it.
         /// </summary>
         private bool _handOverWarned;   // once per tick
-        private const float RescanSeconds = 15f;
         /// <summary>
         /// With at most 2 ore and 2 fuel per station, one station can take at most 4 of the 12-item
         /// budget, so at least three stations are served each tick before the budget runs out.
         /// </summary>
+        /// <summary>Per producer, per tick, for ore and for fuel each.</summary>
         private const int PerProducerPerTick = 2;   // a few seconds to top a nearly-empty kiln up
-        private const int MaxTransfersPerTick = 12; // one stone must not swallow a cartload/tick
         /// <summary>
         /// Starts at -1, a count Rescan can never produce, so the first scan is always reported.
         /// </summary>
         private int _lastReported = -1;   // what verbose logging last said, so a steady 13 is not repeated every 15s
 
-        private ZNetView _nview;
-        private KeeperStore _store;
         /// <summary>
         /// Time.time at or after which Tick calls Rescan again; it starts at 0, so the first Tick
         /// always scans.
@@ -63,23 +61,23 @@ namespace AwayFromHome
         /// no reset when the list changes size.
         /// </summary>
         private int _cursor;
-        private readonly List<Smelter> _producers = new List<Smelter>();
         /// <summary>
         /// Per prefab hash, whether the prefab has a Smelter anywhere in its children; shared by
         /// all stones and kept for the process, including false results recorded after a lookup
         /// error.
         /// </summary>
+        /// <summary>Whether a prefab holds a producer, judged once per prefab per session.</summary>
         private static readonly Dictionary<int, bool> ProducerByPrefab = new Dictionary<int, bool>();
         /// <summary>
         /// Reusable buffer for FindSector's results, shared across stones and emptied in Rescan's
         /// finally block.
         /// </summary>
+        /// <summary>Reused list for the zdo scan.</summary>
         private static readonly List<ZDO> Scratch = new List<ZDO>();
         // What the pen's own run is feeding (edible names): reserved here so the two runs never
         // both move the same item — whichever handed its RPC first would otherwise lose the item.
+        /// <summary>Item names a producer must not be given (kept for feeding).</summary>
         private static readonly HashSet<string> Reserved = new HashSet<string>();
-
-        public int ProducerCount { get { return _producers.Count; } }   // diagnostic
 
         /// <summary>
         /// If the ZNetView is missing or invalid when Start runs, no timer is scheduled and this
@@ -90,6 +88,7 @@ namespace AwayFromHome
             _nview = GetComponent<ZNetView>();
             _store = GetComponent<KeeperStore>();
             if (_nview == null || !_nview.IsValid()) return;
+            // The first tick comes 2 s after Start, then one every 2 s.
             InvokeRepeating(nameof(Tick), TickSeconds, TickSeconds);
         }
 
@@ -102,6 +101,7 @@ namespace AwayFromHome
             {
                 if (!Configuration.restockProduction.Value) return;
                 if (_nview == null || !_nview.IsValid()) return;
+                // Owner only.
                 if (!_nview.IsOwner()) return;
                 float reach = Configuration.productionReachMeters.Value;
                 // A reach of zero or less switches restocking off for this stone before any scan.
@@ -116,7 +116,10 @@ namespace AwayFromHome
                 }
                 // A rescan is due at most every 15 seconds, so a station built in between is
                 // picked up on the next rescan.
+                // Nothing to give: only keep the scan current.
                 if (Time.time >= _rescanAt) Rescan(reach);
+                // Even with nothing to give, the scan is kept fresh so ProducerCount stays
+                // current.
                 if (_producers.Count == 0) return;
 
                 // So this run and the feeder can both move THROUGH this stone without one of
@@ -134,6 +137,8 @@ namespace AwayFromHome
                 int fed = 0;
                 // With three producers and _cursor at 4, the order is index 1, 2, 0; the loop
                 // stops early once the budget reaches zero.
+                // The starting producer rotates by one each tick. When the budget runs out early,
+                // the same producers do not always go first.
                 for (int step = 0; step < _producers.Count && budget > 0; step++)
                 {
                     Smelter p = _producers[(_cursor + step) % _producers.Count];
@@ -183,8 +188,11 @@ namespace AwayFromHome
         /// the STATION's own ZNetView owned here — that is the one thing the restock does not
         /// get from the stone.
         /// </summary>
+        /// Moves ore and fuel into one producer and returns how many items were moved.
+        /// <paramref name="budget"/> is how many moves are left this tick.
         private int TopUp(Smelter s, Inventory inv, int budget)
         {
+            // Ore and fuel are only sent to producers this peer owns. Other producers are skipped.
             // Returns the number of items this call moved, ore and fuel counted together; this
             // ownership check on the station is separate from Tick's owner check on the stone.
             if (s == null) return 0;
@@ -193,7 +201,10 @@ namespace AwayFromHome
 
             int moved = 0;
 
+            // Ore first.
             // Ore/material first: an empty queue means a cold kiln.
+            // The queue count is advanced locally for each ore sent rather than re-read. With a
+            // queue of 8 and m_maxOre 10, at most 2 ore are added.
             for (int queue = s.GetQueueSize(), taken = 0;
                  queue < s.m_maxOre && taken < PerProducerPerTick && moved < budget;
                  queue++, taken++, moved++)
@@ -204,6 +215,7 @@ namespace AwayFromHome
                 ItemDrop.ItemData ore = FirstAcceptedOre(s, inv);
                 if (ore == null) break;
 
+                // GetItem matches the shared name, but RPC_AddOre is sent the drop prefab's name.
                 // The RPC is addressed by the item's drop-prefab name, while the store was
                 // searched by its shared name.
                 string prefabName = ore.m_dropPrefab.name;
@@ -252,6 +264,7 @@ namespace AwayFromHome
                 }
             }
 
+            // Then fuel, one per step, never past the ceiling.
             // Then fuel, if a fuel item is known: the fuel slot has its own cap.
             if (s.m_fuelItem != null && s.m_fuelItem.m_itemData != null && s.m_fuelItem.m_itemData.m_shared != null)
             {
@@ -264,6 +277,8 @@ namespace AwayFromHome
                          fuel <= s.m_maxFuel - 1f && taken < PerProducerPerTick && moved < budget;
                          fuel++, taken++, moved++)
                     {
+                        // Fuel is added only while a whole unit fits. With m_maxFuel 10, fuel at 8.5
+                        // takes one unit and fuel at 9.5 takes none.
                         // Fuel is sent while the counter is at least one below m_maxFuel: with
                         // m_maxFuel 10 and 8.5 held, 8.5 passes (8.5 ≤ 9) but the next value, 9.5,
                         // does not, so one unit goes.
@@ -282,6 +297,8 @@ namespace AwayFromHome
                         string refusal = null;
                         try
                         {
+                            // RPC_AddFuel takes no item name. It always adds the producer's own fuel
+                            // item.
                             nv.InvokeRPC("RPC_AddFuel");
                         }
                         catch (Exception ex)
@@ -306,101 +323,9 @@ namespace AwayFromHome
                     }
                 }
             }
+            // Ore and fuel moves are counted together against the tick's budget.
             return moved;
         }
 
-        /// <summary>First item the smelter both EXISTS as in this store and is ALLOWED to take.</summary>
-        private static ItemDrop.ItemData FirstAcceptedOre(Smelter s, Inventory inv)
-        {
-            // Walks the conversions in the station's own list order, so when the store holds
-            // several accepted ores the earliest listed one goes first; null ends TopUp's ore
-            // loop.
-            if (s.m_conversion == null) return null;
-            foreach (Smelter.ItemConversion c in s.m_conversion)
-            {
-                if (c == null || c.m_from == null || c.m_from.m_itemData == null
-                    || c.m_from.m_itemData.m_shared == null) continue;
-                string name = c.m_from.m_itemData.m_shared.m_name;
-                if (Reserved.Contains(name)) continue;   // the pen's run is feeding this resource
-                ItemDrop.ItemData item = inv.GetItem(name, -1, false);
-                if (item == null || item.m_dropPrefab == null) continue;
-                if (!s.IsItemAllowed(item.m_dropPrefab.name)) continue;   // the station's own acceptance check
-                return item;
-            }
-            return null;
-        }
-
-        // Producers within reach: the stone's zone and the ring of zones around it.
-        private void Rescan(float reach)
-        {
-            // The next rescan time is set first, so a failed scan still waits the full 15 seconds
-            // before retrying.
-            _rescanAt = Time.time + RescanSeconds;
-            // The list is emptied before the scan; when the game systems are missing it stays
-            // empty and Tick sends nothing.
-            _producers.Clear();
-            if (ZDOMan.instance == null || ZoneSystem.instance == null || ZNetScene.instance == null) return;
-            try
-            {
-                Vector3 center = transform.position;
-                // Distances are compared squared, so a 20 m reach becomes 400.
-                float reachSq = reach * reach;
-                Scratch.Clear();
-                // The zone search only gathers candidates; the distance test below is what
-                // enforces reach.
-                ZoneCompat.FindSector(ZoneSystem.GetZone(center), 1, 0, Scratch);
-                foreach (ZDO zdo in Scratch)
-                {
-                    if (zdo == null || !zdo.IsValid()) continue;
-                    if ((zdo.GetPosition() - center).sqrMagnitude > reachSq) continue;
-                    // The cached prefab check runs before the instance lookup, and a ZDO with no
-                    // loaded instance is skipped.
-                    if (!IsProducerPrefab(zdo)) continue;
-                    ZNetView nv = ZNetScene.instance.FindInstance(zdo);
-                    if (nv == null) continue;
-                    Smelter s = nv.GetComponentInChildren<Smelter>();
-                    if (s != null) _producers.Add(s);
-                }
-            }
-            catch (Exception ex)
-            {
-                // A scan that throws part-way leaves no half-filled list behind.
-                _producers.Clear();
-                Plugin.Log.LogError(
-                    $"AwayFromHome: looking for producers near a Keeper Stone failed (non-fatal, nothing is restocked this pass). Reason: {ex}");
-            }
-            finally
-            {
-                Scratch.Clear();
-            }
-
-            if (Configuration.verboseLogging.Value && _producers.Count != _lastReported)
-            {
-                _lastReported = _producers.Count;
-                Plugin.Log.LogInfo(
-                    $"AwayFromHome: the Keeper Stone at ({transform.position.x:0}, {transform.position.z:0}) " +
-                    $"can see {_producers.Count} producer(s) within {reach:0.#}m.");
-            }
-        }
-
-        private static bool IsProducerPrefab(ZDO zdo)
-        {
-            int hash = zdo.GetPrefab();
-            // The cache is filled the first time a prefab hash is seen and is never invalidated.
-            if (ProducerByPrefab.TryGetValue(hash, out bool known)) return known;
-            bool result = false;
-            try
-            {
-                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(hash) : null;
-                // The true argument includes inactive children in the search.
-                result = prefab != null && prefab.GetComponentInChildren<Smelter>(true) != null;
-            }
-            catch (Exception ex)
-            {
-                Plugin.Log.LogError($"AwayFromHome: could not tell whether a prefab was a producer (treated as not). Reason: {ex}");
-            }
-            ProducerByPrefab[hash] = result;
-            return result;
-        }
     }
 }

@@ -22,11 +22,12 @@ namespace AwayFromHome
     /// A herd that stands wholly outside its leash is judged a misplaced stone: nothing is
     /// moved, and the stone carries a warning instead.
     /// </summary>
-    public static class LivestockPin
+    public static partial class LivestockPin
     {
         /// <summary>
         /// Set by each Snapshot and read by every later sweep and spot search; PenArea.None means
         /// no leash is enforced.
+        /// Set by Snapshot. While it is None, EnforceLeash and RestoreAndClear move nothing.
         /// </summary>
         private static PenArea _pen = PenArea.None;   // circle / square / rectangle
 
@@ -34,15 +35,13 @@ namespace AwayFromHome
         /// Per prefab hash, whether the prefab root carries a Tameable; cached for the process,
         /// false results included.
         /// </summary>
+        // Per prefab: does it have a Tameable?
         private static readonly Dictionary<int, bool> TameableByPrefab = new Dictionary<int, bool>();
         /// <summary>
         /// ZDO ids of this pass's kept animals; Snapshot refills the list, and RestoreAndClear and
         /// Forget empty it.
         /// </summary>
         private static readonly List<ZDOID> Tracked = new List<ZDOID>();
-        private static readonly List<ZDO> Scratch = new List<ZDO>();
-        private sealed class Held { public BaseAI Ai; public bool AiWasEnabled; }
-        private static readonly Dictionary<ZDOID, Held> Frozen = new Dictionary<ZDOID, Held>();   // held while the site was loading
         public static int FrozenCount { get { return Frozen.Count; } }
 
         /// <summary>
@@ -50,8 +49,10 @@ namespace AwayFromHome
         /// animal's BaseAI is switched off and any moving body is stopped. Release is the way
         /// it gets unfrozen.
         /// </summary>
+        //  Hold and release
         public static void HoldStill(Vector3 pos, int ring)
         {
+            // Does nothing until the zone, record and scene systems all exist.
             if (ZDOMan.instance == null || ZoneSystem.instance == null || ZNetScene.instance == null) return;
             try
             {
@@ -69,8 +70,11 @@ namespace AwayFromHome
                     // skip this step, so a second HoldStill cannot overwrite that record with the
                     // disabled state it set itself. An animal with no BaseAI is still recorded,
                     // with false.
+                    // Only the first hold records and disables the AI. Later calls while held only
+                    // zero the velocity again.
                     if (!Frozen.ContainsKey(z.m_uid))
                     {
+                        // Kinematic bodies are not driven by velocity, so they are left alone.
                         BaseAI ai = nv.GetComponentInChildren<BaseAI>();
                         Frozen[z.m_uid] = new Held { Ai = ai, AiWasEnabled = ai != null && ai.enabled };
                         if (ai != null) ai.enabled = false;   // stops wandering AND herd bonding on the next Tick
@@ -87,47 +91,17 @@ namespace AwayFromHome
             }
         }
 
-        /// <summary>Put back what HoldStill froze.</summary>
-        public static void Release()
-        {
-            if (Frozen.Count == 0) return;
-            int released = 0;
-            try
-            {
-                foreach (KeyValuePair<ZDOID, Held> kv in Frozen)
-                {
-                    BaseAI ai = kv.Value.Ai;
-                    if (ai == null) continue;   // the creature despawned; nothing to restore
-                    // Each AI gets back its own earlier state rather than all being switched on,
-                    // so an AI that was already off stays off.
-                    ai.enabled = kv.Value.AiWasEnabled;
-                    released++;
-                }
-            }
-            catch (Exception ex)
-            {
-                Plugin.Log.LogError($"AwayFromHome: releasing held animals failed (non-fatal). Reason: {ex}");
-            }
-            finally { Frozen.Clear(); }
-            // Frozen is emptied in the finally block even if restoring threw, so a failed release
-            // is never retried.
-            if (released > 0 && Configuration.verboseLogging.Value)
-                Plugin.Log.LogInfo($"AwayFromHome: released {released} animal(s) that were held still while the site loaded.");
-        }
-
-        private const string HomeKey = "afh_home";
         public const string LeashKey = "afh_leash";   // per-stone leash override in meters (0 = stand still, <0 = unset)
         public const string ShapeKey = "afh_leash_shape"; // PenShape as an int; 0 = circle (every existing stone)
         public const string DepthKey = "afh_leash_z";     // rectangle depth in metres; 0 = unset
         public const string YawKey = "afh_leash_yaw";     // rectangle yaw in degrees
 
-        private const float ReturnRadius = 2f;    // restored animals stand within 2m of where the owner left them
-        private const float ReturnClearance = 1.1f;
         private const int ReturnRayHeadroom = 2;
         private const float MaxFloorStep = 1.5f;      // a return spot whose ground is this far from the expected floor height is refused
         /// <summary>
         /// A HowFarOutside result at or below this counts as inside in both JudgeHerd and Sweep.
         /// </summary>
+        // How far past the pen's edge an animal may stand before it is walked back.
         private const float StrayTolerance = 0.5f;    // clears a frozen position's vertical noise while keeping a departing animal's absences short
         internal const int MisplacedHerdMinimum = 2;  // a herd this large, all outside and none inside, means a misplaced stone
 
@@ -141,14 +115,19 @@ namespace AwayFromHome
         /// <summary>
         /// Zero means no sweep yet this pass; Snapshot resets it, so the first sweep takes no speed
         /// reading.
+        /// Real time of the previous sweep. 0 means no sweep since the last Snapshot, so the first
+        /// sweep skips the speed check.
         /// </summary>
         private static float _lastSeenAt;     // Time.realtimeSinceStartup of the previous sweep
         // LOGGING ONLY: a kept animal walks a few metres a second, so 15 m/s names something
         // that went THROUGH a collider or was re-seated.
+        // Faster than this between two sweeps, in m/s, and the animal did not walk there.
         private const float ImpossibleSpeed = 15f;
         /// <summary>
         /// Last recorded position of each tracked animal for the speed reading; a put-back animal
         /// is recorded at its return spot.
+        /// Position at the last sweep, or the return spot after a move. Storing the spot keeps the
+        /// walk-back itself from being reported as a jump next sweep.
         /// </summary>
         private static readonly Dictionary<ZDOID, Vector3> LastSeen = new Dictionary<ZDOID, Vector3>();
 
@@ -193,7 +172,10 @@ namespace AwayFromHome
             // A stored shape other than Square or Rectangle, including unknown values, falls back
             // to Circle.
             PenShape shape = (PenShape)stone.GetInt(ShapeKey, (int)PenShape.Circle);
+            // Any stored int other than Square or Rectangle is read as Circle.
             if (shape != PenShape.Square && shape != PenShape.Rectangle) shape = PenShape.Circle;
+            // A depth of zero or less, or none stored, makes the rectangle as deep as it is
+            // wide. Depth is capped by the same maximum as the leash.
             float depth = leash;
             if (shape == PenShape.Rectangle)
             {
@@ -208,26 +190,11 @@ namespace AwayFromHome
 
         public static PenArea PenForSite(ZDOID siteId)
         {
+            // Any failure reading the stone yields no pen, so the leash is simply not enforced.
             // Any failure, including a missing ZDO manager or a ZDO that is not found, yields
             // PenArea.None instead of an exception.
             try { return PenFor(ZDOMan.instance?.GetZDO(siteId)); }
             catch { return PenArea.None; }
-        }
-
-        // Per-stone leash. <0 = use Configuration.livestockLeashMeters,
-        // 0 = every kept animal stands still, (0, max] overrides the global switch.
-        // Clamped to the slider's ceiling on read as well as on write.
-        public static float LeashFor(ZDO stone)
-        {
-            // With livestockLeashMeters 25 and maxLeashMeters 20, no stone or a stored -1 gives
-            // 20, 0 gives 0, 8 gives 8, and 50 gives 20.
-            float max = Configuration.maxLeashMeters.Value;
-            float global_switch = Mathf.Min(Configuration.livestockLeashMeters.Value, max);
-            if (stone == null) return global_switch;
-            float local = stone.GetFloat(LeashKey, -1f);
-            if (local < 0f) return global_switch;
-            if (local == 0f) return 0f;
-            return Mathf.Min(local, max);
         }
 
         // A return spot must stand on a floor within MaxFloorStep of the expected floor height.
@@ -253,8 +220,12 @@ namespace AwayFromHome
         /// centre: candidate rings around the pen's centre, each spot inside the pen, on a floor near the
         /// pen's own height, and clear of other kept animals. A pen with no such spot gets its centre.
         /// </summary>
+        //  Helpers
+        // Rings around the stone, smallest first, each point on solid ground inside the pen
+        // and clear of every other tracked animal. The stone itself when nothing is free.
         private static Vector3 FindReturnSpot(ZDOID moving)
         {
+            // 1.2 and 1.8 lie inside ReturnRadius, so they are always tried.
             float[] rings = { 1.2f, 1.8f, ReturnRadius, 3.5f, 5f, 7f, 10f };
             // centerFloor is a radius limit: the pen's outer radius, or ReturnRadius when there is
             // no pen.
@@ -264,13 +235,20 @@ namespace AwayFromHome
                 // Rings stop once a radius exceeds both that limit and 2 m. With an outer radius
                 // of 5, rings 1.2 to 5 are tried and 7 ends the search; a pen smaller than 2 m
                 // still gets rings 1.2, 1.8 and 2.
+                // Rings up to ReturnRadius are tried even in a smaller pen. Past that, the search
+                // stops at the first ring beyond both. Example: a 3 m circle tries 1.2, 1.8 and 2,
+                // then stops at 3.5. Points outside the pen are dropped by Contains below.
                 if (r > centerFloor && r > ReturnRadius) break;
                 // r 1.2 gives 5, which is raised to the minimum of 6; r 5 gives 20; r 10 gives 40.
+                // About four points per metre of radius, never fewer than 6. Radius 1.2 gives
+                // round(4.8)=5, raised to 6. Radius 10 gives 40.
                 int steps = Mathf.Max(6, Mathf.RoundToInt(r * 4f));   // ~4 candidate spots per metre of radius
                 for (int i = 0; i < steps; i++)
                 {
                     // Adding r in radians shifts each ring's starting angle, so the candidates of
                     // neighbouring rings do not line up on the same rays.
+                    // Adding the radius turns each ring's start angle, so successive rings do not
+                    // test points on the same rays.
                     float angle = (float)i / steps * Mathf.PI * 2f + r;   // per-ring angular stagger
                     Vector3 c = _pen.Centre + new Vector3(Mathf.Cos(angle) * r, 0f, Mathf.Sin(angle) * r);
                     // Rings past a square or rectangle's edge are still tried, but only candidates
@@ -285,6 +263,8 @@ namespace AwayFromHome
             }
             // With no candidate found, the animal goes to the pen's centre, lifted onto solid
             // ground only when that ground is within the floor step of the centre's height.
+            // Nothing free. The centre is used without a clearance check, at ground height when
+            // found, else at the stone's own height.
             Vector3 fallback = _pen.Centre;
             float cf;
             if (FloorAt(fallback, fallback.y, out cf)) fallback.y = cf;
@@ -301,47 +281,27 @@ namespace AwayFromHome
             // spot.
             foreach (ZDOID other in Tracked)
             {
+                // The animal being placed does not block its own spot.
                 if (other == moving) continue;
                 ZDO zdo = ZDOMan.instance?.GetZDO(other);
                 if (zdo == null || !zdo.IsValid()) continue;
+                // Other animals are tested at their recorded positions, including ones not yet
+                // moved this sweep.
                 if ((zdo.GetPosition() - at).sqrMagnitude < MinSeparationSq) return false;
             }
             return true;
         }
 
-        /// <summary>Distinguishes a livestock prefab by its Tameable component.</summary>
-        internal static bool IsLivestock(ZDO zdo)
-        {
-            int hash = zdo.GetPrefab();
-            if (TameableByPrefab.TryGetValue(hash, out bool known)) return known;
-            bool result = false;
-            try
-            {
-                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(hash) : null;
-                // GetComponent checks only the prefab's root object, and the result is cached even
-                // when it is false.
-                result = prefab != null && prefab.GetComponent<Tameable>() != null;
-            }
-            catch (Exception ex)
-            {
-                Plugin.Log.LogError($"AwayFromHome: could not tell whether a prefab was livestock (treated as not). Reason: {ex}");
-            }
-            TameableByPrefab[hash] = result;
-            return result;
-        }
-
-        /// <summary>A wild animal has s_tamed == false and tameLastFeeding == 0; only kept animals are held.</summary>
-        internal static bool IsKept(ZDO zdo)
-        {
-            if (zdo.GetBool(ZDOVars.s_tamed, false)) return true;
-            return zdo.GetLong(ZDOVars.s_tameLastFeeding, 0L) > 0L;
-        }
-
         /// <summary>Note the kept animals around a site's stone, and the stone's pen, for this visit.</summary>
+        //  Snapshot and leash
         public static void Snapshot(Vector3 pos, int ring, ZDOID siteId)
         {
             // Every pass starts from scratch: Tracked, the pen, LastSeen and the sweep clock are
             // reset before the ZDO manager is checked, so a missing manager leaves an empty pass.
+            // All state is reset before the engine check, so a missing engine leaves nothing
+            // tracked from an earlier site.
+            // A partly filled list is discarded, so no animal is pinned on a half-taken
+            // snapshot.
             Tracked.Clear();
             _pen = PenForSite(siteId);
             LastSeen.Clear();
@@ -383,12 +343,14 @@ namespace AwayFromHome
             // not pull every animal to it on each call.
             if (_pen.IsNone || Tracked.Count == 0 || _herdOutside) return;
             // quiet suppresses only the nothing-to-put-back message; returns are still logged.
+            // Quiet: periodic sweeps log only when something was moved.
             Sweep("strayed outside the leash", quiet: true);
         }
 
         /// <summary>At the end of a visit: put back what drifted outside the leash, then forget the pass.</summary>
         public static void RestoreAndClear()
         {
+            // One last sweep before tracking stops. Tracked is emptied even if it throws.
             try
             {
                 if (Tracked.Count > 0 && !_pen.IsNone && !_herdOutside)   // nothing to put back for a herd whose pen was refused
@@ -479,6 +441,7 @@ namespace AwayFromHome
             float now = Time.realtimeSinceStartup;
             // dt stays 0 on the first sweep of a pass, and a reading needs more than 0.1 s between
             // sweeps, so back-to-back calls take none.
+            // Seconds since the previous sweep. 0 on the first sweep after a Snapshot.
             float dt = _lastSeenAt > 0f ? now - _lastSeenAt : 0f;
             _lastSeenAt = now;
             try
@@ -487,11 +450,15 @@ namespace AwayFromHome
                 foreach (ZDOID id in Tracked)
                 {
                     ZDO zdo = ZDOMan.instance?.GetZDO(id);
+                    // Only records this machine owns are read for speed or moved. Others keep
+                    // their old LastSeen entry.
                     if (zdo == null || !zdo.IsValid()) continue;
                     if (zdo.GetOwner() != session) continue;   // someone else's to manage
 
                     Vector3 now_pos = zdo.GetPosition();
                     // LOGGING ONLY: a plausibility reading, never authority.
+                    // Example: 20 m in 1 s is 20 m/s, above 15, so it is logged. The check only
+                    // logs; it moves nothing. Intervals of 0.1 s or less are skipped.
                     if (dt > 0.1f && LastSeen.TryGetValue(id, out Vector3 before))
                     {
                         // An animal that moved 40 m between sweeps 2 s apart reads 20 m/s and is
@@ -516,6 +483,8 @@ namespace AwayFromHome
                     float how_far = _pen.HowFarOutside(now_pos);
                     // At or under StrayTolerance the animal is left where it stands, and its
                     // position is recorded for the next reading.
+                    // Example: a 10 m circle. An animal at 10.4 m is 0.4 outside and stays. At
+                    // 10.6 m it is walked back.
                     if (how_far <= StrayTolerance)
                     {
                         LastSeen[id] = now_pos;
@@ -536,12 +505,16 @@ namespace AwayFromHome
                     // The loaded object, its body and its ZDO are all set to the spot; when the
                     // animal is not instantiated here, only the ZDO moves.
                     ZNetView animal = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
+                    // The loaded instance and its body are moved as well as the record, so neither
+                    // is left at the old spot.
                     if (animal != null)
                     {
                         animal.transform.position = spot;
                         Rigidbody body = animal.GetComponentInChildren<Rigidbody>();
                         if (body != null)
                         {
+                            // Written even when the animal is not loaded, so the record alone carries the
+                            // new spot.
                             body.position = spot;
                             // Velocity is zeroed only on a non-kinematic body, as in HoldStill.
                             if (!body.isKinematic) { body.velocity = Vector3.zero; body.angularVelocity = Vector3.zero; }
@@ -573,6 +546,8 @@ namespace AwayFromHome
         /// </summary>
         public static void Forget()
         {
+            // Stops tracking without a final sweep. LastSeen and the pen stay until the next
+            // Snapshot resets them.
             Tracked.Clear();
         }
     }

@@ -5,7 +5,7 @@ namespace AwayFromHome
 {
     // What a claim pass found: how many records were taken over this round, and whether the
     // sector holds a loaded smelter. One zone pass feeds both.
-    public readonly struct ClaimResult
+    public readonly partial struct ClaimResult
     {
         /// <summary>
         /// default(ClaimResult) is (0, false). ClaimPass returns it on failure.
@@ -20,11 +20,13 @@ namespace AwayFromHome
         }
     }
 
-    public static class OwnershipClaim
+    public static partial class OwnershipClaim
     {
         /// <summary>
         /// True when a record's current owner can no longer be heard from: nobody (never
         /// claimed), us already (harmless), or a peer that is no longer connected.
+        /// True for no owner (0), for this session, or for an id that matches no connected peer's uid;
+        /// false when the network or its peer list is not available.
         /// </summary>
         private static bool IsAbandoned(long owner, long myId)
         {
@@ -55,6 +57,8 @@ namespace AwayFromHome
                 // Already ours: nothing is written.
                 if (zdo.GetOwner() == myId) return true;
                 // An unowned stone, or one whose owner is no longer connected, is taken over.
+                // An owner who is still connected keeps the stone; the caller gets false and nothing
+                // changes.
                 if (zdo.HasOwner() && !IsAbandoned(zdo.GetOwner(), myId)) return false;
                 zdo.SetOwner(myId);
                 return true;
@@ -68,57 +72,5 @@ namespace AwayFromHome
             }
         }
 
-        /// <summary>
-        /// Claim every abandoned persistent ZDO in a held site's sector, and note whether a
-        /// loaded smelter stands there.
-        /// </summary>
-        public static ClaimResult ClaimPass(Vector3 pos, int ring)
-        {
-            if (ZDOMan.instance == null || ZoneSystem.instance == null) return new ClaimResult(0, false);
-            try
-            {
-                Scratch.Clear();
-                ZoneCompat.FindSector(ZoneSystem.GetZone(pos), ring, 0, Scratch);
-                long myId = ZDOMan.GetSessionID();
-                int claimed = 0;
-                bool hasSmelter = false;
-                foreach (ZDO zdo in Scratch)
-                {
-                    if (zdo == null || !zdo.Persistent) continue;
-                    // The smelter check needs the loaded instance; the claim check needs nothing
-                    // more than the record.
-                    if (!hasSmelter && ZNetScene.instance != null)
-                    {
-                        ZNetView view = ZNetScene.instance.FindInstance(zdo);
-                        if (view != null && view.GetComponent<Smelter>() != null) hasSmelter = true;
-                    }
-                    if (!zdo.HasOwner() || IsAbandoned(zdo.GetOwner(), myId))
-                    {
-                        // The terrain compiler is left with whoever owns it.
-                        if (zdo.GetPrefab() != TerrainCompilerPrefab)
-                        {
-                            zdo.SetOwner(myId);
-                            claimed++;
-                        }
-                    }
-                }
-                return new ClaimResult(claimed, hasSmelter);
-            }
-            catch (System.Exception ex)
-            {
-                Plugin.Log.LogError(
-                    "AwayFromHome: claiming ownership at a held site failed (non-fatal). " +
-                    "Reason: " + ex);
-                return default(ClaimResult);
-            }
-        }
-
-        // Prefab hash of Valheim's _TerrainCompiler.
-        private static readonly int TerrainCompilerPrefab =
-            StringExtensionMethods.GetStableHashCode("_TerrainCompiler");
-        /// <summary>
-        /// Separate from the other classes' buffers, so a claim pass cannot clear theirs.
-        /// </summary>
-        private static readonly List<ZDO> Scratch = new List<ZDO>();
     }
 }

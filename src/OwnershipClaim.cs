@@ -12,69 +12,25 @@ using UnityEngine;
 
 namespace AwayFromHome;
 
-public static class OwnershipClaim
+public static partial class OwnershipClaim
 {
     /// <summary>
     /// Hash of the terrain compiler prefab, which ClaimPass leaves with its current owner.
     /// </summary>
+    // Prefab hash of Valheim's _TerrainCompiler.
     private static readonly int TerrainCompilerPrefab =
         StringExtensionMethods.GetStableHashCode("_TerrainCompiler");
 
     /// <summary>
     /// Reused by each ClaimPass so a pass allocates no new list; it is cleared at the start of
     /// every pass.
+    /// Separate from the other classes' buffers, so a claim pass cannot clear theirs.
     /// </summary>
     private static readonly List<ZDO> Scratch = new();
 
-    public static bool ClaimStone(ZDOID siteId)
-    {
-        if (ZDOMan.instance is null) return false;
-        try
-        {
-            ZDO zdo = ZDOMan.instance.GetZDO(siteId);
-            if (zdo is null || !zdo.IsValid()) return false;
-
-            long me = ZDOMan.GetSessionID();
-            long owner = zdo.GetOwner();
-
-            if (owner == me) return true;
-            // An owner who is still connected keeps the stone; the caller gets false and nothing
-            // changes.
-            if (zdo.HasOwner() && !IsAbandoned(owner, me)) return false;
-
-            zdo.SetOwner(me);
-            return true;
-        }
-        catch (Exception ex)
-        {
-            Plugin.Log.LogError($"AwayFromHome: claiming a Keeper Stone failed (non-fatal). Reason: {ex}");
-            return false;
-        }
-    }
-
-    /// <summary>
-    /// True for no owner (0), for this session, or for an id that matches no connected peer's uid;
-    /// false when the network or its peer list is not available.
-    /// </summary>
-    private static bool IsAbandoned(long owner, long myId)
-    {
-        if (owner == 0 || owner == myId) return true;
-
-        if (ZNet.instance == null) return false;
-
-        List<ZNetPeer> peers = ZNet.instance.GetPeers();
-        if (peers is null) return false;
-
-        for (int i = 0; i < peers.Count; i++)
-        {
-            ZNetPeer peer = peers[i];
-            if (peer is not null && peer.m_uid == owner) return false;
-        }
-
-        return true;
-    }
-
     // one pass over a claim area: takes every persistent object nobody present owns, and reports whether a smelter is among them
+    /// Claim every abandoned persistent ZDO in a held site's sector, and note whether a
+    /// loaded smelter stands there.
     public static ClaimResult ClaimPass(Vector3 pos, int ring)
     {
         if (ZDOMan.instance is null || ZoneSystem.instance == null) return default;
@@ -96,6 +52,8 @@ public static class OwnershipClaim
                 // Once one live instance with a Smelter has been seen, the check stops. Objects
                 // with no instance loaded in the scene are never seen here. The flag is set
                 // whether or not this pass claims that object.
+                // The smelter check needs the loaded instance; the claim check needs nothing
+                // more than the record.
                 if (!smelterOwnedByMe && ZNetScene.instance != null)
                 {
                     ZNetView view = ZNetScene.instance.FindInstance(zdo);
@@ -106,6 +64,7 @@ public static class OwnershipClaim
                 {
                     // Terrain compiler ZDOs are skipped before SetOwner, so they are neither
                     // claimed nor counted.
+                    // The terrain compiler is left with whoever owns it.
                     if (zdo.GetPrefab() == TerrainCompilerPrefab) continue;
                     zdo.SetOwner(me);
                     claimed++;

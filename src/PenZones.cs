@@ -23,36 +23,18 @@ namespace AwayFromHome
     /// A plain value type carrying its own geometry, so every caller can be reasoned
     /// about without a stone to hand.
     /// </remarks>
-    public readonly struct PenArea
+    public readonly partial struct PenArea
     {
-        public readonly PenShape Shape;
-        public readonly Vector3 Centre;
         // Circle: HalfX is the radius and HalfZ equals it. Square/Rectangle: half extents.
         public readonly float HalfX;
-        public readonly float HalfZ;
         // Degrees about +y. Meaningless for a circle, which stores 0.
         public readonly float Yaw;
-
-        /// <summary>
-        /// Zero extents, so IsNone is true.
-        /// </summary>
-        public static readonly PenArea None = new PenArea(PenShape.Circle, Vector3.zero, 0f, 0f, 0f);
-
-        public PenArea(PenShape shape, Vector3 centre, float halfX, float halfZ, float yaw)
-        {
-            Shape = shape;
-            Centre = centre;
-            // Negative lengths clamp to 0, which makes the pen None.
-            HalfX = Mathf.Max(0f, halfX);
-            // Circle and Square ignore the halfZ argument and use HalfX.
-            HalfZ = shape == PenShape.Rectangle ? Mathf.Max(0f, halfZ) : HalfX;
-            Yaw = shape == PenShape.Circle ? 0f : yaw;
-        }
 
         /// <summary>No pen: a length is zero. Callers test this before trusting anything else.</summary>
         public bool IsNone => HalfX <= 0f || HalfZ <= 0f;
 
         /// <summary>Radius of the bounding circle centred on <see cref="Centre"/>.</summary>
+        /// For boxes this is the centre-to-corner distance: halves of 3 and 4 give 5.
         public float OuterRadius =>
             Shape == PenShape.Circle ? HalfX : Mathf.Sqrt(HalfX * HalfX + HalfZ * HalfZ);
 
@@ -75,6 +57,8 @@ namespace AwayFromHome
             // Into the pen's own axes (the inverse of the yaw that built it), then an
             // axis test. Inclusive like the circle's <=: a mover standing on the edge
             // is inside, not outside.
+            // Rotating by -Yaw turns the offset into the pen's own axes, where the box is
+            // axis-aligned.
             Vector3 l = Quaternion.Euler(0f, -Yaw, 0f) * d;
             return Mathf.Abs(l.x) <= HalfX && Mathf.Abs(l.z) <= HalfZ;
         }
@@ -98,6 +82,8 @@ namespace AwayFromHome
             float overZ = Mathf.Max(0f, Mathf.Abs(l.z) - HalfZ);
             // Distance to the nearest edge or corner. Example: halves 5 and 5, local point (7, 9)
             // gives sqrt(2²+4²)≈4.47. Inside on one axis leaves only the other.
+            // This is the distance to the nearest box point. For halves of 2 and a local point of (5,
+            // 0, 6), ax is 3 and az is 4, so the result is 5; any point inside returns 0.
             return Mathf.Sqrt(over * over + overZ * overZ);
         }
 
@@ -108,6 +94,7 @@ namespace AwayFromHome
         /// <paramref name="t"/> is a fraction of the way round, evenly spaced in distance:
         /// 0.5 opposite 0. On a circle 0 is due +Z.
         /// </remarks>
+        // a point on the perimeter, t in 0..1 going round
         public Vector3 PerimeterPoint(float t)
         {
             // Wraps any t into [0, 1): 1.25 becomes 0.25, and -0.25 becomes 0.75.
@@ -126,8 +113,12 @@ namespace AwayFromHome
             float perimeter = (width + depth) * 2f;
             // Starts at local (-HalfX, HalfZ) and walks +X first. Example: a 10 x 6 pen has
             // perimeter 32. t=0.5 gives d=16 and the point (5, -3), opposite the start.
+            // u walks the perimeter 2(w+h). For a 4 by 2 box, t = 0.5 gives u = 6, which is 2 m
+            // along the bottom edge from its right end.
             float d = t * perimeter;
 
+            // The edges run in this order: the +Z edge from left to right, then the +X edge
+            // downward, then the -Z edge from right to left, then the -X edge upward.
             Vector3 local;
             if (d < width)
                 local = new Vector3(-HalfX + d,                            0f, HalfZ);
@@ -139,11 +130,13 @@ namespace AwayFromHome
                 local = new Vector3(-HalfX,                                0f, -HalfZ + (d - width - depth - width));
 
             // Turned by +Yaw, the inverse of the -Yaw used in Contains.
+            // The local point is rotated back by +Yaw into world space.
             return Centre + Quaternion.Euler(0f, Yaw, 0f) * local;
         }
 
         // A one-line label for logs -- "how big is my pen" is the whole question, and eight
         // decimal places answer it badly.
+        // plain English description, without the translation catalogue
         public string Describe()
         {
             if (IsNone) return "none";

@@ -12,15 +12,17 @@ using UnityEngine;
 
 namespace AwayFromHome;
 
-public static class ProductionCatchUp
+public static partial class ProductionCatchUp
 {
     // Seconds of station time a single tend may restore - gaps between tends are normally a few seconds, so an honest tend is just its own overshoot, but an unread
     // stamp left over from an older build (or a stolen ZDO) can be years. Anything owed past this is capped to it.
+    /// Never give more than this much credit against ONE gap.
     private const double MaxCreditSeconds = 3600d;
 
     /// <summary>
     /// Kept on each station's ZDO, this holds the real (DateTime.UtcNow) ticks of its last tend,
     /// not world time.
+    /// Stored in DateTime.UtcNow ticks (100 ns), not on the engine clock.
     /// </summary>
     private const string LastTendKey = "afh_lastTend";
 
@@ -28,9 +30,6 @@ public static class ProductionCatchUp
     /// Counts the startTime resets made by Credit; nothing shown here resets it.
     /// </summary>
     internal static int Repaired;
-
-    // whether a prefab carries a Smelter (kilns included), cached per prefab hash since Credit walks every ZDO of a sector
-    private static readonly Dictionary<int, bool> SmelterByPrefab = new();
 
     private static readonly List<ZDO> Scratch = new();
 
@@ -86,11 +85,14 @@ public static class ProductionCatchUp
                     if (zdo is null || !zdo.Persistent) continue;
                     if (!IsProducer(zdo)) continue;
                     // Only stations this session owns are stamped or changed.
+                    // Only the record's owner writes to it.
                     if (zdo.GetOwner() != me) continue;
 
                     long lastTend = zdo.GetLong(LastTendKey, 0L);
                     // The stamp goes in before every skip below, so the next tend measures from
                     // this one even when nothing is credited.
+                    // Stamped before any check below, so every owned producer restarts its gap
+                    // from now even when no credit is given.
                     zdo.Set(LastTendKey, now);
 
                     // A station with no startTime defaults to worldNow, so counted comes to 0 and
@@ -113,15 +115,20 @@ public static class ProductionCatchUp
 
                     // Ticks are 100 ns each, so 3e7 ticks give a gap of 3 s. A first tend, with
                     // lastTend at 0, has already skipped above.
+                    // Ticks to seconds: 10,000,000 per second.
                     double gap = (now - lastTend) / 1e7;
+                    // No start time stored means a run of 0 s, so the whole gap is owed.
                     if (gap <= 1) continue;
 
                     // Example: if the last tend was 10 real seconds ago and the world counted 4 s
                     // since startTime, then owed is 6 and startTime moves back by 6 s.
                     double counted = (worldNow - new DateTime(startTime)).TotalSeconds;
+                    // Example: a 600 s wall-clock gap with a start 100 s before engine now owes
+                    // 500 s, and the start moves back 500 s.
                     double owed = gap - counted;
                     if (owed <= 1) continue;
 
+                    // Example: a three-hour gap is credited only 3600 s.
                     if (owed > MaxCreditSeconds) owed = MaxCreditSeconds;
 
                     // never credit past the station's own start: pushing startTime below zero would start it running from before the world's epoch.

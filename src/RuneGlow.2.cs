@@ -10,29 +10,13 @@ namespace AwayFromHome
     /// The pulse is written to the material's emission colour through a property block, and
     /// only where the material carries an emission map to confine it to the runes.
     /// </remarks>
-    [DisallowMultipleComponent]
-    public class RuneGlow : MonoBehaviour
+    public partial class RuneGlow : MonoBehaviour
     {
-        /// <summary>
-        /// Bright end of the pulse: blue.
-        /// </summary>
-        private static readonly Color RuneColour = new Color(0.45f, 0.75f, 1.00f, 1f);
-
-        /// <summary>One full breath, in seconds. Slow on purpose: it should read as alive, not as an alarm.</summary>
-        private const float PeriodSeconds = 7f;
 
         /// <summary>
         /// Pulse range used when the material has an emission mask.
         /// </summary>
         private const float MaskedMin = 0.2f;
-        private const float MaskedMax = 0.85f;
-
-        private Renderer _renderer;
-        private MaterialPropertyBlock _block;
-        private int _propId = -1;
-        private float _minIntensity = 0.2f;
-        private float _maxIntensity = 0.85f;
-        private float _phase;
 
         private void Awake()
         {
@@ -44,11 +28,14 @@ namespace AwayFromHome
 
                 // The keyword below goes on this shared material, so every renderer using it gets
                 // _EMISSION. The colour goes through a property block and stays per renderer.
+                // sharedMaterial read only - Renderer.material would instance it and keep a stray copy around
                 Material material = _renderer.sharedMaterial;
                 if (material == null) { enabled = false; return; }
 
                 // _EmissionColor is the standard name; some shaders use _EmissiveColor, so look
                 // for both rather than guessing.
+                // _EmissionColor is preferred and _EmissiveColor is the fallback; with neither, there
+                // is nothing to drive.
                 if (material.HasProperty(EmissionColorId)) _propId = EmissionColorId;
                 else if (material.HasProperty(EmissiveColorId)) _propId = EmissiveColorId;
                 else { enabled = false; return; }
@@ -58,6 +45,7 @@ namespace AwayFromHome
                 {
                     // Without a mask the glow would light the whole model, not just the runes,
                     // so the emission is zeroed and the pulse stays off.
+                    // write black explicitly, since skipping the write would leave whatever emission the material happens to have set
                     MaterialPropertyBlock z = new MaterialPropertyBlock();
                     // Read first so other entries already in the block are kept.
                     _renderer.GetPropertyBlock(z);
@@ -70,6 +58,8 @@ namespace AwayFromHome
                     return;
                 }
                 // Standard-style shaders render emission only with this keyword on.
+                // The keyword is set on the shared material, so every renderer using that material
+                // gets it.
                 material.EnableKeyword("_EMISSION");
                 _minIntensity = MaskedMin;
                 _maxIntensity = MaskedMax;
@@ -78,9 +68,12 @@ namespace AwayFromHome
 
                 // Derived from position rather than Random.value so the same stone breathes the
                 // same way after a restart, while neighbouring stones stay out of step.
+                // position-derived so nearby stones don't pulse in step
                 Vector3 p = transform.position;
                 // Example: a stone at x=10, z=20 gives 3.7+12.2=15.9, which leaves 1.9 s after %
                 // 7. Abs keeps negative coordinates in [0, 7).
+                // Example: a stone at x = 10, z = 20 gives 3.7 + 12.2 = 15.9, and 15.9 % 7 = 1.9 s of
+                // offset.
                 _phase = Mathf.Abs(p.x * 0.37f + p.z * 0.61f) % PeriodSeconds;
             }
             catch (Exception ex)
@@ -94,16 +87,20 @@ namespace AwayFromHome
         private void Update()
         {
             // _block stays null when Awake bailed out, so nothing is written.
+            // _block is only created when Awake completes, so this also covers every early exit.
             if (_renderer == null || _block == null) return;
             try
             {
                 // Wave runs 0 to 1 over 7 s. At time plus phase 1.75 it is 1, giving intensity
                 // 0.85. At 5.25 it is 0, giving 0.2.
+                // w eases from 0 to 1 and back once per period, and Lerp maps it into the 0.2 to 0.85
+                // range.
                 float wave = (Mathf.Sin((Time.time + _phase) * (2f * Mathf.PI / PeriodSeconds)) + 1f) * 0.5f;
                 float intensity = Mathf.Lerp(_minIntensity, _maxIntensity, wave);
 
                 // Read-modify-write rather than SetColor from scratch, so anything else that
                 // writes to this block is left standing.
+                // Reading the block first keeps any other properties already set on the renderer.
                 _renderer.GetPropertyBlock(_block);
                 // Alpha is scaled too: at 0.85 the colour is (0.38, 0.64, 0.85, 0.85).
                 _block.SetColor(_propId, RuneColour * intensity);
@@ -121,6 +118,5 @@ namespace AwayFromHome
         /// Static, so these are set before any Awake reads them, whatever their place in the file.
         /// </summary>
         private static readonly int EmissionColorId = Shader.PropertyToID("_EmissionColor");
-        private static readonly int EmissiveColorId = Shader.PropertyToID("_EmissiveColor");
     }
 }

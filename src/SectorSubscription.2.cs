@@ -22,17 +22,13 @@ namespace AwayFromHome
     ///    ZDOs around the site when the peer's own zone does not reach it, FILTERED through
     ///    peer.ShouldSend so the game's own rules still govern what the client receives.
     /// </summary>
-    [HarmonyPatch]
-    public static class SectorSubscription
+    public static partial class SectorSubscription
     {
         /// <summary>
         /// Client and server register and invoke the handler under this one name, so it must be
         /// identical on both sides.
         /// </summary>
         public const string RpcName = "AwayFromHome_AnchorSectors";
-
-        // How long (seconds) a subscription survives without renewal.
-        private const float SubscriptionSeconds = 15f;
 
         // Re-send cadence on the client while the player is idle at the anchor.
         public const float RenewSeconds = 5f;
@@ -48,9 +44,6 @@ namespace AwayFromHome
             public float Expires;
         }
 
-        // Server-side registry, keyed by the sending client's peer uid.
-        private static readonly Dictionary<long, Sub> Subs = new Dictionary<long, Sub>();
-
         // Reused per CreateSyncList call to avoid garbage; filled by ZoneCompat.FindSector.
         private static readonly List<ZDO> TempSectorZdos = new List<ZDO>();
 
@@ -62,6 +55,7 @@ namespace AwayFromHome
             if (ZRoutedRpc.instance == null) return;
             // Without a routed RPC system nothing is registered, and the server accepts no
             // subscriptions this session.
+            // Registered on every instance, but the handler acts only on the server.
             ZRoutedRpc.instance.Register<Vector3>(RpcName, new Action<long, Vector3>(RPC_AnchorSectors));
         }
 
@@ -83,6 +77,7 @@ namespace AwayFromHome
         }
 
         /// <summary>Client: clear our subscription (e.g. when we leave the anchor).</summary>
+        // a zero position tells the server to drop this client's subscription
         public static void Release()
         {
             // Vector3.zero is the release sentinel, so a site at exactly the world origin can
@@ -97,6 +92,8 @@ namespace AwayFromHome
             {
                 // The handler is registered on clients too; only the server keeps the registry.
                 if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
+                // Because zero is the release signal, a stone at exactly the world origin can never
+                // subscribe.
                 if (pos == Vector3.zero)
                 {
                     Subs.Remove(sender);
@@ -104,12 +101,14 @@ namespace AwayFromHome
                 }
                 // The entry is removed rather than ignored, so a subscription made before the
                 // setting changed stops at once.
+                // the subscription is what makes the sector's ZDOs go over the wire, so it's the allowRemoteSites gate's other half
                 if (!Configuration.allowRemoteSites.Value)
                 {
                     Subs.Remove(sender);
                     return;
                 }
                 // Reject NaN / Infinity positions.
+                // non-finite positions are ignored: NaN fails every comparison, and neither NaN nor Infinity maps to a real zone
                 if (float.IsNaN(pos.x) || float.IsNaN(pos.y) || float.IsNaN(pos.z) ||
                     float.IsInfinity(pos.x) || float.IsInfinity(pos.y) || float.IsInfinity(pos.z))
                 {
@@ -125,6 +124,7 @@ namespace AwayFromHome
                 }
                 // This replaces any earlier entry, so moving to another anchor drops the old
                 // position.
+                // A renewal replaces the stored position and restarts the 15 s life.
                 Subs[sender] = new Sub { Pos = pos, Expires = Time.realtimeSinceStartup + SubscriptionSeconds };
             }
             catch (Exception e)
@@ -176,6 +176,7 @@ namespace AwayFromHome
 
         // Server: after vanilla builds a peer's sync list, append the extra ZDOs the
         // vanilla range query would have missed for that peer's subscription.
+        // appends to the list the game built for the peer rather than replacing it
         [HarmonyPatch(typeof(ZDOMan), "CreateSyncList")]
         [HarmonyPostfix]
         private static void ZDOMan_CreateSyncList_Postfix(ZDOMan __instance, ZDOMan.ZDOPeer peer, List<ZDO> toSync)
@@ -188,6 +189,8 @@ namespace AwayFromHome
                 if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
 
                 // If the owner disables remote sites mid-visit, stop feeding entirely.
+                // the same "Keeper Stones live in remote areas" door the rejection and the expiry closed has to close here too - otherwise subscriptions made while it
+                // was open keep their sectors synced for the rest of their up-to-15s life
                 if (!Configuration.allowRemoteSites.Value)
                 {
                     // This clears every peer's subscription, not just this one's.
@@ -195,11 +198,14 @@ namespace AwayFromHome
                     return;
                 }
 
+                // Peers without a subscription get only what the game chose for them.
                 if (!Subs.TryGetValue(peer.m_peer.m_uid, out Sub sub)) return;
 
                 // Expired -> drop. Once the client stops renewing we stop feeding.
+                // Expired subscriptions are removed lazily, when that peer's sync list is next built.
                 if (Time.realtimeSinceStartup > sub.Expires)
                 {
+                    // chebyshev, mirroring the square FindSector covers - when the client's own active area already covers the stone's sector, the game sends it anyway
                     // Expiry is only checked here, when this peer's sync list is built.
                     Subs.Remove(peer.m_peer.m_uid);
                     return;
@@ -221,6 +227,9 @@ namespace AwayFromHome
                 }
 
                 // Generate at most one missing zone of the site per call before querying.
+                // The scan stops both loops at the first SpawnZone that succeeds, so at most one
+                // missing zone is spawned as a ghost per sync-list build. Spawns that fail let the
+                // scan go on.
                 for (int dy = anchorZone.y - ZoneAnchor.Ring; dy <= anchorZone.y + ZoneAnchor.Ring; dy++)
                 {
                     bool spawned = false;
@@ -243,6 +252,7 @@ namespace AwayFromHome
 
                 foreach (ZDO zdo in TempSectorZdos)
                 {
+                    // Only the ZDOs the peer's ShouldSend accepts are appended to the game's list.
                     if (peer.ShouldSend(zdo)) toSync.Add(zdo);
                 }
             }
@@ -250,6 +260,7 @@ namespace AwayFromHome
             {
                 // Do not let a malformed subscription poison the sync list: drop all
                 // subscriptions; clients re-subscribe on their next renewal.
+                // On any error, every client's subscription is dropped until that client renews.
                 Subs.Clear();
                 Plugin.Log.LogError("AwayFromHome: feeding subscribed sectors into a sync list failed (non-fatal, subscriptions dropped). Reason: " + e);
             }

@@ -17,20 +17,15 @@ namespace AwayFromHome
     ///    how many objects and build pieces they hold, and how many are not yet
     ///    instantiated.
     /// </summary>
-    public static class SiteCensus
+    public static partial class SiteCensus
     {
-        /// <summary>ZDO key of the site's expected piece count.</summary>
-        public const string PiecesKey = "afh_pieces";
-
-        // Memoised "is this prefab a build piece?" answers. Prefab identity never changes,
-        // so the answer is a lookup after the first sighting.
-        private static readonly Dictionary<int, bool> PieceByPrefab = new Dictionary<int, bool>();
 
         // Reused object-collection buffer (cleared at the start of each region query).
         private static readonly List<ZDO> Scratch = new List<ZDO>();
 
         // 90% of the expected pieces present counts as present - a few lost objects
         // must not hold a visitor captive.
+        // How many of a site's build pieces must be present for it to count as delivered - see Result.MeetsMark
         private const float PresentFraction = 0.9f;
 
         /// <summary>
@@ -62,6 +57,7 @@ namespace AwayFromHome
         /// How many objects lie in the site's ring right now, over every zone around it.
         /// Returns -1 when the state is unavailable.
         /// </summary>
+        // every object in the ring, or -1 when that can't be told
         public static int CountRingObjects(Vector3 pos, int ring)
         {
             // -1 keeps "unavailable" apart from a ring that really holds 0 objects.
@@ -70,6 +66,8 @@ namespace AwayFromHome
             {
                 Scratch.Clear();
                 ZoneCompat.FindSector(ZoneSystem.GetZone(pos), ring, 0, Scratch);
+                // The list is cleared again so the shared Scratch holds no ZDO references after
+                // counting.
                 int count = Scratch.Count;
                 // Cleared again so the shared buffer keeps no ZDO references between calls.
                 Scratch.Clear();
@@ -98,6 +96,7 @@ namespace AwayFromHome
                 bool zonesLoaded = true;
                 // The outer condition and the inner break together stop at the first unloaded
                 // zone. A ring of r checks (2r+1)^2 zones, e.g. 9 for r = 1.
+                // The outer condition ends the scan at the first unloaded zone.
                 for (int dy = centre.y - ring; dy <= centre.y + ring && zonesLoaded; dy++)
                     for (int dx = centre.x - ring; dx <= centre.x + ring; dx++)
                         if (!ZoneSystem.instance.IsZoneLoaded(new Vector2s(dx, dy)))
@@ -116,9 +115,13 @@ namespace AwayFromHome
                     int prefab = z.GetPrefab();
                     // Objects without a known prefab still count in Total, but neither as pieces
                     // nor as unbuilt.
+                    // Prefabs with a hash of 0 or unknown to the scene still count in Total, but not
+                    // as pieces or unbuilt.
                     if (prefab == 0 || ZNetScene.instance.GetPrefab(prefab) == null) continue;
                     if (IsPiece(prefab)) pieces++;
                     // Unbuilt counts every object lacking a scene instance, not only build pieces.
+                    // An object that is a piece and has no instance is counted in both Pieces and
+                    // Unbuilt.
                     if (ZNetScene.instance.FindInstance(z) == null) unbuilt++;
                 }
 
@@ -135,6 +138,7 @@ namespace AwayFromHome
         /// The site's recorded expected piece count, 0 when none has been recorded. Readable
         /// by any client: the expected count travels in the site's own ZDO.
         /// </summary>
+        // how many build pieces this site is expected to hold. 0 means never marked, which MeetsMark takes as nothing to wait for
         public static int ReadMark(ZDOID siteId)
         {
             try
@@ -165,8 +169,11 @@ namespace AwayFromHome
                 if (zdo == null || !zdo.IsValid()) return false;
                 // This is checked before ownership, so a non-owner still gets true when the stored
                 // count already matches.
+                // An unchanged value succeeds without the ownership check, so a non-owner can confirm
+                // a mark it did not write.
                 if (zdo.GetInt(PiecesKey, 0) == pieces) return true;
                 // A non-owner gets false, and ownership is never taken here.
+                // Only the owning session writes, and any other session gets false.
                 if (zdo.GetOwner() != ZDOMan.GetSessionID()) return false;
                 zdo.Set(PiecesKey, pieces);
                 return true;
@@ -179,10 +186,13 @@ namespace AwayFromHome
         }
 
         /// <summary>One present-state census. Immutable snapshot.</summary>
+        /// Valid is false whenever the census could not be taken; the counts are then all 0.
         public readonly struct Result
         {
+            /// Counts every ZDO found, including ones with unknown prefabs that the other counts skip.
             public readonly int Total;
             public readonly int Pieces;
+            /// Known-prefab objects with no instance in the scene yet.
             public readonly int Unbuilt;
             public readonly bool ZonesLoaded;
             public readonly bool Valid;
@@ -200,11 +210,13 @@ namespace AwayFromHome
             /// True when at least PresentFraction of the expected pieces are present. With no
             /// recorded figure there is no count to gate on, and it is met outright.
             /// </summary>
+            // a site counts as delivered once PresentFraction of its expected pieces are present; without a mark there is nothing to wait for
             public bool MeetsMark(int mark)
             {
                 if (mark <= 0) return true;
                 // Rounded up. A mark of 45 needs 41 pieces (40.5 rounded up), and a mark of 1
                 // still needs its one piece.
+                // Example: a mark of 45 needs ceil(40.5) = 41 pieces.
                 return Pieces >= Mathf.CeilToInt(mark * PresentFraction);
             }
 

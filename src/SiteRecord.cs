@@ -6,12 +6,7 @@ using UnityEngine;
 
 namespace AwayFromHome;
 
-public sealed class SiteRecord
+public sealed partial class SiteRecord
 {
-    public ZDOID Id;
-    public long OwnerId;
-    public string OwnerName;
-    public Vector3 Pos;
 
-    public string Label => $"({Pos.x:0}, {Pos.z:0})";
 }

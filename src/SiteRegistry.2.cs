@@ -7,7 +7,7 @@ using UnityEngine;
 namespace AwayFromHome
 {
     /// <summary>One Keeper Stone the server has found standing in the world.</summary>
-    public sealed class SiteRecord
+    public sealed partial class SiteRecord
     {
         /// <summary>
         /// Id, owner and position are copied from the stone's ZDO at scan time. OwnerId is the
@@ -28,71 +28,40 @@ namespace AwayFromHome
     ///
     /// Published as a string value over ServerSync.
     /// </summary>
-    public static class SiteRegistry
+    public static partial class SiteRegistry
     {
-        // The blob carries a version; bumping it rejects blobs of a different format.
-        private const byte FormatVersion = 3;
         /// <summary>
         /// Each RPC name is registered on every side and must match exactly between server and
         /// clients.
         /// </summary>
         private const string AdminRemoveRpc = "AwayFromHome_AdminRemoveSite";
-        private const string SetLeashRpc = "AwayFromHome_SetLeash";
-        private const string ReplyRpc = "AwayFromHome_SiteReply";
 
-        /// <summary>The last admin reply : true on success, with the message for the log / a toast.</summary>
-        public static event Action OnReply;
         /// <summary>
         /// These are set before OnReply fires, so listeners read the reply from these properties.
         /// </summary>
+        /// <summary>True when LastReply describes a success.</summary>
         public static bool LastReplyOk { get; private set; }
-        public static string LastReply { get; private set; } = "";
 
         /// <summary>
         /// The server writes this value and ServerSync carries it to clients; the empty default
         /// decodes to an empty list.
+        /// Only Publish writes this value; clients read it through GetAllKnownSites.
         /// </summary>
         public static readonly ServerSync.CustomSyncedValue<string> SyncedSites =
             new ServerSync.CustomSyncedValue<string>(Configuration.configSync, "afh_sites", "");
 
-        // Server-side live list. Clients decode the synced blob instead.
-        private static readonly List<SiteRecord> ServerSites = new List<SiteRecord>();
-        /// <summary>
-        /// Client cache: _decoded holds the records decoded from the blob text kept in
-        /// _decodedFrom.
-        /// </summary>
-        private static readonly List<SiteRecord> _decoded = new List<SiteRecord>();
         /// <summary>
         /// The blob is read through ?? "", so it is never null; a null here therefore forces a
         /// decode on the next read.
         /// </summary>
+        // Client cache: decode only when the synced string actually changes.
         private static string _decodedFrom;
-        /// <summary>
-        /// True while a Rescan pass is running, which can span many frames.
-        /// </summary>
-        private static bool _scanning;
-
-        public static void Init()
-        {
-            Plugin.Log.LogDebug("AwayFromHome: site index registered (" + SyncedSites.Identifier + ").");
-        }
-
-        public static void OnZNetStart()
-        {
-            // Reset per session so the first read decodes afresh even if the blob text is
-            // unchanged.
-            _decodedFrom = null;
-            // Register only once the routed RPC system exists.
-            if (ZRoutedRpc.instance == null) return;
-            // Registered on server and clients alike; each handler checks its own role.
-            ZRoutedRpc.instance.Register<ZDOID>(AdminRemoveRpc, RPC_AdminRemove);
-            ZRoutedRpc.instance.Register<ZDOID, int, float, float, float>(SetLeashRpc, RPC_SetLeash);
-            ZRoutedRpc.instance.Register<bool, string>(ReplyRpc, RPC_Reply);
-        }
 
         /// <summary>Every Keeper Stone the server knows of, from whichever side we are.</summary>
+        /// <summary>All Keeper Stones, decoded from the sync with no ZDO access.</summary>
         public static IReadOnlyList<SiteRecord> GetAllKnownSites()
         {
+            // The server hands out its live list rather than decoding its own published string.
             // The server returns its live list. A rescan refills that same instance, so callers
             // see each pass without fetching again.
             if (ZNet.instance != null && ZNet.instance.IsServer()) return ServerSites;
@@ -100,6 +69,7 @@ namespace AwayFromHome
             string blob = SyncedSites.Value ?? "";
             // Decoding happens once per distinct blob; repeated reads cost only a string
             // comparison.
+            // The raw string is the cache key, so repeated calls with an unchanged payload do no work.
             if (blob != _decodedFrom)
             {
                 try
@@ -108,6 +78,8 @@ namespace AwayFromHome
                 }
                 catch (Exception e)
                 {
+                    // The failing payload is still recorded as decoded below, so it is not retried
+                    // until the server publishes a different string.
                     _decoded.Clear();
                     Plugin.Log.LogError("AwayFromHome: site index could not be read, list will be empty until the next server publish. Reason: " + e);
                 }
@@ -123,41 +95,11 @@ namespace AwayFromHome
         public static long LocalOwnerId =>
             (Player.m_localPlayer != null) ? Player.m_localPlayer.GetPlayerID() : 0L;
 
-        /// <summary>The Keeper Stones whose PlayerID matches the local character.</summary>
-        public static IReadOnlyList<SiteRecord> GetMySites()
-        {
-            long me = LocalOwnerId;
-            // A fresh list each call, empty before the world is entered.
-            if (me == 0L) return new List<SiteRecord>();
-            return GetAllKnownSites().Where(s => s.OwnerId == me).ToList();
-        }
-
-        /// <summary>
-        /// Server coroutine: periodically re-discovers Keeper Stones by prefab name, so
-        /// stones are always known, whichever path placed them.
-        /// </summary>
-        public static IEnumerator ScanLoop()
-        {
-            while (true)
-            {
-                if (ZNet.instance == null || !ZNet.instance.IsServer() || ZDOMan.instance == null)
-                {
-                    // Polls every 5 seconds until this process is the server and has a ZDOMan.
-                    yield return new WaitForSeconds(5f);
-                    continue;
-                }
-
-                // Unity runs the nested enumerator to completion before the wait below starts.
-                yield return Rescan();
-                // Floored at 5 seconds, so a configured 2 still waits 5.
-                yield return new WaitForSeconds(Mathf.Max(5f, Configuration.scanIntervalSeconds.Value));
-            }
-        }
-
         private static IEnumerator Rescan()
         {
             // Re-entrancy guard: a pass can span many frames, and a rescan can be requested
             // while one is still in flight.
+            // A scan already running makes this call end at once, without scanning.
             if (_scanning) yield break;
             // Every exit below clears the flag again: failure, guard or completion. If any exit
             // missed the reset, every later pass would return at once.
@@ -175,6 +117,9 @@ namespace AwayFromHome
             {
                 try
                 {
+                    // index is passed by ref so each call resumes where the last one stopped; true
+                    // ends the loop, and false yields a frame so a large world is walked across
+                    // several frames.
                     done = ZDOMan.instance.GetAllZDOsWithPrefabIterative("AFH_KeeperStone", zdos, ref index);
                 }
                 catch (Exception e)
@@ -185,6 +130,7 @@ namespace AwayFromHome
                 }
 
                 // The guard is a hard backstop against the scan ever wedging.
+                // After 10000 calls the pass is abandoned and ServerSites keeps the previous list.
                 if (++guard > 10000)
                 {
                     // Calls after the first are one frame apart, so 10000 calls is at least 10000
@@ -212,15 +158,20 @@ namespace AwayFromHome
 
             // Only the id sequence decides. A different count or order republishes, while an
             // owner-name or position change under the same ids does not.
+            // Only the IDs, in order, are compared, so an owner-name or position change alone does not
+            // republish. Example: previous [A, B, C] and fresh [A, C] differ in count (3 against 2),
+            // so the index is published.
             bool changed = fresh.Count != ServerSites.Count
                 || !fresh.Select(s => s.Id).SequenceEqual(ServerSites.Select(s => s.Id));
 
             // The server list is refreshed whether or not the index is republished.
+            // The list is replaced even when unchanged, so names and positions on the server stay
             ServerSites.Clear();
             ServerSites.AddRange(fresh);
 
             // Publish only on CHANGE. This ticks every few seconds forever; re-publishing an
             // identical index would re-upload the blob to every client each interval.
+            // Only publish when the roster actually changed.
             if (changed)
             {
                 Publish();
@@ -230,29 +181,8 @@ namespace AwayFromHome
             _scanning = false;
         }
 
-        private static void Publish()
-        {
-            try
-            {
-                // Assigning Value is what sends the new blob to clients.
-                SyncedSites.Value = Encode(ServerSites);
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError("AwayFromHome: publishing the site index failed (non-fatal, clients keep the previous list). Reason: " + e);
-            }
-        }
-
-        public static void RequestImmediateRescan()
-        {
-            if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
-            if (Plugin.Instance == null) return;
-            // If a pass is already running, this new Rescan exits at once, so the request is
-            // dropped rather than queued.
-            Plugin.Instance.StartCoroutine(Rescan());
-        }
-
         /// <summary>Admin: ask the server to retire a standing Keeper Stone by its ZDO id.</summary>
+        /// <summary>Ask the server to destroy a Keeper Stone. Only honoured for server admins.</summary>
         public static void RequestAdminRemove(ZDOID id)
         {
             try
@@ -272,6 +202,8 @@ namespace AwayFromHome
             try
             {
                 // Authorization is checked before the stone is even looked up.
+                // Admin rights are checked before the stone is looked up, so a non-admin learns
+                // nothing about whether the stone exists.
                 if (!IsAuthorizedAdmin(sender))
                 {
                     Plugin.Log.LogWarning("AwayFromHome: refused an admin site-removal from a non-admin sender (" + sender + ").");
@@ -283,6 +215,7 @@ namespace AwayFromHome
 
                 // Refuse to retire a stone that still holds items. Destroying it without
                 // dropping them would lose those items for good.
+                // A stone with any stored items is refused, so its contents are never destroyed with
                 int stored = KeeperStore.StoredItemCount(zdo);
                 // Any positive count blocks removal.
                 if (stored > 0)
@@ -292,31 +225,19 @@ namespace AwayFromHome
                 }
 
                 // Take ownership first, then destroy.
+                // Claim ownership before destroying, so the removal is definitive.
                 zdo.SetOwner(ZDOMan.GetSessionID());
                 ZDOMan.instance.DestroyZDO(zdo);      // removes every synced instance of it
                 // The reply goes out before the rescan, which then runs as its own coroutine.
                 Reply(sender, true, "Keeper Stone removed.");
                 // Drop it from the published index without waiting for the next timed scan.
+                // On the server this queues a forced scan directly rather than sending an RPC.
                 RequestImmediateRescan();
             }
             catch (Exception e)
             {
                 Plugin.Log.LogError("AwayFromHome: " + nameof(RPC_AdminRemove) + " failed (non-fatal). Reason: " + e);
                 Reply(sender, false, "Server error removing the stone.");
-            }
-        }
-
-        /// <summary>Set a Keeper Stone's protection-leash shape on the SERVER, which is the
-        /// authoritative store for these ZDO keys.</summary>
-        public static void RequestSetLeash(ZDOID id, int shape, float halfX, float halfZ, float yaw)
-        {
-            try
-            {
-                ZRoutedRpc.instance?.InvokeRoutedRPC(SetLeashRpc, new object[] { id, shape, halfX, halfZ, yaw });
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError("AwayFromHome: requesting a leash change failed (non-fatal). Reason: " + e);
             }
         }
 
@@ -331,6 +252,7 @@ namespace AwayFromHome
                 ZDO zdo = ZDOMan.instance?.GetZDO(id);
                 if (zdo == null) { Reply(sender, false, "That Keeper Stone is gone."); return; }
                 // Either the creator or an admin may change the leash.
+                // Either admin rights or being the stone's creator is enough.
                 if (!IsAuthorizedAdmin(sender) && !IsSenderTheCreator(sender, zdo))
                 {
                     Reply(sender, false, "That Keeper Stone is not yours.");
@@ -338,32 +260,42 @@ namespace AwayFromHome
                 }
 
                 // Configured cap.
+                // Clamp here, where the value arrives from the wire.
                 float maxLeash = Configuration.maxLeashMeters.Value;
 
+                // Any value other than Square or Rectangle becomes Circle; for example, 7 is treated
+                // as Circle.
                 var s = (PenShape)shape;
                 // Any shape number other than Square or Rectangle becomes Circle, e.g. an
                 // out-of-range 7.
                 if (s != PenShape.Square && s != PenShape.Rectangle) s = PenShape.Circle;
                 // All extents share one cap.
+                // Example with a limit of 30: 45 becomes 30 and -5 becomes 0.
                 float hx = Mathf.Clamp(halfX, 0f, maxLeash);
                 // Only Rectangle keeps a separate Z extent; Square and Circle reuse the X one.
                 // With a cap of 30, a halfX of 50 becomes 30 and a negative one becomes 0.
+                // Only a Rectangle has a separate second semi-axis.
                 float hz = s == PenShape.Rectangle ? Mathf.Clamp(halfZ, 0f, maxLeash) : hx;
                 // Yaw is wrapped into [0, 180), so 200 becomes 20 and -30 becomes 150. A circle's
                 // yaw is always 0.
+                // A Circle stores 0; other shapes are wrapped into [0, 180), so 200 becomes 20 and -30
+                // becomes 150.
                 float yw = s == PenShape.Circle ? 0f : Mathf.Repeat(yaw, 180f);
 
                 // Write as the server owner, then describe the value through PenArea so the
                 // reply names what is actually enforced.
+                // The server takes ownership of the stone before writing the four values.
                 zdo.SetOwner(ZDOMan.GetSessionID());
                 // These keys carry the leash in the ZDO, and any reader must use the same names.
                 zdo.Set("afh_leash", hx);
                 zdo.Set("afh_leash_shape", (int)s);
+                // Always written, so every reader sees the same shape.
                 zdo.Set("afh_leash_z", hz);
                 zdo.Set("afh_leash_yaw", yw);
 
                 // Built from the clamped values, so the reply shows what was stored, not what was
                 // asked for.
+                // Built from the clamped values, so the reply describes what was actually stored.
                 var e = new PenArea(s, zdo.GetPosition(), hx, hz, yw);
 
                 Reply(sender, true, e.IsNone
@@ -381,6 +313,8 @@ namespace AwayFromHome
         /// True when the sender is the player who created this Keeper Stone: the ZDO's
         /// creator id (s_creator) must equal the PlayerID of the sender's own character,
         /// read server-side.
+        /// Matches by the player ID stored on the sender's character ZDO, not by the peer uid. A stone
+        /// whose creator is 0 never matches.
         /// </summary>
         private static bool IsSenderTheCreator(long sender, ZDO stone)
         {
@@ -395,23 +329,13 @@ namespace AwayFromHome
             // A zero id on either side never counts as a match.
             return senderPid != 0L && senderPid == creator;
         }
-        // The server's reply to an admin RPC, consumed by whoever has the confirm open.
-        private static void RPC_Reply(long sender, bool ok, string message)
-        {
-            // Replies from any sender other than the server are ignored.
-            if (!IsFromServer(sender)) return;
-            LastReplyOk = ok;
-            // Null is stored as an empty string so readers never see null.
-            LastReply = message ?? "";
-            try { OnReply?.Invoke(); }
-            catch (Exception e) { Plugin.Log.LogError("AwayFromHome: a site-reply listener threw (non-fatal). Reason: " + e); }
-        }
 
         private static void Reply(long sender, bool ok, string message)
         {
             try
             {
                 // Sent to the requesting peer only, not broadcast.
+                // Addressed to the requesting peer only.
                 ZRoutedRpc.instance?.InvokeRoutedRPC(sender, ReplyRpc, new object[] { ok, message });
             }
             catch (Exception e)
@@ -422,73 +346,8 @@ namespace AwayFromHome
 
         // Sender checks used by every privileged Keeper action; nothing here trusts a value
         // the client sent.
+        /// <summary>True when the routed packet came from THIS process.</summary>
         private static bool IsSelf(long sender) => sender == ZDOMan.GetSessionID();
 
-        private static bool IsFromServer(long sender)
-        {
-            if (ZNet.instance == null) return false;
-            // On the server, only its own session id counts as the server.
-            if (ZNet.instance.IsServer()) return IsSelf(sender);
-            ZNetPeer server = ZNet.instance.GetServerPeer();
-            return server != null && sender == server.m_uid;
-        }
-
-        public static bool IsAuthorizedAdmin(long sender)
-        {
-            // The local session is always treated as admin.
-            if (IsSelf(sender)) return true;
-            ZNetPeer peer = ZNet.instance.GetPeer(sender);
-            string host = (peer != null && peer.m_socket != null) ? peer.m_socket.GetHostName() : "";
-            // Admin status is looked up by the peer's socket host name. Without a peer or socket
-            // the name is empty and the answer is false.
-            return !string.IsNullOrEmpty(host) && ZNet.instance.IsAdmin(host);
-        }
-
-        // ---- binary codec (version-prefixed ZPackage, base64-wrapped for the CustomSyncedValue)
-
-        private static string Encode(List<SiteRecord> sites)
-        {
-            var pkg = new ZPackage();
-            // The version byte comes first, then the count, then each record's fields in this
-            // exact order. Decode reads them back in the same order, so changing either side needs
-            // a new FormatVersion.
-            pkg.Write(FormatVersion);
-            pkg.Write(sites.Count);
-            foreach (SiteRecord s in sites)
-            {
-                pkg.Write(s.Id);           // ZPackage.Write(ZDOID)
-                pkg.Write(s.OwnerId);
-                pkg.Write(s.OwnerName ?? "");
-                pkg.Write(s.Pos);
-            }
-            return pkg.GetBase64();
-        }
-
-        private static void Decode(string blob, List<SiteRecord> into)
-        {
-            into.Clear();
-            // An empty blob, the synced default, decodes to no sites.
-            if (string.IsNullOrEmpty(blob)) return;
-            var pkg = new ZPackage(blob);
-            byte version = pkg.ReadByte();
-            // A different format yields an empty list, with a warning each time a new blob
-            // arrives.
-            if (version != FormatVersion)
-            {
-                Plugin.Log.LogWarning($"AwayFromHome: site index format {version} is not the expected {FormatVersion} - the server is running a different version of the mod.");
-                return;
-            }
-            int count = pkg.ReadInt();
-            for (int i = 0; i < count; i++)
-            {
-                into.Add(new SiteRecord
-                {
-                    Id = pkg.ReadZDOID(),
-                    OwnerId = pkg.ReadLong(),
-                    OwnerName = pkg.ReadString(),
-                    Pos = pkg.ReadVector3(),
-                });
-            }
-        }
     }
 }

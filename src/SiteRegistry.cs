@@ -20,39 +20,36 @@ namespace AwayFromHome;
 /// <summary>
 /// The server's index of every standing Keeper Stone, published to clients over a synced value.
 /// </summary>
-public static class SiteRegistry
+public static partial class SiteRegistry
 {
-    /// <summary>
-    /// Only Publish writes this value; clients read it through GetAllKnownSites.
-    /// </summary>
-    public static readonly CustomSyncedValue<string> SyncedSites =
-        new CustomSyncedValue<string>(Configuration.configSync, "afh_sites", "", 0);
 
     /// <summary>
     /// The server's list, refilled in place after each completed scan and returned directly by
     /// GetAllKnownSites on the server.
     /// </summary>
+    // Server-side live list. Clients decode the synced blob instead.
     private static readonly List<SiteRecord> ServerSites = new();
 
     /// <summary>
     /// Leading byte of every encoded index; Decode rejects any other value, so a change to the
     /// record layout in Encode and Decode goes with a new value here.
     /// </summary>
+    // The blob carries a version; bumping it rejects blobs of a different format.
     private const byte FormatVersion = 3;
-    private const string AdminRemoveRpc = "AwayFromHome_AdminRemoveSite";
     private const string SetLeashRpc = "AwayFromHome_SetLeash";
     private const string ReplyRpc = "AwayFromHome_SiteReply";
 
-    // Client cache: decode only when the synced string actually changes.
-    private static string _decodedFrom;
     /// <summary>
     /// The same instance is refilled in place on each decode, so a list a client caller holds
     /// changes under it when a new payload arrives.
+    /// Client cache: _decoded holds the records decoded from the blob text kept in
+    /// _decodedFrom.
     /// </summary>
     private static readonly List<SiteRecord> _decoded = new();
     /// <summary>
     /// Set while Rescan runs so periodic and forced scans never overlap; each exit path of Rescan
     /// clears it.
+    /// True while a Rescan pass is running, which can span many frames.
     /// </summary>
     private static bool _scanning;
 
@@ -106,9 +103,8 @@ public static class SiteRegistry
 
     /// <summary>Result of the last routed request.</summary>
     public static string LastReply { get; private set; } = "";
-    /// <summary>True when LastReply describes a success.</summary>
-    public static bool LastReplyOk { get; private set; }
     /// <summary>Fires on the requesting client when the server answers a request.</summary>
+    /// <summary>The last admin reply : true on success, with the message for the log / a toast.</summary>
     public static event Action OnReply;
 
     public static void Init()
@@ -120,56 +116,28 @@ public static class SiteRegistry
     {
         // Forces a fresh decode on the next read after a new network session, even if the synced
         // string is unchanged.
+        // Reset per session so the first read decodes afresh even if the blob text is
+        // unchanged.
         _decodedFrom = null;
+        // Register only once the routed RPC system exists.
         if (ZRoutedRpc.instance == null) return;
         // The type parameters must match the argument order of the matching InvokeRoutedRPC calls
         // below.
+        // Registered on server and clients alike; each handler checks its own role.
         ZRoutedRpc.instance.Register<ZDOID>(AdminRemoveRpc, RPC_AdminRemove);
         ZRoutedRpc.instance.Register<ZDOID, int, float, float, float>(SetLeashRpc, RPC_SetLeash);
         ZRoutedRpc.instance.Register<bool, string>(ReplyRpc, RPC_Reply);
         ZRoutedRpc.instance.Register(RescanRpc, RPC_RequestRescan);
     }
 
-    /// <summary>All Keeper Stones, decoded from the sync with no ZDO access.</summary>
-    public static IReadOnlyList<SiteRecord> GetAllKnownSites()
-    {
-        var resultHost = ZNet.instance;
-        // The server hands out its live list rather than decoding its own published string.
-        if (resultHost != null && resultHost.IsServer())
-        {
-            return ServerSites;
-        }
-
-        var synced = SyncedSites.Value ?? "";
-        // The raw string is the cache key, so repeated calls with an unchanged payload do no work.
-        if (synced != _decodedFrom)
-        {
-            try
-            {
-                Decode(synced, _decoded);
-            }
-            catch (Exception e)
-            {
-                // The failing payload is still recorded as decoded below, so it is not retried
-                // until the server publishes a different string.
-                _decoded.Clear();
-                Plugin.Log.LogError($"AwayFromHome: site index could not be read, list will be empty until the next server publish. Reason: {e}");
-            }
-
-            _decodedFrom = synced;
-        }
-
-        return _decoded;
-    }
-
-    public static long LocalOwnerId => Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
-
     /// <summary>Your own Keeper Stones.</summary>
+    /// <summary>The Keeper Stones whose PlayerID matches the local character.</summary>
     public static IReadOnlyList<SiteRecord> GetMySites()
     {
         var me = LocalOwnerId;
         // With no local player the id is 0; returning early avoids matching stones whose creator
         // field is 0.
+        // A fresh list each call, empty before the world is entered.
         if (me == 0) return new List<SiteRecord>();
         return GetAllKnownSites().Where(s => s.OwnerId == me).ToList();
     }
@@ -179,6 +147,8 @@ public static class SiteRegistry
     /// <summary>
     /// Long-running periodic scan. Every <see cref="Configuration.scanIntervalSeconds"/> seconds it
     /// re-finds all Keeper Stones and republishes the index when the roster changed.
+    /// Server coroutine: periodically re-discovers Keeper Stones by prefab name, so
+    /// stones are always known, whichever path placed them.
     /// </summary>
     public static IEnumerator ScanLoop()
     {
@@ -189,93 +159,20 @@ public static class SiteRegistry
             {
                 // Until this process is an active server with a ZDO manager, the loop only polls
                 // every 5 seconds.
+                // Polls every 5 seconds until this process is the server and has a ZDOMan.
                 yield return new WaitForSeconds(5f);
                 continue;
             }
 
             // Unity runs the nested enumerator to completion before the loop continues.
+            // Unity runs the nested enumerator to completion before the wait below starts.
             yield return Rescan();
 
             // The interval has a floor of 5 seconds: a configured 2 still waits 5.
+            // Floored at 5 seconds, so a configured 2 still waits 5.
             var interval = Mathf.Max(5f, Configuration.scanIntervalSeconds.Value);
             yield return new WaitForSeconds(interval);
         }
-    }
-
-    private static IEnumerator Rescan()
-    {
-        // A scan already running makes this call end at once, without scanning.
-        if (_scanning) yield break;
-        _scanning = true;
-
-        var found = new List<ZDO>();
-        var index = 0;
-        var done = false;
-        var guard = 0;
-
-        while (!done)
-        {
-            try
-            {
-                // index is passed by ref so each call resumes where the last one stopped; true
-                // ends the loop, and false yields a frame so a large world is walked across
-                // several frames.
-                done = ZDOMan.instance.GetAllZDOsWithPrefabIterative("AFH_KeeperStone", found, ref index);
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError($"AwayFromHome: scanning for Keeper Stones failed (non-fatal, keeping the previous list). Reason: {e}");
-                _scanning = false;
-                yield break;
-            }
-
-            // After 10000 calls the pass is abandoned and ServerSites keeps the previous list.
-            if (++guard > 10000)
-            {
-                Plugin.Log.LogError("AwayFromHome: Keeper Stone scan did not terminate - abandoning this pass.");
-                _scanning = false;
-                yield break;
-            }
-
-            if (!done) yield return null;
-        }
-
-        var fresh = new List<SiteRecord>(found.Count);
-        foreach (var zdo in found)
-        {
-            if (zdo == null) continue;
-            fresh.Add(new SiteRecord
-            {
-                Id = zdo.m_uid,
-                OwnerId = zdo.GetLong(ZDOVars.s_creator, 0L),
-                OwnerName = zdo.GetString(ZDOVars.s_creatorName, ""),
-                Pos = zdo.GetPosition(),
-            });
-        }
-
-        // Only the IDs, in order, are compared, so an owner-name or position change alone does not
-        // republish. Example: previous [A, B, C] and fresh [A, C] differ in count (3 against 2),
-        // so the index is published.
-        var changed = fresh.Count != ServerSites.Count
-            || !fresh.Select(s => s.Id).SequenceEqual(ServerSites.Select(s => s.Id));
-
-        // The list is replaced even when unchanged, so names and positions on the server stay
-        // current.
-        ServerSites.Clear();
-        ServerSites.AddRange(fresh);
-
-        // Only publish when the roster actually changed.
-        if (changed)
-        {
-            Publish();
-
-            if (Configuration.verboseLogging.Value)
-            {
-                Plugin.Log.LogInfo($"AwayFromHome: {ServerSites.Count} Keeper Stone(s) standing.");
-            }
-        }
-
-        _scanning = false;
     }
 
     private static void Publish()
@@ -283,6 +180,7 @@ public static class SiteRegistry
         try
         {
             // On failure the synced value keeps its previous string.
+            // Assigning Value is what sends the new blob to clients.
             SyncedSites.Value = Encode(ServerSites);
         }
         catch (Exception e)
@@ -299,6 +197,8 @@ public static class SiteRegistry
     /// </summary>
     public static void RequestImmediateRescan()
     {
+        // If a pass is already running, this new Rescan exits at once, so the request is
+        // dropped rather than queued.
         if (ZNet.instance == null || Plugin.Instance == null) return;
 
         if (ZNet.instance.IsServer())
@@ -391,169 +291,36 @@ public static class SiteRegistry
         return true;
     }
 
-    /// <summary>Ask the server to destroy a Keeper Stone. Only honoured for server admins.</summary>
-    public static void RequestAdminRemove(ZDOID id)
-    {
-        try { ZRoutedRpc.instance?.InvokeRoutedRPC(AdminRemoveRpc, id); }
-        catch (Exception e) { Plugin.Log.LogError($"AwayFromHome: requesting an admin site removal failed (non-fatal). Reason: {e}"); }
-    }
-
-    private static void RPC_AdminRemove(long sender, ZDOID id)
-    {
-        if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
-        if (ForgedSender(sender)) return;
-        try
-        {
-            // Admin rights are checked before the stone is looked up, so a non-admin learns
-            // nothing about whether the stone exists.
-            if (!IsAuthorizedAdmin(sender))
-            {
-                Plugin.Log.LogWarning($"AwayFromHome: refused an admin site-removal from a non-admin sender ({sender}).");
-                Reply(sender, false, "You are not an admin on this server.");
-                return;
-            }
-
-            var stone = ZDOMan.instance?.GetZDO(id);
-            if (stone == null)
-            {
-                Reply(sender, false, "That Keeper Stone is already gone.");
-                return;
-            }
-
-            // A stone with any stored items is refused, so its contents are never destroyed with
-            // it.
-            var stored = KeeperStore.StoredItemCount(stone);
-            if (stored > 0)
-            {
-                Reply(sender, false, $"That Keeper Stone still holds {stored} item(s) - empty it first, or knock it down in the world so the contents drop.");
-                return;
-            }
-
-            // Claim ownership before destroying, so the removal is definitive.
-            stone.SetOwner(ZDOMan.GetSessionID());
-            ZDOMan.instance.DestroyZDO(stone);
-            Reply(sender, true, "Keeper Stone removed.");
-            // On the server this queues a forced scan directly rather than sending an RPC.
-            RequestImmediateRescan();
-        }
-        catch (Exception e)
-        {
-            Plugin.Log.LogError($"AwayFromHome: {nameof(RPC_AdminRemove)} failed (non-fatal). Reason: {e}");
-            Reply(sender, false, "Server error removing the stone.");
-        }
-    }
-
     /// <summary>
     /// Ask the server to change a Keeper Stone's leash - its shape, size and orientation.
     ///
     /// Authorised for the stone's creator and for server admins; everyone else's request is refused
     /// with a reason.
     /// </summary>
+    /// <summary>Set a Keeper Stone's protection-leash shape on the SERVER, which is the
+    /// authoritative store for these ZDO keys.</summary>
     public static void RequestSetLeash(ZDOID id, int shape, float halfX, float halfZ, float yaw)
     {
         try { ZRoutedRpc.instance?.InvokeRoutedRPC(SetLeashRpc, id, shape, halfX, halfZ, yaw); }
         catch (Exception e) { Plugin.Log.LogError($"AwayFromHome: requesting a leash change failed (non-fatal). Reason: {e}"); }
     }
 
-    private static void RPC_SetLeash(long sender, ZDOID id, int shape, float halfX, float halfZ, float yaw)
-    {
-        if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
-        if (ForgedSender(sender)) return;
-        try
-        {
-            var stone = ZDOMan.instance?.GetZDO(id);
-            if (stone == null)
-            {
-                Reply(sender, false, "That Keeper Stone is gone.");
-                return;
-            }
-
-            // Either admin rights or being the stone's creator is enough.
-            if (!IsAuthorizedAdmin(sender) && !IsSenderTheCreator(sender, stone))
-            {
-                Reply(sender, false, "That Keeper Stone is not yours.");
-                return;
-            }
-
-            // Clamp here, where the value arrives from the wire.
-            var maxLeash = Configuration.maxLeashMeters.Value;
-
-            // Any value other than Square or Rectangle becomes Circle; for example, 7 is treated
-            // as Circle.
-            var kind = (PenShape)shape;
-            if (kind != PenShape.Square && kind != PenShape.Rectangle)
-                kind = PenShape.Circle;
-
-            // Example with a limit of 30: 45 becomes 30 and -5 becomes 0.
-            var x = Mathf.Clamp(halfX, 0f, maxLeash);
-            // Only a Rectangle has a separate second semi-axis.
-            var z = kind == PenShape.Rectangle ? Mathf.Clamp(halfZ, 0f, maxLeash) : x;
-            // A Circle stores 0; other shapes are wrapped into [0, 180), so 200 becomes 20 and -30
-            // becomes 150.
-            var radians = kind == PenShape.Circle ? 0f : Mathf.Repeat(yaw, 180f);
-
-            // The server takes ownership of the stone before writing the four values.
-            stone.SetOwner(ZDOMan.GetSessionID());
-            stone.Set("afh_leash", x);
-            stone.Set("afh_leash_shape", (int)kind);
-            // Always written, so every reader sees the same shape.
-            stone.Set("afh_leash_z", z);
-            stone.Set("afh_leash_yaw", radians);
-
-            // Built from the clamped values, so the reply describes what was actually stored.
-            var outcome = new PenArea(kind, stone.GetPosition(), x, z, radians);
-            Reply(sender, true, outcome.IsNone
-                ? "Leash removed from that Keeper Stone."
-                : "Leash set to a " + outcome.Describe() + ".");
-        }
-        catch (Exception e)
-        {
-            Plugin.Log.LogError($"AwayFromHome: {nameof(RPC_SetLeash)} failed (non-fatal). Reason: {e}");
-            Reply(sender, false, "Server error setting the leash.");
-        }
-    }
-
-    /// <summary>
-    /// Matches by the player ID stored on the sender's character ZDO, not by the peer uid. A stone
-    /// whose creator is 0 never matches.
-    /// </summary>
-    private static bool IsSenderTheCreator(long sender, ZDO stone)
-    {
-        var owner = stone.GetLong(ZDOVars.s_creator, 0L);
-        if (owner == 0) return false;
-
-        var peer = ZNet.instance.GetPeer(sender);
-        if (peer == null || peer.m_characterID.IsNone()) return false;
-
-        var character = ZDOMan.instance?.GetZDO(peer.m_characterID);
-        if (character == null || !character.IsValid()) return false;
-
-        return character.GetLong(ZDOVars.s_playerID, 0L) == owner;
-    }
-
     // ----- reply (server -> client) ---------------------------------------------------------------
 
+    // The server's reply to an admin RPC, consumed by whoever has the confirm open.
     private static void RPC_Reply(long sender, bool ok, string message)
     {
         // Accept a reply only from the server (or self on a listen server) - otherwise any remote
         // player could forge one.
+        // Replies from any sender other than the server are ignored.
         if (!IsFromServer(sender)) return;
         // Both fields are set before listeners run, so OnReply handlers read this reply.
         LastReplyOk = ok;
+        // Null is stored as an empty string so readers never see null.
         LastReply = AFHText.FromWire(message ?? "");
         try { OnReply?.Invoke(); }
         catch (Exception e) { Plugin.Log.LogError($"AwayFromHome: a site-reply listener threw (non-fatal). Reason: {e}"); }
     }
-
-    private static void Reply(long sender, bool ok, string message)
-    {
-        // Addressed to the requesting peer only.
-        try { ZRoutedRpc.instance?.InvokeRoutedRPC(sender, ReplyRpc, ok, message); }
-        catch (Exception e) { Plugin.Log.LogError($"AwayFromHome: sending a site-reply failed (non-fatal). Reason: {e}"); }
-    }
-
-    /// <summary>True when the routed packet came from THIS process.</summary>
-    private static bool IsSelf(long sender) => sender == ZDOMan.GetSessionID();
 
     /// <summary>
     /// True when the packet came from the server. On a server that means it came from this process;
@@ -562,6 +329,7 @@ public static class SiteRegistry
     private static bool IsFromServer(long sender)
     {
         if (ZNet.instance == null) return false;
+        // On the server, only its own session id counts as the server.
         if (ZNet.instance.IsServer()) return IsSelf(sender);
         var serverPeer = ZNet.instance.GetServerPeer();
         return serverPeer != null && sender == serverPeer.m_uid;
@@ -574,20 +342,27 @@ public static class SiteRegistry
     public static bool IsAuthorizedAdmin(long sender)
     {
         // This process itself always counts as admin.
+        // The local session is always treated as admin.
         if (IsSelf(sender)) return true;
         var peer = ZNet.instance.GetPeer(sender);
         var host = peer?.m_socket != null ? peer.m_socket.GetHostName() : "";
         // A missing peer or socket gives an empty host name, which is refused.
+        // Admin status is looked up by the peer's socket host name. Without a peer or socket
+        // the name is empty and the answer is false.
         return !string.IsNullOrEmpty(host) && ZNet.instance.IsAdmin(host);
     }
 
     // ----- encoding -------------------------------------------------------------------------------
 
+    // ---- binary codec (version-prefixed ZPackage, base64-wrapped for the CustomSyncedValue)
     private static string Encode(List<SiteRecord> sites)
     {
         // Layout: version byte, record count, then for each record its ZDOID, owner id, owner name
         // and position, in that order.
         var pkg = new ZPackage();
+        // The version byte comes first, then the count, then each record's fields in this
+        // exact order. Decode reads them back in the same order, so changing either side needs
+        // a new FormatVersion.
         pkg.Write(FormatVersion);
         pkg.Write(sites.Count);
         foreach (var s in sites)
@@ -604,6 +379,7 @@ public static class SiteRegistry
     private static void Decode(string blob, List<SiteRecord> into)
     {
         into.Clear();
+        // An empty blob, the synced default, decodes to no sites.
         if (string.IsNullOrEmpty(blob)) return;
 
         // Fields are read in exactly the order Encode wrote them; any difference would misread
@@ -611,6 +387,8 @@ public static class SiteRegistry
         var pkg = new ZPackage(blob);
         var version = pkg.ReadByte();
         // On a version mismatch the list stays empty.
+        // A different format yields an empty list, with a warning each time a new blob
+        // arrives.
         if (version != FormatVersion)
         {
             Plugin.Log.LogWarning($"AwayFromHome: site index format {version} is not the expected {FormatVersion} - the server is running a different version of the mod.");

@@ -10,49 +10,8 @@ namespace AwayFromHome
     /// fuel / ownership for smelters. Diagnostics only: every call catches and logs its own
     /// failures.
     /// </summary>
-    public static class SiteTelemetry
+    public static partial class SiteTelemetry
     {
-        // Reused every visit - neither report holds object references past its own lines.
-        private static readonly List<ZDO> Scratch = new List<ZDO>();
-
-        /// <summary>
-        /// Does nothing at all unless verbose logging is on; when on, one log line per
-        /// tamed/taming animal and per smelter in the region.
-        /// </summary>
-        public static void Report(Vector3 pos, int ring, string siteLabel)
-        {
-            // Checked first so nothing is scanned when verbose logging is off.
-            if (!Configuration.verboseLogging.Value) return;
-            if (ZDOMan.instance == null || ZoneSystem.instance == null || ZNetScene.instance == null) return;
-            try
-            {
-                Scratch.Clear();
-                ZoneCompat.FindSector(ZoneSystem.GetZone(pos), ring, 0, Scratch);
-                var animalLines = new List<string>();
-                var smelterLines = new List<string>();
-                foreach (ZDO z in Scratch)
-                {
-                    // Objects that are not persistent are not reported.
-                    if (z == null || !z.Persistent) continue;
-                    GameObject prefab = ZNetScene.instance.GetPrefab(z.GetPrefab());
-                    if (prefab == null) continue;
-                    var tameable = prefab.GetComponent<Tameable>();
-                    // A prefab with both components is reported only as an animal.
-                    if (tameable != null) animalLines.Add(DescribeAnimal(z, prefab, tameable));
-                    else if (prefab.GetComponent<Smelter>() != null) smelterLines.Add(DescribeSmelter(z, prefab));
-                }
-                // No header line is logged when there is nothing to report.
-                if (animalLines.Count == 0 && smelterLines.Count == 0) return;
-
-                Plugin.Log.LogInfo($"AwayFromHome: [{siteLabel}] end-of-visit state:");
-                foreach (string line in animalLines) Plugin.Log.LogInfo("    " + line);
-                foreach (string line in smelterLines) Plugin.Log.LogInfo("    " + line);
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError("AwayFromHome: reporting site state failed (non-fatal, diagnostics only). Reason: " + e);
-            }
-        }
 
         // Taming progress from the remaining taming time; hunger from the time since the
         // last feeding against the fed duration.
@@ -61,10 +20,15 @@ namespace AwayFromHome
             if (zdo.GetBool(ZDOVars.s_tamed, false)) return $"{prefab.name}: TAMED";
 
             // Floored at 1 second so the division below cannot be by zero.
+            // The remaining taming time counts down towards 0.
             float total = Mathf.Max(1f, tameable.m_tamingTime);
             // A missing key reads as the full time, i.e. 0% progress. With 600s total and 150s
             // left, progress is 75%.
+            // The floor of 1 avoids dividing by zero; a missing value defaults to the full time,
+            // giving 0%.
             float left = zdo.GetFloat(ZDOVars.s_tameTimeLeft, total);
+            // Example: a taming time of 1800s with 600s left gives 1 - 600/1800 = 66.7%, printed as
+            // 10.0 min of 30.0 left.
             float progress = Mathf.Clamp01(1f - left / total) * 100f;
 
             long lastClock = zdo.GetLong(ZDOVars.s_tameLastFeeding, 0L);
@@ -82,6 +46,8 @@ namespace AwayFromHome
             {
                 // The last feeding is stored as DateTime ticks and compared against the network
                 // time.
+                // The stored feeding time is read as DateTime ticks and compared with network time in
+                // seconds; an age above m_fedDuration counts as hungry.
                 double fedSeconds = (ZNet.instance.GetTime() - new DateTime(lastClock)).TotalSeconds;
                 // Fed 400s ago with a fed duration of 300s reads HUNGRY, printed as 6.7 and 5.0
                 // minutes.
@@ -96,6 +62,8 @@ namespace AwayFromHome
         // the smelter.
         private static string DescribeSmelter(ZDO zdo, GameObject prefab)
         {
+            // Example: a bake timer of 15s with 30s per product gives 50%; with no per-product time
+            // only the raw seconds are shown.
             float fuel = zdo.GetFloat(ZDOVars.s_fuel, 0f);
             int queued = zdo.GetInt(ZDOVars.s_queued, 0);
             float timer = zdo.GetFloat(ZDOVars.s_bakeTimer, 0f);
@@ -111,6 +79,7 @@ namespace AwayFromHome
             // another peer or to nobody.
             string owner = zdo.GetOwner() == ZDOMan.GetSessionID()
                 ? "keeper-owned"
+                // Three cases: owned by this process, owned by another session, or owned by nobody.
                 : zdo.HasOwner() ? "OWNED BY SOMEONE ELSE - not simulating for us" : "UNOWNED - not simulating at all";
             return $"{prefab.name}: {queued} ore queued, {fuel:0.#} fuel, {bake}, {owner}";
         }

@@ -29,29 +29,21 @@ namespace AwayFromHome
     /// If anything about the queue is not what we expect we stand down and let
     /// the game run unmodified for the rest of the session.
     /// </summary>
-    [HarmonyPatch]
-    public static class SnapGuard
+    public static partial class SnapGuard
     {
         /// <summary>
         /// Longest a queued object is held back while the ground under it is
         /// absent. Anything still absent at the deadline is snapped as vanilla
         /// would have snapped it.
         /// </summary>
+        /// <summary>How long a deferred snapper may stay deferred before it is released.</summary>
         private const float DeferGraceSeconds = 10f;
 
-        /// <summary>
-        /// Once set, this stays set for the rest of the session, and both prefixes check it first.
-        /// </summary>
-        private static bool _disabled;
         /// <summary>
         /// Keeps the stand-down warning to a single log line, however many later failures call
         /// StandDown.
         /// </summary>
         private static bool _disabledAnnounced;
-
-        /// <summary>The static queue <c>SnapToGround.m_allSnappers</c>.</summary>
-        private static readonly FieldInfo AllSnappersField =
-            AccessTools.Field(typeof(SnapToGround), "m_allSnappers");
 
         /// <summary>
         /// Cleared at the moment an entry is removed from the queue, so the flag matches queue
@@ -64,6 +56,7 @@ namespace AwayFromHome
         /// Queued objects whose ground is not built yet, and when we first held
         /// each one back. Entries for destroyed objects are purged after each pass.
         /// </summary>
+        /// <summary>snapper -> Time.realtimeSinceStartup it was first deferred at.</summary>
         private static readonly Dictionary<SnapToGround, float> DeferredSince =
             new Dictionary<SnapToGround, float>();
 
@@ -71,11 +64,14 @@ namespace AwayFromHome
         /// Reused scratch list. Dead keys are collected first because the dictionary cannot be
         /// changed while it is being enumerated.
         /// </summary>
+        /// <summary>Scratch list used to purge destroyed snappers without allocating every pass.</summary>
         private static readonly List<SnapToGround> DeferPurge = new List<SnapToGround>();
 
         /// <summary>
         /// True when a heightmap at the position exists. A queued rebuild of that
         /// heightmap is run here via <see cref="Heightmap.Regenerate"/>.
+        /// True when a heightmap exists at this position, so it is safe to let SnapToGround.Snap() run.
+        /// A queued rebuild of that heightmap is run first.
         /// </summary>
         internal static bool GroundReady(Vector3 pos)
         {
@@ -87,6 +83,7 @@ namespace AwayFromHome
                 return false;
             }
 
+            // A queued rebuild runs here, before the snap's raycast.
             if (hmap.HaveQueuedRebuild())
             {
                 // Runs the queued rebuild right away, so a height read or snap that follows sees
@@ -114,6 +111,7 @@ namespace AwayFromHome
             {
                 // A missing heightmap is not held back here; Snap simply runs against whatever
                 // ground exists.
+                // Make sure the ground under the snapper is rebuilt before the raycast runs.
                 Heightmap hmap = Heightmap.FindHeightmap(__instance.transform.position);
                 if (hmap != null && hmap.HaveQueuedRebuild())
                 {
@@ -136,6 +134,7 @@ namespace AwayFromHome
         [HarmonyPrefix]
         public static bool SnapToGround_SnappAll_Prefix()
         {
+            // Returning true lets vanilla's SnappAll run.
             if (_disabled)
             {
                 return true;
@@ -158,7 +157,10 @@ namespace AwayFromHome
                 if (queue.Count == 0)
                 {
                     // With nothing queued, nothing can be held, so every deferral record is stale.
+                    // Nothing is waiting to snap, so nothing can still be deferred.
                     DeferredSince.Clear();
+                    // Returning false skips vanilla; with an empty list the stale timestamps are
+                    // dropped too.
                     return false;
                 }
 
@@ -170,11 +172,13 @@ namespace AwayFromHome
                 int graceExpired = 0;
 
                 // Walk downwards so removing the current entry is safe.
+                // Walking backwards keeps RemoveAt(i) from shifting entries not yet visited.
                 for (int i = queue.Count - 1; i >= 0; i--)
                 {
                     // Destroyed entries compare equal to null under Unity's overloaded ==, and are
                     // skipped here.
                     SnapToGround snapper = queue[i];
+                    // A null entry is left in the list untouched.
                     if (snapper == null)
                     {
                         continue;
@@ -187,13 +191,17 @@ namespace AwayFromHome
                             // The first sighting only starts the clock. For example, an entry
                             // first held at 100.0 s is still held at 109.9 s and is released on
                             // the first pass at or after 110.0 s.
+                            // The first deferral only records the time.
                             DeferredSince[snapper] = now;
                             held++;
                             continue;
                         }
 
+                        // Example: first deferred at 50s, it is still held at 55 and is released by
+                        // the first pass at 60 or later, since 10 is not below 10.
                         if (now - firstHeld < DeferGraceSeconds)
                         {
+                            // A released snapper falls through and is snapped without ground.
                             held++;
                             continue;
                         }
@@ -206,10 +214,12 @@ namespace AwayFromHome
                     // Snap comes first, then the flag and queue are updated. RemoveAt(i) only
                     // touches indices already visited, because the walk runs downwards.
                     snapper.Snap();
+                    // m_inList is cleared as the snapper leaves the list.
                     InListField.SetValue(snapper, false);
                     queue.RemoveAt(i);
                     // Dropping the record means a later requeue of the same object starts a fresh
                     // grace period.
+                    // The timestamp is removed whether or not the snapper was ever deferred.
                     DeferredSince.Remove(snapper);
                     snapped++;
                 }
@@ -236,6 +246,8 @@ namespace AwayFromHome
         /// <summary>
         /// Drops deferral records for objects destroyed while waiting so the
         /// dictionary cannot grow without bound over a long session.
+        /// Drops deferrals whose snapper has been destroyed some other way, so the dictionary stays
+        /// bounded by live snappers.
         /// </summary>
         private static void PurgeDeadDeferrals()
         {
@@ -251,6 +263,9 @@ namespace AwayFromHome
                 // removed.
                 if (entry.Key == null)
                 {
+                    // Unity's overloaded equality makes a destroyed snapper compare equal to null. Keys
+                    // are collected first because removing them while enumerating the dictionary would
+                    // throw.
                     DeferPurge.Add(entry.Key);
                 }
             }
@@ -262,6 +277,8 @@ namespace AwayFromHome
             DeferPurge.Clear();
         }
 
+        /// Returns true so that "return StandDown(...)" in the SnappAll prefix both stands down and
+        /// lets vanilla run for that same call. The warning is logged once.
         private static bool StandDown(string reason)
         {
             _disabled = true;
