@@ -25,7 +25,7 @@ namespace AwayFromHome
 	/// All state is static, so there is one set of entries per process. Init fills it, and callers
 	/// read it anywhere as Configuration.someEntry.Value.
 	/// </summary>
-	public static class Configuration
+	public static partial class Configuration
 	{
 		/// <summary>
 		/// What a stone costs by default, and what must be charged when none of the configured items could
@@ -43,6 +43,8 @@ namespace AwayFromHome
 		/// Every ConfigEntry field here is null until Init assigns it. The null! only silences the
 		/// nullable warning, so reading any of them before Init has run throws a
 		/// NullReferenceException.
+		/// Every entry stays null until Init runs. Commands read enabled.Value and the other
+		/// commands read this class, so Init has to run before any of them do.
 		/// </summary>
 		public static ConfigEntry<bool> enabled = null!;
 		/// <summary>
@@ -187,12 +189,16 @@ namespace AwayFromHome
 			lockConfiguration = config.Bind("0 - Server Sync", "LockConfiguration", true,
 				"If true (default), every setting below is locked to the server's value for anyone who is not an admin - " +
 				"the whole point of making this mod server-authoritative. Turn off only for local testing.");
+			// This entry is the lock itself. While it is true, ServerSync keeps every entry passed
+			// to AddConfigEntry at the server's value for non-admins.
 			// The explicit <bool> matches the entry's type; the lock switch is itself synced, so a
 			// client cannot unlock its own copy.
 			configSync.AddLockingConfigEntry<bool>(lockConfiguration);
 
 			enabled = config.Bind("1 - General", "Enabled", true,
 				"Master switch. If false, no sites are kept alive - the mod is completely inert.");
+			// Each AddConfigEntry call puts one setting under server sync. A setting that is bound
+			// but never added stays local to each machine, as menuKey and uiGoldColour do below.
 			// Synced like the others, so while the lock holds, a client cannot switch the mod off
 			// for itself.
 			configSync.AddConfigEntry(enabled);
@@ -222,6 +228,8 @@ namespace AwayFromHome
 
 			// AcceptableValueRange makes BepInEx clamp an out-of-range value, so a Ring of 3
 			// written into the file is read as 2, and 0 is read as 1.
+			// Zones per axis are 2 × ring + 1, at 64m each. Ring 1 gives 3 × 64 = 192m across and
+			// ring 2 gives 5 × 64 = 320m. The range stops values outside 1..2 from being accepted.
 			ring = config.Bind("1 - General", "Ring", 1,
 				new ConfigDescription("How many zones out from a site's centre get loaded and claimed, per axis. " +
 					"1 = 3x3 zones (192m across), which covers any sane pen or workshop. 2 = 5x5 (320m). " +
@@ -230,6 +238,8 @@ namespace AwayFromHome
 			configSync.AddConfigEntry(ring);
 
 			// Clamped to 10–600 s: a value of 5 in the file reads as 10, and 900 reads as 600.
+			// Accepted range is 10 to 600 seconds, with a default of 300. The lower bound keeps
+			// the whole-index walk from running more than once every ten seconds.
 			scanIntervalSeconds = config.Bind("1 - General", "StoneScanIntervalSeconds", 300f,
 				new ConfigDescription(
 					"How often the server re-scans the world for standing Keeper Stones. Placing or destroying one " +
@@ -241,6 +251,8 @@ namespace AwayFromHome
 
 			// Clamped to 5–300 s, with the default of 270 close to the top. Each site's hold time
 			// adds directly to the lap length that MinimumCycleSeconds paces.
+			// Accepted range is 5 to 300 seconds. The default of 270 leaves 30 seconds of headroom
+			// under the cap.
 			dwellSeconds = config.Bind("2 - Rotation", "DwellSeconds", 270f,
 				new ConfigDescription(
 					"How long the keeper holds each site alive per visit, after it settles. Long enough for a " +
@@ -254,6 +266,10 @@ namespace AwayFromHome
 
 			// Clamped to 0–3000 s. The range allows values past the ~55 minute limit the
 			// description warns about, so staying under it is left to whoever sets it.
+			// At 0 the keeper never waits between laps. Worked example with defaults: three sites
+			// at 270s dwell take 810s plus settling time, which is under 900s, so the keeper waits
+			// out the rest of the 900s before the next lap. The upper bound of 3000s is 50
+			// minutes.
 			minimumCycleSeconds = config.Bind("2 - Rotation", "MinimumCycleSeconds", 900f,
 				new ConfigDescription(
 					"How long a full rotation must take, at minimum. If a lap of every site finishes sooner, the " +
@@ -270,18 +286,22 @@ namespace AwayFromHome
 					new AcceptableValueRange<float>(0f, 3000f)));
 			configSync.AddConfigEntry(minimumCycleSeconds);
 
+			// Bound without a range, so the config file accepts any float here.
 			settleTimeoutSeconds = config.Bind("2 - Rotation", "SettleTimeoutSeconds", 40f,
 				"How long the keeper waits for a site's terrain/objects to finish streaming in before giving up " +
 				"on that visit and moving to the next site. A site that times out is retried next rotation - " +
 				"nothing is lost, the visit is just skipped once.");
 			configSync.AddConfigEntry(settleTimeoutSeconds);
 
+			// Bound without a range, so the config file accepts any float here.
 			settleRadius = config.Bind("2 - Rotation", "SettleCheckRadiusMeters", 100f,
 				"Radius, in metres, checked for queued terrain-mesh rebuilds when deciding a site has finished " +
 				"loading. Matches the anchor's own settle test.");
 			configSync.AddConfigEntry(settleRadius);
 
 			// Clamped to 500–50000, matching the range the description states in brackets.
+			// The guard counts ZDOs before anything is loaded. Values outside 500..50000 are not
+			// accepted.
 			maxObjectsPerSite = config.Bind("2 - Rotation", "MaxObjectsPerSite", 10000,
 				new ConfigDescription(
 					"THE HARD GUARD. Before loading a site the keeper counts the objects in its zones (every ZDO in " +
@@ -304,6 +324,7 @@ namespace AwayFromHome
 
 			// Default 3; the economy text here is also shown to players in config managers, so it
 			// is the place to describe the cap to them.
+			// 0 is read as unlimited, not as "no stones allowed". The ceiling is 50 per character.
 			maxSitesPerPlayer = config.Bind("1 - General", "MaxSitesPerPlayer", 3,
 				new ConfigDescription("How many Keeper Stones one character may have standing at once. 0 = unlimited. This " +
 					"is the mod's real economy: every extra site lengthens the rotation for EVERYONE on the server, and a " +
@@ -314,6 +335,8 @@ namespace AwayFromHome
 					new AcceptableValueRange<int>(0, 50)));
 			configSync.AddConfigEntry(maxSitesPerPlayer);
 
+			// A plain bool with no range. It is synced like the rest, so the server's value
+			// decides which side wins.
 			adminBypass = config.Bind("1 - General", "AdminBypass", true,
 				"Whether server admins are exempt from MaxSitesPerPlayer. On by default, matching the rest of this " +
 				"stable - an admin is the person who SETS the economy and routinely needs stones the limit would " +
@@ -345,6 +368,8 @@ namespace AwayFromHome
 			// Apply a mid-session change immediately, not only at startup.
 			keeperStoneCost.SettingChanged += (_, __) => KeeperStone.ApplyCost();
 
+			// This is only the starting radius, 0..200m, where 0 means unleashed. The binding
+			// limit is MaxLeashMeters below.
 			livestockLeashMeters = config.Bind("2 - Rotation", "LivestockLeashMeters", 12f,
 				new ConfigDescription(
 					"The leash a Keeper Stone starts with, in metres, before anyone sets one on it. A new stone " +
@@ -361,6 +386,8 @@ namespace AwayFromHome
 					new AcceptableValueRange<float>(0f, 200f)));
 			configSync.AddConfigEntry(livestockLeashMeters);
 
+			// The limit applies per half-extent. Worked example: 40 allows a square 80m across,
+			// whose corner sits at 40 × √2 ≈ 56.6m from the stone.
 			maxLeashMeters = config.Bind("2 - Rotation", "MaxLeashMeters", 40f,
 				new ConfigDescription(
 					"The largest leash any player may set on their own Keeper Stone, measured as distance FROM THE " +
@@ -422,6 +449,8 @@ namespace AwayFromHome
 
 			// Bound with a ConfigDescription carrying no range, so this behaves like a plain
 			// string-described bool.
+			// No range is needed for a bool. A ConfigDescription is used here only to carry the
+			// long text.
 			restockProduction = config.Bind("1 - General", "RestockProduction", true,
 				new ConfigDescription(
 					"Whether a stocked Keeper Stone reloads the smelters, kilns, blast furnaces, windmills, spinning " +
@@ -439,6 +468,9 @@ namespace AwayFromHome
 					"or to another mod."));
 			configSync.AddConfigEntry(restockProduction);
 
+			// Range is 0 to 48m. Any value inside it stays under one 64m zone, matching a producer
+			// scan limited to the stone's zone and its eight neighbours. 0 disables restocking by
+			// radius alone.
 			productionReachMeters = config.Bind("1 - General", "ProductionReachMeters", 24f,
 				new ConfigDescription(
 					"How far from a Keeper Stone its store will reload production pieces, in metres. 0 switches " +
@@ -453,6 +485,8 @@ namespace AwayFromHome
 
 			// Declared in the Rotation section although it concerns production; like the other
 			// switches, it is synced and takes the server's value.
+			// When players are online, the owed time computes to zero. The setting matters only
+			// while the server clock is stopped.
 			creditOfflineProduction = config.Bind("2 - Rotation", "CreditOfflineProduction", true,
 				"Whether smelters, kilns, blast furnaces, spinning wheels and windmills at a kept site are given " +
 				"the time a DEDICATED SERVER'S FROZEN CLOCK owed them. Valheim's server stops advancing world " +
@@ -467,6 +501,8 @@ namespace AwayFromHome
 				"players on it, where the clock runs normally and the correction computes to zero by itself.");
 			configSync.AddConfigEntry(creditOfflineProduction);
 
+			// Synced like the others, so only the server's value takes effect while the lock is
+			// on.
 			allowRemoteSites = config.Bind("3 - Dedicated Server", "AllowRemoteSites", true,
 				"Server-side authority. If this client is a pure client of a DEDICATED server (not the host), " +
 				"sites more than one active-area away need the server to stream their sectors on request. Set " +
@@ -474,6 +510,8 @@ namespace AwayFromHome
 				"Home then only reaches sites inside their own normal view range, same as vanilla.");
 			configSync.AddConfigEntry(allowRemoteSites);
 
+			// Synced as well, so with the lock on a client cannot raise its own log level past the
+			// server's.
 			verboseLogging = config.Bind("9 - Debug", "VerboseLogging", false,
 				"Logs every settle/claim/hold step at Info level instead of just rotation summaries. Useful for " +
 				"diagnosing a site that never seems to settle.");
@@ -481,10 +519,13 @@ namespace AwayFromHome
 
 			// Client-only, and deliberately NOT locked: each player may remap this, recolour it, etc.
 			// without ever being overwritten.
+			// Never passed to configSync, so each player keeps their own key regardless of the
+			// lock.
 			menuKey = config.Bind("8 - Menu", "MenuKey", KeyCode.F7,
 				"Opens/closes the ADMIN panel - every Keeper Stone on the server, with the power to remove any of " +
 				"them. Does nothing if you are not an admin: players mark a site by building a Keeper Stone and read " +
 				"it by looking at it, so there is no player menu to open. Purely local - never locked, never synced.");
+			// Also never passed to configSync. The colour is local cosmetics only.
 			// The default is fully opaque (alpha 1) on Unity's 0–1 component scale.
 			uiGoldColour = config.Bind("8 - Menu", "MenuAccentColour", new Color(0.80f, 0.62f, 0.26f, 1f),
 				"The menu's metal accent colour. Purely local cosmetics.");
@@ -509,6 +550,8 @@ namespace AwayFromHome
 		/// <summary>
 		/// Read straight from ConfigSync, so it reflects whatever admin status ServerSync has
 		/// established for this connection, not a local setting.
+		/// Both admin commands gate on this single property, so admin status always comes from
+		/// ConfigSync.
 		/// </summary>
 		public static bool IsAdmin => configSync.IsAdmin;
 
@@ -516,6 +559,9 @@ namespace AwayFromHome
 		/// The identifier string names this mod's sync channel and must match between server and
 		/// client. CurrentVersion and MinimumRequiredVersion are equal, so ServerSync expects the
 		/// other side to run at least this same version.
+		/// Server and clients must share this identifier for their values to sync. ServerSync
+		/// refuses a client whose version is below MinimumRequiredVersion, so raise it only when an
+		/// older client can no longer be served correctly.
 		/// </summary>
 		public static ConfigSync configSync = new("weldevex.AwayFromHome")
 		{

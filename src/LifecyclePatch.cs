@@ -11,8 +11,11 @@ using UnityEngine;
 namespace AwayFromHome
 {
     [HarmonyPatch]
-    public static class LifecyclePatch
+    public static partial class LifecyclePatch
     {
+        /// <summary>
+        /// Runs after the game's own ZNet.Start.
+        /// </summary>
         [HarmonyPatch(typeof(ZNet), nameof(ZNet.Start))]
         [HarmonyPostfix]
         public static void ZNet_Start_Postfix()
@@ -27,6 +30,8 @@ namespace AwayFromHome
                 SiteRegistry.OnZNetStart();
                 Commands.OnZNetStart();
                 KeeperManager.Start();                 // reconcile the site factory channel (no-op off the host)
+                // The scan loop runs only on the server. It is run as a coroutine on the plugin's
+                // object.
                 if (ZNet.instance != null && ZNet.instance.IsServer() && Plugin.Instance != null)
                     Plugin.Instance.StartCoroutine(SiteRegistry.ScanLoop());   // idempotent: a restart while running is a no-op
             }

@@ -11,7 +11,7 @@ using HarmonyLib;
 namespace AwayFromHome;
 
 [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
-public class Plugin : BaseUnityPlugin
+public partial class Plugin : BaseUnityPlugin
 {
     public const string PluginGUID = "weldevex.AwayFromHome";
     public const string PluginName = "AwayFromHome";
@@ -23,6 +23,9 @@ public class Plugin : BaseUnityPlugin
     public static Plugin Instance;
     public static ManualLogSource Log;
 
+    /// <summary>
+    /// The Harmony id is the plugin GUID, so all of these patches sit under one id.
+    /// </summary>
     private readonly Harmony _harmony = new(PluginGUID);
 
     /// <summary>
@@ -47,6 +50,7 @@ public class Plugin : BaseUnityPlugin
     private void Awake()
     {
         Instance = this;
+        // Set before anything else so the steps below can log.
         Log = Logger;
 
         // Configuration is set up first; among other uses, the closing log line reads menuKey from
@@ -87,4 +91,13 @@ public class Plugin : BaseUnityPlugin
             }
         }
     }
+}
+
+/// <summary>
+/// BepInEx's Harmony build patches one type with PatchAll(Type); plain Harmony spells it
+/// CreateClassProcessor(type).Patch(). Where the instance method exists it wins over this one.
+/// </summary>
+internal static class HarmonyTypePatching
+{
+    public static void PatchAll(this Harmony harmony, Type type) => harmony.CreateClassProcessor(type).Patch();
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace AwayFromHome
 {
-    public static class PluginLookup
+    public static partial class PluginLookup
     {
         // Chainloader.PluginInfos is the single source of truth; an exact key is tried first,
         // then the keys are matched case-insensitively.
