@@ -1,0 +1,377 @@
+// Stand-in for UnityEngine's rendering types (not the real engine): plain holders of state, nothing is drawn.
+// Textures keep pixels, materials keep their property values, renderers their materials and property blocks.
+// AssetBundle keeps the bundle's bytes undecoded; every asset asked of it is a blank placeholder of that name.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using StandIn;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum RenderingPath { UsePlayerSettings = -1, VertexLit, Forward, DeferredLighting, DeferredShading }
+    public enum LightType { Spot, Directional, Point, Area }
+
+    public partial class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+    }
+
+    public partial class Texture2D : Texture
+    {
+        private Color[] m_pixels;
+        public TextureFormat format { get; private set; }
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            this.width = width;
+            this.height = height;
+            format = textureFormat;
+            m_pixels = new Color[Math.Max(0, width * height)];
+            name = "";
+        }
+
+        private static Texture2D s_white;
+        public static Texture2D whiteTexture
+        {
+            get
+            {
+                if (s_white == null)
+                {
+                    s_white = new Texture2D(4, 4) { name = "UnityWhite" };
+                    s_white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray());
+                }
+                return s_white;
+            }
+        }
+
+        public Color[] GetPixels() => (Color[])m_pixels.Clone();
+        public void SetPixels(Color[] colors) => Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length));
+        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = c; }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+
+        /// <summary>Copies from RenderTexture.active (whose pixels nothing ever draws into).</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            RenderTexture rt = RenderTexture.active;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    SetPixel(destX + x, destY + y, rt != null ? rt.GetPixel((int)source.x + x, (int)source.y + y) : Color.clear);
+        }
+
+        internal override Object CloneAsset()
+        {
+            var copy = (Texture2D)base.CloneAsset();
+            copy.m_pixels = (Color[])m_pixels.Clone();
+            return copy;
+        }
+    }
+
+    public partial class RenderTexture : Texture
+    {
+        private readonly Color[] m_pixels;
+        public RenderTexture(int width, int height, int depth)
+        {
+            this.width = width;
+            this.height = height;
+            m_pixels = new Color[Math.Max(0, width * height)];
+        }
+        public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
+            => new RenderTexture(width, height, depthBuffer);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
+        public static void ReleaseTemporary(RenderTexture temp) { if (!IsNull(temp)) temp.m_destroyed = true; }
+        internal Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? m_pixels[y * width + x] : Color.clear;
+        /// <summary>Fills with a colour, which is all a camera "render" does here.</summary>
+        internal void Fill(Color c) { for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = c; }
+    }
+
+    public sealed partial class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
+            => new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture != null ? texture.name : "" };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
+    }
+
+    public sealed partial class Mesh : Object
+    {
+        public Mesh() { name = ""; }
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public int[] triangles { get; set; } = new int[0];
+        public int vertexCount => vertices.Length;
+        public Bounds bounds { get; set; }
+        public void RecalculateBounds()
+        {
+            if (vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(vertices[0], Vector3.zero);
+            foreach (Vector3 v in vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+    }
+
+    /// <summary>
+    /// A shader is a name and the properties it declares; Find hands out one shader per name.
+    /// </summary>
+    public sealed partial class Shader : Object
+    {
+        private static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
+        private static readonly List<string> s_ids = new List<string>();
+        internal readonly List<KeyValuePair<string, ShaderPropertyType>> m_properties = new List<KeyValuePair<string, ShaderPropertyType>>();
+
+        public static Shader Find(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            if (!s_shaders.TryGetValue(name, out Shader s) || IsNull(s)) s_shaders[name] = s = new Shader { name = name };
+            return s;
+        }
+
+        /// <summary>Declares a property (stand-in only: the game's prefabs describe their shaders this way).</summary>
+        public Shader AddProperty(string propertyName, ShaderPropertyType type)
+        {
+            if (!HasProperty(propertyName)) m_properties.Add(new KeyValuePair<string, ShaderPropertyType>(propertyName, type));
+            return this;
+        }
+        internal bool HasProperty(string propertyName) => m_properties.Any(p => p.Key == propertyName);
+
+        public static int PropertyToID(string name)
+        {
+            int i = s_ids.IndexOf(name);
+            if (i < 0) { s_ids.Add(name); i = s_ids.Count - 1; }
+            return i + 1;
+        }
+        internal static string IdToName(int id) => id > 0 && id <= s_ids.Count ? s_ids[id - 1] : null;
+
+        public int GetPropertyCount() => m_properties.Count;
+        public string GetPropertyName(int index) => m_properties[index].Key;
+        public ShaderPropertyType GetPropertyType(int index) => m_properties[index].Value;
+        public int FindPropertyIndex(string propertyName) => m_properties.FindIndex(p => p.Key == propertyName);
+    }
+
+    /// <summary>
+    /// Keeps every value set on it. A property exists when its shader declares it.
+    /// </summary>
+    public partial class Material : Object
+    {
+        internal Dictionary<string, object> m_values = new Dictionary<string, object>();
+        internal HashSet<string> m_keywords = new HashSet<string>();
+
+        public Material(Shader shader) { this.shader = shader; name = ""; }
+        public Material(Material source)
+        {
+            shader = source.shader;
+            name = source.name;
+            m_values = new Dictionary<string, object>(source.m_values);
+            m_keywords = new HashSet<string>(source.m_keywords);
+            renderQueue = source.renderQueue;
+        }
+
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = -1;
+        public string[] shaderKeywords { get => m_keywords.ToArray(); set => m_keywords = new HashSet<string>(value ?? new string[0]); }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+
+        public bool HasProperty(string name) => shader != null && shader.HasProperty(name);
+        public bool HasProperty(int nameID) => HasProperty(Shader.IdToName(nameID));
+        private T Get<T>(string key, T fallback) => key != null && m_values.TryGetValue(key, out object v) && v is T t ? t : fallback;
+
+        public Texture GetTexture(string name) => Get<Texture>(name, null);
+        public Texture GetTexture(int nameID) => GetTexture(Shader.IdToName(nameID));
+        public void SetTexture(string name, Texture value) => m_values[name] = value;
+        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
+        public Color GetColor(string name) => Get(name, Get(name, Vector4.zero));
+        public Color GetColor(int nameID) => GetColor(Shader.IdToName(nameID));
+        public void SetColor(string name, Color value) => m_values[name] = value;
+        public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
+        public float GetFloat(string name) => Get(name, 0f);
+        public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
+        public void SetFloat(string name, float value) => m_values[name] = value;
+        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
+        public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
+        public void SetTextureScale(string name, Vector2 value) => m_values[name + "_ST.scale"] = value;
+        public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
+        public void SetTextureOffset(string name, Vector2 value) => m_values[name + "_ST.offset"] = value;
+        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
+
+        internal override Object CloneAsset() => new Material(this);
+    }
+
+    public sealed partial class MaterialPropertyBlock
+    {
+        internal Dictionary<string, object> m_values = new Dictionary<string, object>();
+        public bool isEmpty => m_values.Count == 0;
+        public void Clear() => m_values.Clear();
+        public void SetColor(string name, Color value) => m_values[name] = value;
+        public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
+        public Color GetColor(string name) => name != null && m_values.TryGetValue(name, out object v) && v is Color c ? c : default;
+        public Color GetColor(int nameID) => GetColor(Shader.IdToName(nameID));
+        public void SetFloat(string name, float value) => m_values[name] = value;
+        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
+        public float GetFloat(string name) => name != null && m_values.TryGetValue(name, out object v) && v is float f ? f : 0f;
+        public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
+        public void SetTexture(string name, Texture value) => m_values[name] = value;
+        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
+    }
+
+    public partial class Renderer : Component
+    {
+        private Material[] m_materials = new Material[0];
+        private readonly MaterialPropertyBlock m_block = new MaterialPropertyBlock();
+        public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
+
+        public Material sharedMaterial
+        {
+            get => m_materials.Length > 0 ? m_materials[0] : null;
+            set { if (m_materials.Length == 0) m_materials = new Material[1]; m_materials[0] = value; }
+        }
+        public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])(value ?? new Material[0]).Clone(); }
+
+        /// <summary>As in Unity, the first read gives this renderer its own copy of the shared material.</summary>
+        public Material material
+        {
+            get
+            {
+                Material m = sharedMaterial;
+                if (m == null || m.name.EndsWith(" (Instance)")) return m;
+                sharedMaterial = m = new Material(m) { name = m.name + " (Instance)" };
+                return m;
+            }
+            set => sharedMaterial = value;
+        }
+        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
+
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.m_values = new Dictionary<string, object>(m_block.m_values);
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => m_block.m_values = new Dictionary<string, object>(properties?.m_values ?? new Dictionary<string, object>());
+        public bool HasPropertyBlock() => !m_block.isEmpty;
+    }
+
+    public partial class MeshRenderer : Renderer { }
+
+    public partial class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+
+    public partial class LineRenderer : Renderer
+    {
+        private Vector3[] m_positions = new Vector3[0];
+        public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, value); }
+        public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public float widthMultiplier { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
+        public Vector3 GetPosition(int index) => m_positions[index];
+        public void SetPositions(Vector3[] positions) => m_positions = (Vector3[])positions.Clone();
+    }
+
+    public partial class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public int cullingMask { get; set; } = -1;
+    }
+
+    public partial class Camera : Behaviour
+    {
+        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.tag == "MainCamera");
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float fieldOfView { get; set; } = 60f;
+        public int cullingMask { get; set; } = -1;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; }
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        public bool allowHDR { get; set; } = true;
+        public bool allowMSAA { get; set; } = true;
+        public RenderTexture targetTexture { get; set; }
+
+        /// <summary>Nothing is drawn: the target is only cleared to the background colour.</summary>
+        public void Render()
+        {
+            if (targetTexture != null && clearFlags == CameraClearFlags.SolidColor) targetTexture.Fill(backgroundColor);
+        }
+    }
+
+    public partial class AssetBundle : Object
+    {
+        private byte[] m_bytes;
+        private readonly Dictionary<string, Object> m_loaded = new Dictionary<string, Object>();
+
+        /// <summary>Reads the bytes as they are (no decoding); null for an empty or missing stream.</summary>
+        public static AssetBundle LoadFromStream(Stream stream)
+        {
+            if (stream == null) return null;
+            var ms = new MemoryStream();
+            stream.CopyTo(ms);
+            return ms.Length == 0 ? null : new AssetBundle { m_bytes = ms.ToArray(), name = "bundle" };
+        }
+
+        public long Length => m_bytes?.LongLength ?? 0;
+
+        /// <summary>Each asset is a blank placeholder carrying the asked name (the same one for repeated asks).</summary>
+        public T LoadAsset<T>(string name) where T : Object
+        {
+            if (m_loaded.TryGetValue(typeof(T).Name + "/" + name, out Object o) && o is T hit) return hit;
+            T asset = (T)Placeholder(typeof(T));
+            if (asset != null) { asset.name = name; m_loaded[typeof(T).Name + "/" + name] = asset; }
+            return asset;
+        }
+        public Object LoadAsset(string name, Type type) => (Object)typeof(AssetBundle).GetMethod(nameof(LoadAsset), new[] { typeof(string) })
+            .MakeGenericMethod(type).Invoke(this, new object[] { name });
+
+        private static Object Placeholder(Type t)
+        {
+            if (t == typeof(Texture2D) || t == typeof(Texture)) return new Texture2D(4, 4);
+            if (t == typeof(Material)) return new Material(Shader.Find("Standard"));
+            if (t == typeof(GameObject)) return new GameObject();
+            return (Object)Activator.CreateInstance(t, true);
+        }
+
+        public void Unload(bool unloadAllLoadedObjects)
+        {
+            if (unloadAllLoadedObjects) foreach (Object o in m_loaded.Values) Frames.DestroyNow(o);
+            m_loaded.Clear();
+            m_destroyed = true;
+        }
+    }
+
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Metal = 16 }
+    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+}
