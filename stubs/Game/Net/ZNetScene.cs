@@ -1,7 +1,6 @@
 // Stand-in for the game's ZNetScene (not the real game): the prefab registry (by name hash) and the
-// live instance of every ZDO. Each frame it instantiates the ZDOs of loaded zones (ZoneSystem.IsZoneLoaded,
-// or the active area around ZNet's reference position when there is no ZoneSystem) and removes instances
-// of persistent ZDOs whose zone is no longer loaded; the ZDOs themselves stay.
+// live instance of every ZDO. ZoneSystem asks it to instantiate the ZDOs of loaded zones (CreateObject)
+// and to remove the scene objects of zones that unload (RemoveInstance); the ZDOs themselves stay.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -40,6 +39,16 @@ public partial class ZNetScene : MonoBehaviour
     public void RemoveInstance(ZDO zdo, ZNetView nview)
     {
         if (m_instances.TryGetValue(zdo, out ZNetView v) && v == nview) m_instances.Remove(zdo);
+    }
+
+    /// <summary>The ZDO's zone unloaded: its scene object goes, the ZDO stays.</summary>
+    public void RemoveInstance(ZDO zdo)
+    {
+        if (zdo == null || !m_instances.TryGetValue(zdo, out ZNetView nview)) return;
+        m_instances.Remove(zdo);
+        if (nview == null) return;
+        nview.ResetZDO();
+        Object.Destroy(nview.gameObject);
     }
     public bool HaveInstance(ZDO zdo) => m_instances.ContainsKey(zdo);
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) && v != null ? v : null;
@@ -95,12 +104,7 @@ public partial class ZNetScene : MonoBehaviour
         }
     }
 
-    private bool IsLoaded(Vector2s zone)
-    {
-        if (ZoneSystem.instance != null) return ZoneSystem.instance.IsZoneLoaded(zone);
-        Vector2s refZone = ZoneSystem.GetZone(ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero);
-        return Mathf.Abs(zone.x - refZone.x) <= ActiveArea && Mathf.Abs(zone.y - refZone.y) <= ActiveArea;
-    }
+    private static bool IsLoaded(Vector2s zone) => ZoneSystem.instance != null && ZoneSystem.instance.IsZoneLoaded(zone);
 
     /// <summary>True when every known ZDO in the zones around the point has its instance.</summary>
     public bool IsAreaReady(Vector3 point)
@@ -111,29 +115,5 @@ public partial class ZNetScene : MonoBehaviour
         var zdos = new List<ZDO>();
         ZDOMan.instance.FindSectorObjects(zone, 1, 0, zdos);
         return zdos.All(z => !IsLoaded(z.GetSector()) || !HasPrefab(z.GetPrefab()) || HaveInstance(z));
-    }
-
-    private void Update() => CreateDestroyObjects();
-
-    public void CreateDestroyObjects()
-    {
-        if (ZDOMan.instance == null) return;
-        foreach (KeyValuePair<Vector2s, List<ZDO>> sector in ZDOMan.instance.m_objectsBySector.ToList())
-        {
-            if (!IsLoaded(sector.Key)) continue;
-            foreach (ZDO zdo in sector.Value.ToList())
-                if (zdo.IsValid() && !HaveInstance(zdo)) CreateObject(zdo);
-        }
-        foreach (KeyValuePair<ZDO, ZNetView> pair in m_instances.ToList())
-        {
-            ZDO zdo = pair.Key;
-            if (pair.Value == null) { m_instances.Remove(zdo); continue; }
-            if (!zdo.IsValid() || (zdo.Persistent && !IsLoaded(zdo.GetSector())))
-            {
-                m_instances.Remove(zdo);
-                pair.Value.ResetZDO();
-                Object.Destroy(pair.Value.gameObject);
-            }
-        }
     }
 }

@@ -2,7 +2,7 @@
 // ZDO of its ZNetView (or of m_rootObjectOverride), saved on every change and re-read by Load.
 using UnityEngine;
 
-public partial class Container : MonoBehaviour
+public partial class Container : MonoBehaviour, Hoverable, Interactable
 {
     public enum PrivacySetting { Private, Group, Public }
 
@@ -93,6 +93,8 @@ public partial class Container : MonoBehaviour
         m_openedBy = null;
         m_inUse = false;
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public string GetHoverName() => m_name;
 

@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Character : MonoBehaviour
+public partial class Character : MonoBehaviour, Hoverable
 {
     public static readonly List<Character> s_characters = new List<Character>();
 
@@ -26,6 +26,13 @@ public partial class Character : MonoBehaviour
     public virtual bool IsPlayer() => false;
 
     public string GetHoverName() => m_name;
+
+    /// <summary>A tame creature shows its taming state; others just their name.</summary>
+    public virtual string GetHoverText()
+    {
+        Tameable tame = GetComponent<Tameable>();
+        return tame != null ? tame.GetHoverText() : m_name;
+    }
 
     /// <summary>A message for this character's screen; only the local player has one.</summary>
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
@@ -155,6 +162,21 @@ public partial class Player : Humanoid
         if (nview != null && nview.GetZDO() != null) nview.GetZDO().Set(ZDOVars.s_creatorName, m_playerName);
         LastPlaced = go;
         return true;
+    }
+
+    /// <summary>The build action (what the game does on a click with the hammer): goes through
+    /// PlacePiece, so its patches fire. Returns the placed object or null.</summary>
+    public GameObject TryPlacePiece(Piece piece, Vector3 pos, Quaternion rot)
+    {
+        LastPlaced = null;
+        return PlacePiece(piece, pos, rot) ? LastPlaced : null;
+    }
+
+    /// <summary>The use key on an object: the first Interactable on it or its parents.</summary>
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable target = go != null ? go.GetComponentInParent<Interactable>() : null;
+        return target != null && target.Interact(this, hold, alt);
     }
 
     /// <summary>What the last successful PlacePiece made (the stand-in's driver reads it).</summary>

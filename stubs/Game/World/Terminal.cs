@@ -73,6 +73,15 @@ public partial class Console : Terminal
     public static Console instance;
 
     private void Awake() => instance = this;
+
+    /// <summary>Types a line into the game console (made on first use) and returns what it wrote.</summary>
+    public static string Run(string line)
+    {
+        if (instance == null) new GameObject("_Console").AddComponent<Console>();
+        int before = instance.m_chatBuffer.Count;
+        instance.TryRunCommand(line);
+        return string.Join("\n", instance.m_chatBuffer.GetRange(before, instance.m_chatBuffer.Count - before));
+    }
 }
 
 public partial class MessageHud : MonoBehaviour

@@ -195,17 +195,29 @@ public partial class SnapToGround : MonoBehaviour
 }
 
 /// <summary>A trader standing in a village; her Start is where the game sets her up.</summary>
-public partial class Trader : MonoBehaviour
+public partial class Trader : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Trader";
-    public bool m_started;
+    public bool m_setUp;
 
     public void Start()
     {
-        m_started = true;
+        m_setUp = true;
     }
 
     public string GetHoverText() => m_name;
 
     public string GetHoverName() => m_name;
+
+    /// <summary>Talking to her; the stand-in has no store window, so it only counts.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold) return false;
+        m_talks++;
+        return true;
+    }
+
+    public int m_talks;
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
