@@ -16,8 +16,6 @@ internal static class Program
     private static int Main(string[] args)
     {
         StandIn.Plugins.Load<AwayFromHome.Plugin>();
-        StandIn.GameWorld.SeedPrefabs();
-        StandIn.Net.StartServer();
         StandIn.GameWorld.Start();
         StandIn.Frames.Step();
         Flush();

@@ -16,12 +16,10 @@ namespace AwayFromHome.Tests
             if (!_loaded)
             {
                 StandIn.Plugins.Load<Plugin>();
-                StandIn.GameWorld.SeedPrefabs();
                 _loaded = true;
             }
             else StandIn.Net.Shutdown();
             StandIn.Sync.IsAdmin = admin;
-            StandIn.Net.StartServer();
             StandIn.GameWorld.Start();
             StandIn.Frames.Step();
         }
