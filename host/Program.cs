@@ -15,20 +15,21 @@ internal static class Program
 
     private static int Main(string[] args)
     {
+        StandIn.Log.Quiet = true;
         StandIn.Plugins.Load<AwayFromHome.Plugin>();
         StandIn.GameWorld.Start();
         StandIn.Frames.Step();
         Flush();
-        TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
+        TextReader input = args.Length > 0 ? new StreamReader(args[0]) : System.Console.In;
         string line;
         while ((line = input.ReadLine()) != null)
         {
             line = line.Trim();
             if (line.Length == 0 || line.StartsWith("#")) continue;
-            Console.WriteLine("> " + line);
+            System.Console.WriteLine("> " + line);
             if (line == "quit") break;
             try { Run(line); }
-            catch (Exception e) { Console.WriteLine("error: " + e.Message); }
+            catch (Exception e) { System.Console.WriteLine("error: " + e.Message); }
             Flush();
         }
         StandIn.Net.Shutdown();
@@ -47,24 +48,26 @@ internal static class Program
                 GameObject go = w[0] == "place"
                     ? StandIn.GameWorld.Place(w[1], float.Parse(w[2]), float.Parse(w[3]))
                     : StandIn.GameWorld.Spawn(w[1], float.Parse(w[2]), float.Parse(w[3]));
-                if (go == null) { Console.WriteLine("not placed"); break; }
+                if (go == null) { System.Console.WriteLine("not placed"); break; }
                 Objects.Add(go);
-                Console.WriteLine("#" + Objects.Count + " " + go.name + " at " + go.transform.position);
+                System.Console.WriteLine("#" + Objects.Count + " " + go.name + " at " + go.transform.position);
                 break;
             case "put":
                 Inventory inv = Find(w[1]) is GameObject c && c.GetComponentInChildren<Container>() is Container box
                     ? box.GetInventory() : Player.m_localPlayer.GetInventory();
                 inv.AddItem(w[2], int.Parse(w[3]), 1, 0, 0, "");
-                Console.WriteLine(inv.ToString());
+                System.Console.WriteLine(inv.ToString());
                 break;
             case "show":
-                Console.WriteLine(StandIn.GameWorld.Describe(Find(w[1])));
+                GameObject shown = Find(w[1]);
+                System.Console.WriteLine(shown.name + " at " + shown.transform.position + ": "
+                    + shown.GetComponent<ZNetView>()?.GetZDO() + " " + shown.GetComponentInChildren<Container>()?.GetInventory());
                 break;
             case "hover":
-                Console.WriteLine(Find(w[1]).GetComponentInChildren<Hoverable>()?.GetHoverText());
+                System.Console.WriteLine(Find(w[1]).GetComponentInChildren<Hoverable>()?.GetHoverText());
                 break;
             case "interact":
-                Console.WriteLine("interact: " + Find(w[1]).GetComponentInChildren<Interactable>()
+                System.Console.WriteLine("interact: " + Find(w[1]).GetComponentInChildren<Interactable>()
                     ?.Interact(Player.m_localPlayer, false, w.Length > 2 && w[2] == "alt"));
                 break;
             case "destroy":
@@ -76,7 +79,7 @@ internal static class Program
                 break;
             case "gui":
                 StandIn.Frames.Step();
-                Console.WriteLine(StandIn.Gui.Dump());
+                System.Console.WriteLine(StandIn.Gui.Dump());
                 break;
             case "click":
                 StandIn.Gui.Click(rest);
@@ -96,7 +99,7 @@ internal static class Program
                 StandIn.Net.AddPeer(long.Parse(w[1]), w.Length > 2 ? w[2] : "Peer" + w[1]);
                 break;
             default:
-                Console.WriteLine(StandIn.Console.Run(line));
+                System.Console.WriteLine(global::Console.Run(line));
                 break;
         }
     }
@@ -110,6 +113,6 @@ internal static class Program
     private static void Flush()
     {
         for (; _logShown < StandIn.Log.Lines.Count; _logShown++)
-            Console.WriteLine("  log: " + StandIn.Log.Lines[_logShown]);
+            System.Console.WriteLine("  log: " + StandIn.Log.Lines[_logShown]);
     }
 }

@@ -287,7 +287,7 @@ namespace AwayFromHome
 
         /// <summary>True when the animal has never been fed, or its last feeding
         /// is longer ago than its fed duration.</summary>
-        private static bool IsHungryByZdo(ZDO zdo, Tameable tame)
+        internal static bool IsHungryByZdo(ZDO zdo, Tameable tame)
         {
             // Without ZNet there is no game time to compare, so nothing counts as hungry.
             if (ZNet.instance == null) return false;

@@ -24,6 +24,6 @@ namespace AwayFromHome.Tests
             StandIn.Frames.Step();
         }
 
-        public static string Run(string line) { return StandIn.Console.Run(line); }
+        public static string Run(string line) { return global::Console.Run(line); }
     }
 }
