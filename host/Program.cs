@@ -11,7 +11,7 @@ using UnityEngine;
 internal static class Program
 {
     private static readonly List<GameObject> Objects = new List<GameObject>();
-    private static int _logShown;
+    private static int _logShown, _hudShown;
 
     private static int Main(string[] args)
     {
@@ -114,5 +114,7 @@ internal static class Program
     {
         for (; _logShown < StandIn.Log.Lines.Count; _logShown++)
             System.Console.WriteLine("  log: " + StandIn.Log.Lines[_logShown]);
+        for (; MessageHud.instance != null && _hudShown < MessageHud.instance.m_shown.Count; _hudShown++)
+            System.Console.WriteLine("  hud: " + MessageHud.instance.m_shown[_hudShown]);
     }
 }

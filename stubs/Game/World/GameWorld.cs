@@ -36,7 +36,7 @@ namespace StandIn
             GameObject visual = new GameObject("visual");
             visual.transform.SetParent(sign.transform, false);
             visual.AddComponent<MeshFilter>();
-            visual.AddComponent<MeshRenderer>();
+            visual.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
 
             Container chest = MakePiece("piece_chest_wood", "$piece_chestwood", "Wood", 10).AddComponent<Container>();
             chest.m_name = "$piece_chestwood";

@@ -97,6 +97,6 @@ public partial class MessageHud : MonoBehaviour
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
     {
-        m_shown.Add(type + ": " + (amount > 0 ? text + " x" + amount : text));
+        m_shown.Add(type + ": " + Localization.instance.Localize(amount > 0 ? text + " x" + amount : text));
     }
 }
