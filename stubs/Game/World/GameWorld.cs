@@ -108,6 +108,7 @@ namespace StandIn
                 }
                 if (ZNetScene.instance.GetComponent<Ticker>() == null) ZNetScene.instance.gameObject.AddComponent<Ticker>();
             }
+            if (ZoneSystem.instance == null) new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
             if (MessageHud.instance == null) new GameObject("_Hud").AddComponent<MessageHud>();
             if (global::Console.instance == null) new GameObject("_Console").AddComponent<global::Console>();
             if (Heightmap.FindHeightmap(Vector3.zero) == null)
