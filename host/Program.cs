@@ -63,6 +63,10 @@ internal static class Program
                 System.Console.WriteLine(shown.name + " at " + shown.transform.position + ": "
                     + shown.GetComponent<ZNetView>()?.GetZDO() + " " + shown.GetComponentInChildren<Container>()?.GetInventory());
                 break;
+            case "zone":
+                Vector2s zone = ZoneSystem.GetZone(new Vector3(float.Parse(w[1]), 0f, float.Parse(w[2])));
+                System.Console.WriteLine("zone " + zone + (ZoneSystem.instance.IsZoneLoaded(zone) ? " loaded" : " not loaded"));
+                break;
             case "hover":
                 System.Console.WriteLine(Find(w[1]).GetComponentInChildren<Hoverable>()?.GetHoverText());
                 break;
