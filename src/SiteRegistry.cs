@@ -119,6 +119,9 @@ public static partial class SiteRegistry
         // Reset per session so the first read decodes afresh even if the blob text is
         // unchanged.
         _decodedFrom = null;
+        // The server's list from an earlier world in this process is dropped the same way, so the
+        // keeper does not hold that world's sites before the first scan of this one.
+        ServerSites.Clear();
         // Register only once the routed RPC system exists.
         if (ZRoutedRpc.instance == null) return;
         // The type parameters must match the argument order of the matching InvokeRoutedRPC calls
