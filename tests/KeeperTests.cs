@@ -6,19 +6,11 @@ namespace AwayFromHome.Tests
 {
     public class KeeperTests
     {
-        private static void PlaceStone(float x, float z)
-        {
-            GameWorld.Give("Mushroom", 10);
-            GameWorld.Give("Stone", 10);
-            GameWorld.Give("SurtlingCore", 5);
-            Assert.NotNull(GameWorld.Place("AFH_KeeperStone", x, z));
-        }
-
         [Fact]
         public void FarSiteIsLoadedWhileHeldAndReleasedAfter()
         {
             World.Start(admin: true);
-            PlaceStone(500, 500);
+            World.PlaceStone(500, 500);
             Vector2s zone = ZoneSystem.GetZone(new Vector3(500, 0, 500));
             Assert.False(ZoneSystem.instance.IsZoneLoaded(zone));
             Frames.Advance(40, 0.5f);

@@ -18,10 +18,25 @@ namespace AwayFromHome.Tests
                 StandIn.Plugins.Load<Plugin>();
                 _loaded = true;
             }
-            else StandIn.Net.Shutdown();
+            else
+            {
+                StandIn.Frames.Advance(1, 0.25f);   // a scan in flight ends in the old world
+                StandIn.Net.Shutdown();
+                StandIn.Frames.LoadScene();
+            }
             StandIn.Sync.IsAdmin = admin;
             StandIn.GameWorld.Start();
             StandIn.Frames.Step();
+        }
+
+        public static GameObject PlaceStone(float x, float z)
+        {
+            StandIn.GameWorld.Give("Mushroom", 10);
+            StandIn.GameWorld.Give("Stone", 10);
+            StandIn.GameWorld.Give("SurtlingCore", 5);
+            GameObject stone = StandIn.GameWorld.Place("AFH_KeeperStone", x, z);
+            Assert.NotNull(stone);
+            return stone;
         }
 
         public static string Run(string line) { return global::Console.Run(line); }

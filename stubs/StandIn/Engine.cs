@@ -83,6 +83,13 @@ namespace StandIn
             for (float left = seconds; left > 1e-6f; left -= step) Step(Math.Min(step, left));
         }
 
+        /// <summary>Leaving a world for the menu: destroys every object not kept by DontDestroyOnLoad.</summary>
+        public static void LoadScene()
+        {
+            foreach (GameObject go in LiveObjects.ToList())
+                if (!go.m_dontDestroyOnLoad && go.transform.parent == null) DestroyNow(go);
+        }
+
         /// <summary>Destroys every object and clears clocks, keys, GUI and queued work.</summary>
         public static void Reset()
         {
