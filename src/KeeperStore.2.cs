@@ -97,44 +97,29 @@ namespace AwayFromHome
                 }
 
                 // A stone never gets a second store child.
-                if (transform.Find(ChildName) != (UnityEngine.Object)null)
+                Transform existing = transform.Find(ChildName);
+                if (existing != (UnityEngine.Object)null && existing.gameObject.activeSelf)
                 {
+                    _container = existing.GetComponent<Container>();
                     return;
                 }
 
                 // Parented before adding the Container, and kept inactive until it is configured.
-                GameObject child = new GameObject(ChildName);
+                GameObject child = existing != (UnityEngine.Object)null ? existing.gameObject : new GameObject(ChildName);
                 // While the child is inactive, the Container's Awake is held back until
                 // SetActive(true). By then every field below is already in place.
                 child.SetActive(false);
                 child.transform.SetParent(transform, false);
                 // An inactive child copied from the prefab template already has a Container, which
                 // is reconfigured instead of being replaced.
-                Container c = child.AddComponent<Container>();
+                Container c = child.GetComponent<Container>();
+                if (c == null) c = child.AddComponent<Container>();
                 // A store whose saved items sit beyond the configured width is kept
                 // wide enough that none of them is out of reach.
                 // The container's items are saved in the stone's zdo, which is what
                 // StoredItemCount reads.
-                c.m_rootObjectOverride = _nview;
-                c.m_name = "Keeper Stone";
-                c.m_width = Width;
-                c.m_height = Height;
-                c.m_privacy = Container.PrivacySetting.Public;
-                c.m_checkGuardStone = true;
-                c.m_autoDestroyEmpty = false;
-                // If the harvest found nothing, the Container's own defaults are kept.
-                if (_bkg != (UnityEngine.Object)null)
-                {
-                    c.m_bkg = _bkg;
-                }
-                if (_openEffects != null)
-                {
-                    c.m_openEffects = _openEffects;
-                }
-                if (_closeEffects != null)
-                {
-                    c.m_closeEffects = _closeEffects;
-                }
+                byte[] blob = new ZPackage(_nview.GetZDO().GetString(ZDOVars.s_items, "")).GetArray();
+                Configure(c, _nview, EffectiveWidth(ConfiguredWidth, ReadExtent(blob)), ConfiguredHeight);
                 // Activated only after Configure, so that the Container's Awake sees the final
                 // root and size.
                 child.SetActive(true);
@@ -166,13 +151,8 @@ namespace AwayFromHome
                 {
                     return 0;
                 }
-                // Only the count is needed: the header is the item format version and then the row
-                // count - read those two ints and stop.
-                ZPackage pkg = new ZPackage(items);
-                // This skips the format version. Only the row count that follows is used.
-                pkg.ReadInt();
-                // A negative count from bad data is clamped to 0.
-                return Mathf.Max(0, pkg.ReadInt());
+                // Only the count is needed, read by the same parse the store's width uses.
+                return ReadExtent(new ZPackage(items).GetArray()).Count;
             }
             catch
             {

@@ -41,8 +41,8 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
         if (zdo == null || m_inventory == null) return;
-        byte[] data = zdo.GetByteArray(ZDOVars.s_items);
-        if (data == null || data.Length == 0) return;
+        string data = zdo.GetString(ZDOVars.s_items, "");
+        if (data.Length == 0) return;
         m_loading = true;
         try { m_inventory.Load(new ZPackage(data)); }
         finally { m_loading = false; }
@@ -54,7 +54,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         if (zdo == null) return;
         ZPackage pkg = new ZPackage();
         m_inventory.Save(pkg);
-        zdo.Set(ZDOVars.s_items, pkg.GetArray());
+        zdo.Set(ZDOVars.s_items, pkg.GetBase64());
     }
 
     private void OnContainerChanged()
