@@ -2,7 +2,7 @@
  * Hooks the mod's setup and teardown onto the game's network start and shutdown through Harmony
  * postfixes. On start it probes the compatibility switch first, then applies the stone cost and
  * starts the subsystems in a fixed order, and on a server it also launches the site scan
- * coroutine. On shutdown it stops the keeper manager.
+ * coroutine. On shutdown it stops the keeper manager and the scan coroutine.
  */
 using System;
 using HarmonyLib;
@@ -13,6 +13,8 @@ namespace AwayFromHome
     [HarmonyPatch]
     public static partial class LifecyclePatch
     {
+        private static Coroutine _scanLoop;
+
         /// <summary>
         /// Runs after the game's own ZNet.Start.
         /// </summary>
@@ -33,7 +35,7 @@ namespace AwayFromHome
                 // The scan loop runs only on the server. It is run as a coroutine on the plugin's
                 // object.
                 if (ZNet.instance != null && ZNet.instance.IsServer() && Plugin.Instance != null)
-                    Plugin.Instance.StartCoroutine(SiteRegistry.ScanLoop());   // idempotent: a restart while running is a no-op
+                    _scanLoop = Plugin.Instance.StartCoroutine(SiteRegistry.ScanLoop());   // shutdown stops it, so a restart runs one loop
             }
             catch (Exception ex)
             {
@@ -45,7 +47,11 @@ namespace AwayFromHome
         [HarmonyPostfix]
         public static void ZNet_Shutdown_Postfix()
         {
-            try { KeeperManager.Stop(); }   // reconcile the site factory channel
+            try
+            {
+                KeeperManager.Stop();   // reconcile the site factory channel
+                if (_scanLoop != null) { Plugin.Instance.StopCoroutine(_scanLoop); _scanLoop = null; }
+            }
             catch (Exception ex)
             {
                 Plugin.Log.LogError($"AwayFromHome: {nameof(ZNet_Shutdown_Postfix)} failed (non-fatal). Reason: {ex}");

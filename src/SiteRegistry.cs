@@ -122,6 +122,8 @@ public static partial class SiteRegistry
         // The server's list from an earlier world in this process is dropped the same way, so the
         // keeper does not hold that world's sites before the first scan of this one.
         ServerSites.Clear();
+        // A pass cut off when the last world's shutdown stopped the scan loop never cleared its flag.
+        _scanning = false;
         // Register only once the routed RPC system exists.
         if (ZRoutedRpc.instance == null) return;
         // The type parameters must match the argument order of the matching InvokeRoutedRPC calls
