@@ -106,11 +106,53 @@ internal static class Program
                 break;
             case "peer":
                 StandIn.Net.AddPeer(long.Parse(w[1]), w.Length > 2 ? w[2] : "Peer" + w[1]);
+                if (w.Length > 3 && w[3] == "admin") ZNet.instance.m_adminList.Add(w[1]);
+                break;
+            case "send":
+                int seen = StandIn.Net.Received(long.Parse(w[1])).Count;
+                StandIn.Net.SendFrom(long.Parse(w[1]), w[2], w.Skip(3).Select(Arg).ToArray());
+                StandIn.Frames.Step();
+                foreach (ZRoutedRpc.RoutedRPCData got in StandIn.Net.Received(long.Parse(w[1])).Skip(seen))
+                    if (got.m_methodHash == "AwayFromHome_SiteReply".GetStableHashCode())
+                        System.Console.WriteLine("reply to " + w[1] + ": " + (got.m_parameters.ReadBool() ? "OK" : "FAILED") + " - " + got.m_parameters.ReadString());
+                break;
+            case "sent":
+                ZDOID sentId = Find(w[2]).GetComponent<ZNetView>().GetZDO().m_uid;
+                System.Console.WriteLine(w[2] + (ZNet.instance.GetPeer(long.Parse(w[1])).m_sentZDOs.Contains(sentId) ? " was" : " was not") + " synced to " + w[1]);
+                break;
+            case "ground":
+                StandIn.GameWorld.Ground(float.Parse(w[1]), float.Parse(w[2]), w.Length > 3 ? float.Parse(w[3]) : 0f);
+                System.Console.WriteLine("ground at " + StandIn.GameWorld.GroundHeight(float.Parse(w[1]), float.Parse(w[2])));
+                break;
+            case "level":
+                Find(w[1]).GetComponent<TerrainComp>().ApplyLevel(float.Parse(w[2]));
+                break;
+            case "reload":
+                ZNetView unloaded = Find(w[1]).GetComponent<ZNetView>();
+                ZDO reloaded = unloaded.GetZDO();
+                ZNetScene.instance.RemoveInstance(reloaded, unloaded);
+                unloaded.ResetZDO();
+                UnityEngine.Object.Destroy(unloaded.gameObject);
+                StandIn.Frames.Step();
+                Objects[int.Parse(w[1].Substring(1)) - 1] = ZNetScene.instance.CreateObject(reloaded);
+                break;
+            case "client":
+                StandIn.Net.StartClient(long.Parse(w[1]));
                 break;
             default:
                 System.Console.WriteLine(global::Console.Run(line));
                 break;
         }
+    }
+
+    /// <summary>A routed-call argument: #n is that object's ZDO id, x,y,z a position, a number with a point a float, else an int or a string.</summary>
+    private static object Arg(string a)
+    {
+        if (Find(a) is GameObject go) return go.GetComponent<ZNetView>().GetZDO().m_uid;
+        string[] xyz = a.Split(',');
+        if (xyz.Length == 3) return new Vector3(float.Parse(xyz[0]), float.Parse(xyz[1]), float.Parse(xyz[2]));
+        if (a.Contains('.') && float.TryParse(a, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float f)) return f;
+        return int.TryParse(a, out int i) ? i : a;
     }
 
     private static GameObject Find(string id)

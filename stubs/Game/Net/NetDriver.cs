@@ -23,12 +23,30 @@ namespace StandIn
         {
             if (ZNet.instance != null) Shutdown();
             if (ZNetScene.instance == null) new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+            Sync.IsSourceOfTruth = true;
             ZNet.SetServer(true, dedicated, sessionID);
             s_root = new GameObject("_NetworkRoot");
             ZNet znet = s_root.AddComponent<ZNet>();
             // Unity runs Start once, before the next Update; it runs here so the world is up on return.
             znet.m_started = true;
             znet.Start();
+            return znet;
+        }
+
+        /// <summary>
+        /// Joins as a client: this process is no longer the server (synced values are the server's as it last
+        /// set them), and the server is a peer with uid <paramref name="serverUid"/> on its own connection.
+        /// </summary>
+        public static ZNet StartClient(long serverUid, long sessionID = 0L)
+        {
+            if (ZNet.instance != null) Shutdown();
+            Sync.IsSourceOfTruth = false;
+            ZNet.SetServer(false, false, sessionID);
+            s_root = new GameObject("_NetworkRoot");
+            ZNet znet = s_root.AddComponent<ZNet>();
+            znet.m_started = true;
+            znet.Start();
+            znet.AddPeer(new ZNetPeer(new NetSocket("server"), true) { m_uid = serverUid, m_playerName = "Server" });
             return znet;
         }
 
