@@ -26,6 +26,8 @@ namespace AwayFromHome.Tests
                 .ToArray();
         }
 
+        private static bool Logged(int from, string text) => Log.Lines.Skip(from).Any(l => l.Contains(text));
+
         private static int LogCount(string text) => Log.Lines.Count(l => l.Contains(text));
 
         // ----- world start and shutdown -----
@@ -64,6 +66,50 @@ namespace AwayFromHome.Tests
             Assert.Empty(SiteRegistry.GetAllKnownSites());
             Frames.Advance(60, 0.5f);
             Assert.Single(SiteRegistry.GetAllKnownSites());
+        }
+
+        // ----- rotation -----
+
+        [Fact]
+        public void AHeldSiteIsCountedMarkedClaimedAndReportedAtTheEndOfTheVisit()
+        {
+            World.Start(admin: true);
+            Configuration.verboseLogging.Value = true;
+            try
+            {
+                ZDO stone = Zdo(OthersStone(500, 500, 77, "Bob"));
+                ZDO abandoned = Zdo(GameWorld.Spawn("piece_chest_wood", 505, 505));
+                ZDO kept = Zdo(GameWorld.Spawn("piece_chest_wood", 495, 505));
+                GameWorld.Spawn("smelter", 510, 500);
+                Net.AddPeer(88, "Carl");
+                stone.SetOwner(4242);           // a player who has left
+                abandoned.SetOwner(4242);
+                kept.SetOwner(88);              // connected: not the keeper's to take
+                int from = Log.Lines.Count;
+                Frames.Advance(20, 0.5f);
+                Assert.StartsWith("Holding (500, 500) (owner: Bob): Holding.", World.Run("afh_status"));
+                Assert.True(Logged(from, "the stone at (500, 500) settled - 4 piece(s) of an expected unknown, 4 object(s) total, 0 not yet instantiated, zones all loaded; claimed 3 object(s) (includes a smelter/kiln)."));
+                Assert.Equal(ZDOMan.GetSessionID(), stone.GetOwner());
+                Assert.Equal(ZDOMan.GetSessionID(), abandoned.GetOwner());
+                Assert.Equal(88, kept.GetOwner());
+                Assert.Equal(4, stone.GetInt(SiteCensus.PiecesKey, 0));
+                Frames.Advance(280, 0.5f);
+                Assert.True(Logged(from, "[(500, 500)] end-of-visit state:"));
+                Assert.True(Logged(from, "smelter: 0 ore queued, 0 fuel, 0% toward the next unit (0s of 30s), keeper-owned"));
+            }
+            finally { Configuration.verboseLogging.Value = false; }
+        }
+
+        [Fact]
+        public void ASiteSmallerThanItsMarkIsTakenAsARebuild()
+        {
+            World.Start(admin: true);
+            ZDO stone = Zdo(OthersStone(500, 500, 77, "Bob"));
+            stone.Set(SiteCensus.PiecesKey, 10);
+            int from = Log.Lines.Count;
+            Frames.Advance(60, 0.5f);
+            Assert.True(Logged(from, "the stone at (500, 500) is fully loaded but smaller than it was (1 piece(s) of an expected 10"));
+            Assert.Equal(1, stone.GetInt(SiteCensus.PiecesKey, 0));
         }
 
         // ----- site registry -----
