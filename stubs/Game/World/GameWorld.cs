@@ -22,6 +22,8 @@ namespace StandIn
             if (s_root != null) return;
             s_root = new GameObject("_WorldPrefabs");
             s_root.SetActive(false);
+            // Prefabs are the game's assets: they outlive a world, as the plug-in's kept references expect.
+            Object.DontDestroyOnLoad(s_root);
 
             GameObject hammer = MakeItem("Hammer", "$item_hammer", 1, ItemDrop.ItemType.Tool);
             HammerTable = hammer.AddComponent<PieceTable>();
