@@ -104,6 +104,12 @@ internal static class Program
             case "admin":
                 StandIn.Sync.IsAdmin = w[1] == "on";
                 break;
+            case "outline":
+                GameObject outline = GameObject.Find("AFH_LeashOutline");
+                System.Console.WriteLine(outline == null || outline.transform.childCount == 0 ? "no leash outline shown"
+                    : "leash outline: " + string.Join(" ", Enumerable.Range(0, 4)
+                        .Select(q => outline.transform.GetChild(q * outline.transform.childCount / 4).position)));
+                break;
             case "peer":
                 StandIn.Net.AddPeer(long.Parse(w[1]), w.Length > 2 ? w[2] : "Peer" + w[1]);
                 break;

@@ -3,6 +3,7 @@
 // and revisions; ZDOMan indexes it by id and by sector.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>A zone (sector) coordinate.</summary>
@@ -157,14 +158,14 @@ public partial class ZDO
     public static KeyValuePair<int, int> GetHashZDOID(string name)
         => new KeyValuePair<int, int>((name + "_u").GetStableHashCode(), (name + "_i").GetStableHashCode());
 
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, int value) => Set(Key(name), value);
+    public void Set(string name, float value) => Set(Key(name), value);
+    public void Set(string name, long value) => Set(Key(name), value);
+    public void Set(string name, bool value) => Set(Key(name), value);
+    public void Set(string name, string value) => Set(Key(name), value);
+    public void Set(string name, Vector3 value) => Set(Key(name), value);
+    public void Set(string name, Quaternion value) => Set(Key(name), value);
+    public void Set(string name, byte[] value) => Set(Key(name), value);
     public void Set(string name, ZDOID id) => Set(GetHashZDOID(name), id);
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
@@ -181,5 +182,26 @@ public partial class ZDO
     public bool RemoveFloat(int hash) => m_floats.Remove(hash);
     public bool RemoveLong(int hash) => m_longs.Remove(hash);
 
-    public override string ToString() => "ZDO " + m_uid + " prefab " + m_prefab + " owner " + m_owner + " at " + m_position;
+    // Names of the keys set by name, so a printed ZDO shows its values readably.
+    private static readonly Dictionary<int, string> s_names = new Dictionary<int, string>();
+    private static int Key(string name)
+    {
+        int hash = name.GetStableHashCode();
+        s_names[hash] = name;
+        return hash;
+    }
+    private static string Values<T>(Dictionary<int, T> map)
+    {
+        var parts = new List<string>();
+        foreach (KeyValuePair<int, T> kv in map)
+            parts.Add((s_names.TryGetValue(kv.Key, out string name) ? name : kv.Key.ToString()) + "=" + kv.Value);
+        return string.Join(" ", parts);
+    }
+
+    public override string ToString()
+    {
+        string values = string.Join(" ", new[] { Values(m_ints), Values(m_floats), Values(m_longs), Values(m_strings) }
+            .Where(v => v.Length > 0));
+        return "ZDO " + m_uid + " prefab " + m_prefab + " owner " + m_owner + " at " + m_position + (values.Length > 0 ? " {" + values + "}" : "");
+    }
 }
