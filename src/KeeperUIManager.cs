@@ -24,7 +24,7 @@ namespace AwayFromHome
         private const float LeashWidth = 380f;
         private const float LeashHeight = 250f;
 
-        private static readonly string[] ShapeNames = { "Circle", "Square", "Rectangle" };
+        private static readonly string[] ShapeNames = { "$afh_ui_circle", "$afh_ui_square", "$afh_ui_rectangle" };
 
         private static KeeperUIManager _instance;
         private static bool _adminOpen;
@@ -72,7 +72,7 @@ namespace AwayFromHome
             // The server's answer to a removal or leash request is shown in whichever window is
             // open.
             SiteRegistry.OnReply += () =>
-                _status = (SiteRegistry.LastReplyOk ? "" : "Refused: ") + SiteRegistry.LastReply;
+                _status = (SiteRegistry.LastReplyOk ? "" : AFHText.L("$afh_ui_refused") + " ") + SiteRegistry.LastReply;
         }
 
         /// <summary>
@@ -151,12 +151,12 @@ namespace AwayFromHome
             GUI.backgroundColor = accent;
             if (_adminOpen)
             {
-                _adminRect = Remember(GUILayout.Window(AdminWindowId, _adminRect, DrawAdmin, "Keeper Stones - admin", _windowStyle),
+                _adminRect = Remember(GUILayout.Window(AdminWindowId, _adminRect, DrawAdmin, AFHText.L("$afh_ui_admin_title"), _windowStyle),
                     _adminRect, Configuration.adminWindowX, Configuration.adminWindowY);
             }
             if (_leashSite != ZDOID.None)
             {
-                _leashRect = Remember(GUILayout.Window(LeashWindowId, _leashRect, DrawLeash, "Keeper Stone leash", _windowStyle),
+                _leashRect = Remember(GUILayout.Window(LeashWindowId, _leashRect, DrawLeash, AFHText.L("$afh_ui_leash_title"), _windowStyle),
                     _leashRect, Configuration.leashWindowX, Configuration.leashWindowY);
             }
             GUI.backgroundColor = oldBackground;
@@ -165,19 +165,19 @@ namespace AwayFromHome
         private static void DrawAdmin(int id)
         {
             IReadOnlyList<SiteRecord> sites = SiteRegistry.GetAllKnownSites();
-            GUILayout.Label(sites.Count + " Keeper Stone(s) server-wide", _accentStyle);
+            GUILayout.Label(AFHText.L("$afh_ui_count", sites.Count.ToString()), _accentStyle);
             // The removal is sent after the loop, since on a listen server it can change the list
             // being drawn.
             SiteRecord remove = null;
             _scroll = GUILayout.BeginScrollView(_scroll, GUILayout.Height(AdminHeight - 130f));
-            if (sites.Count == 0) GUILayout.Label("No Keeper Stones standing anywhere on this server.");
+            if (sites.Count == 0) GUILayout.Label(AFHText.L("$afh_ui_nostones"));
             for (int i = 0; i < sites.Count; i++)
             {
                 SiteRecord s = sites[i];
-                string owner = string.IsNullOrEmpty(s.OwnerName) ? "unknown" : s.OwnerName;
+                string owner = string.IsNullOrEmpty(s.OwnerName) ? AFHText.L("$afh_ui_unknown") : s.OwnerName;
                 GUILayout.BeginHorizontal();
                 GUILayout.Label("[" + i + "] " + owner + ": " + s.Label);
-                if (GUILayout.Button("Remove [" + i + "]", GUILayout.Width(110f))) remove = s;
+                if (GUILayout.Button(AFHText.L("$afh_ui_remove", i.ToString()), GUILayout.Width(110f))) remove = s;
                 GUILayout.EndHorizontal();
             }
             GUILayout.EndScrollView();
@@ -185,13 +185,13 @@ namespace AwayFromHome
             {
                 // Only a request: the stone goes when the server agrees, and its reply shows
                 // below.
-                _status = "Requested removal of the stone at " + remove.Label + ".";
+                _status = AFHText.L("$afh_ui_removing", remove.Label);
                 SiteRegistry.RequestAdminRemove(remove.Id);
             }
             GUILayout.Label(_status);
             GUILayout.BeginHorizontal();
-            if (GUILayout.Button("Rescan")) SiteRegistry.RequestImmediateRescan();
-            if (GUILayout.Button("Close")) _adminOpen = false;
+            if (GUILayout.Button(AFHText.L("$afh_ui_rescan"))) SiteRegistry.RequestImmediateRescan();
+            if (GUILayout.Button(AFHText.L("$afh_ui_close"))) _adminOpen = false;
             GUILayout.EndHorizontal();
             GUI.DragWindow();
         }
@@ -200,9 +200,9 @@ namespace AwayFromHome
         {
             ZDO zdo = ZDOMan.instance?.GetZDO(_leashSite);
             Vector3 centre = zdo != null ? zdo.GetPosition() : Vector3.zero;
-            GUILayout.Label(string.Format("Keeper Stone at ({0:0}, {1:0})", centre.x, centre.z), _accentStyle);
+            GUILayout.Label(AFHText.L("$afh_ui_stoneat", AFHText.N(centre.x, "0"), AFHText.N(centre.z, "0")), _accentStyle);
 
-            int shape = GUILayout.Toolbar((int)_shape, ShapeNames);
+            int shape = GUILayout.Toolbar((int)_shape, System.Array.ConvertAll(ShapeNames, n => AFHText.L(n)));
             if (shape != (int)_shape)
             {
                 _shape = (PenShape)shape;
@@ -213,25 +213,25 @@ namespace AwayFromHome
             float max = Configuration.maxLeashMeters.Value;
             if (_shape == PenShape.Circle)
             {
-                _halfX = Field("Radius", _halfX, max);
+                _halfX = Field(AFHText.L("$afh_ui_radius"), _halfX, max);
             }
             else
             {
-                _halfX = Field(_shape == PenShape.Square ? "Side" : "Width", _halfX * 2f, max * 2f) / 2f;
-                if (_shape == PenShape.Rectangle) _halfZ = Field("Depth", _halfZ * 2f, max * 2f) / 2f;
-                _yaw = Field("Yaw", _yaw, 180f);
+                _halfX = Field(AFHText.L(_shape == PenShape.Square ? "$afh_ui_side" : "$afh_ui_width"), _halfX * 2f, max * 2f) / 2f;
+                if (_shape == PenShape.Rectangle) _halfZ = Field(AFHText.L("$afh_ui_depth"), _halfZ * 2f, max * 2f) / 2f;
+                _yaw = Field(AFHText.L("$afh_ui_yaw"), _yaw, 180f);
             }
             if (_shape != PenShape.Rectangle) _halfZ = _halfX;
 
-            GUILayout.Label(LeashPanelPen(centre).DescribeLocal() + "   (size 0 = no leash)");
+            GUILayout.Label(LeashPanelPen(centre).DescribeLocal() + "   " + AFHText.L("$afh_ui_sizehint"));
             GUILayout.Label(_status);
             GUILayout.BeginHorizontal();
-            if (GUILayout.Button("Apply"))
+            if (GUILayout.Button(AFHText.L("$afh_ui_apply")))
             {
-                _status = "Leash change sent...";
+                _status = AFHText.L("$afh_ui_leashsent");
                 SiteRegistry.RequestSetLeash(_leashSite, (int)_shape, _halfX, _halfZ, _yaw);
             }
-            if (GUILayout.Button("Close")) CloseLeashPanel();
+            if (GUILayout.Button(AFHText.L("$afh_ui_close"))) CloseLeashPanel();
             GUILayout.EndHorizontal();
             GUI.DragWindow();
         }
