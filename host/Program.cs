@@ -1,6 +1,6 @@
-// The start: plays BepInEx's part (config folder, a GameObject with Plugin added) and the game's part
-// (prefabs, ObjectDB/ZNetScene wake, ZNet starts as a server with a local player), then reads lines from
-// standard input or the file given as argument. `afh_…` lines go to the game console; the verbs below drive
+// The start: plays BepInEx's part (config folder, a GameObject with Plugin added, other plug-ins listed by
+// leading `plugin` lines) and the game's part (prefabs, ObjectDB/ZNetScene wake, ZNet starts as a server with
+// a local player), reading lines from standard input or the file given as argument. `afh_…` lines go to the game console; the verbs below drive
 // the world and time through the stand-ins. Every line's console output and new log lines are printed.
 using System;
 using System.Collections.Generic;
@@ -17,24 +17,33 @@ internal static class Program
     {
         StandIn.Log.Quiet = true;
         StandIn.Plugins.Load<AwayFromHome.Plugin>();
-        StandIn.GameWorld.Start();
-        StandIn.Frames.Step();
-        Flush();
         TextReader input = args.Length > 0 ? new StreamReader(args[0]) : System.Console.In;
         string line;
+        bool started = false;
         while ((line = input.ReadLine()) != null)
         {
             line = line.Trim();
             if (line.Length == 0 || line.StartsWith("#")) continue;
+            if (!started && !line.StartsWith("plugin ")) started = StartWorld();
             System.Console.WriteLine("> " + line);
             if (line == "quit") break;
             try { Run(line); }
             catch (Exception e) { System.Console.WriteLine("error: " + e.Message); }
             Flush();
         }
+        if (!started) StartWorld();
         StandIn.Net.Shutdown();
         Flush();
         return 0;
+    }
+
+    // The world starts at the first line that is not 'plugin', as the chainloader loads every plug-in first.
+    private static bool StartWorld()
+    {
+        StandIn.GameWorld.Start();
+        StandIn.Frames.Step();
+        Flush();
+        return true;
     }
 
     private static void Run(string line)
@@ -103,6 +112,22 @@ internal static class Program
                 break;
             case "admin":
                 StandIn.Sync.IsAdmin = w[1] == "on";
+                break;
+            case "plugin":
+                System.Console.WriteLine("plug-in listed: " + StandIn.Plugins.Register(w[1], w.Length > 2 ? rest.Substring(w[1].Length).Trim() : w[1]));
+                break;
+            case "hammer":
+                foreach (GameObject piece in ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces)
+                    System.Console.WriteLine(piece.name + ": " + Localization.instance.Localize(piece.GetComponent<Piece>().m_name));
+                break;
+            case "client":
+                StandIn.Sync.IsSourceOfTruth = w[1] != "on";
+                break;
+            case "config":
+                BepInEx.Configuration.ConfigEntryBase entry = AwayFromHome.Plugin.Instance.Config.Keys
+                    .Where(d => d.Key == w[1]).Select(d => AwayFromHome.Plugin.Instance.Config[d]).First();
+                if (w.Length > 2) entry.SetSerializedValue(rest.Substring(w[1].Length).Trim());
+                System.Console.WriteLine(entry.Definition + " = " + entry.GetSerializedValue());
                 break;
             case "peer":
                 StandIn.Net.AddPeer(long.Parse(w[1]), w.Length > 2 ? w[2] : "Peer" + w[1]);

@@ -441,6 +441,17 @@ namespace StandIn
             Object.DontDestroyOnLoad(holder);
             return holder.AddComponent<T>();
         }
+
+        /// <summary>As the chainloader finding another plug-in: listed under its GUID with no object of its own here.</summary>
+        public static PluginInfo Register(string guid, string name, string version = "1.0.0")
+        {
+            var info = new PluginInfo { Metadata = new BepInPlugin(guid, name, version) };
+            BepInEx.Bootstrap.Chainloader.PluginInfos[guid] = info;
+            return info;
+        }
+
+        /// <summary>As the chainloader no longer having that plug-in.</summary>
+        public static void Unregister(string guid) { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(guid); }
     }
 
     public static partial class Sync
