@@ -80,7 +80,7 @@ internal static class Program
                     ?.Interact(Player.m_localPlayer, false, w.Length > 2 && w[2] == "alt"));
                 break;
             case "destroy":
-                ZNetScene.instance.Destroy(Find(w[1]));
+                if (!StandIn.GameWorld.Remove(Find(w[1]))) ZNetScene.instance.Destroy(Find(w[1]));
                 break;
             case "key":
                 StandIn.Keys.Press((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true));

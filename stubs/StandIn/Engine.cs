@@ -42,14 +42,12 @@ namespace StandIn
         private static readonly List<Scheduled> s_scheduled = new List<Scheduled>();
         private static readonly List<(Object obj, float at)> s_pendingDestroy = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
-        private static bool s_inFrame;
 
         public static int FrameCount => Time.frameCount;
 
         /// <summary>One frame: time advances by dt, then Start, Update, coroutines, Invoke, LateUpdate, OnGUI, end of frame.</summary>
         public static void Step(float dt = 0.02f)
         {
-            s_inFrame = true;
             try
             {
                 Time.deltaTime = dt;
@@ -71,7 +69,6 @@ namespace StandIn
             }
             finally
             {
-                s_inFrame = false;
                 Input.s_down.Clear();
                 FlushDestroys();
             }
@@ -171,9 +168,8 @@ namespace StandIn
 
         internal static void Destroy(Object obj, float t)
         {
-            if (Object.IsNull(obj)) return;
-            if (t <= 0f && !s_inFrame) DestroyNow(obj);
-            else s_pendingDestroy.Add((obj, Time.time + t));
+            // As in Unity, the object goes at the end of the (next) frame, so the caller still sees it alive.
+            if (!Object.IsNull(obj)) s_pendingDestroy.Add((obj, Time.time + t));
         }
 
         private static void FlushDestroys()
