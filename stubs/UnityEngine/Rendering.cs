@@ -197,7 +197,7 @@ namespace UnityEngine
         public Texture GetTexture(int nameID) => GetTexture(Shader.IdToName(nameID));
         public void SetTexture(string name, Texture value) => m_values[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
-        public Color GetColor(string name) => Get(name, Get(name, Vector4.zero));
+        public Color GetColor(string name) => Get<Color>(name, Get(name, Vector4.zero));
         public Color GetColor(int nameID) => GetColor(Shader.IdToName(nameID));
         public void SetColor(string name, Color value) => m_values[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);

@@ -1,9 +1,11 @@
 // Stand-in driver for the game's world (not the real game): makes the prefabs the plug-in meets (hammer and
-// its build table, items, stations, a chest, a sign, a tame boar, a trader, the terrain compiler), wakes
-// ObjectDB and ZNetScene with them the way the game does (so patches on their Awake fire), starts a server
-// with a local player, and places, spawns, hovers and uses objects through the game's own calls.
+// its build table, items, stations, a chest, a sign whose Standard shader declares its usual properties, a
+// tame boar, a trader, the terrain compiler), wakes ObjectDB and ZNetScene with them the way the game does
+// (so patches on their Awake fire), starts a server with a local player, and places, spawns, hovers and uses
+// objects through the game's own calls.
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace StandIn
 {
@@ -36,7 +38,12 @@ namespace StandIn
             GameObject visual = new GameObject("visual");
             visual.transform.SetParent(sign.transform, false);
             visual.AddComponent<MeshFilter>();
-            visual.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            Shader standard = Shader.Find("Standard").AddProperty("_Color", ShaderPropertyType.Color)
+                .AddProperty("_MainTex", ShaderPropertyType.Texture).AddProperty("_Glossiness", ShaderPropertyType.Range)
+                .AddProperty("_Metallic", ShaderPropertyType.Range).AddProperty("_BumpScale", ShaderPropertyType.Float)
+                .AddProperty("_BumpMap", ShaderPropertyType.Texture).AddProperty("_EmissionColor", ShaderPropertyType.Color)
+                .AddProperty("_EmissionMap", ShaderPropertyType.Texture);
+            visual.AddComponent<MeshRenderer>().sharedMaterial = new Material(standard);
 
             Container chest = MakePiece("piece_chest_wood", "$piece_chestwood", "Wood", 10).AddComponent<Container>();
             chest.m_name = "$piece_chestwood";
