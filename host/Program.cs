@@ -66,7 +66,10 @@ internal static class Program
             case "show":
                 GameObject shown = Find(w[1]);
                 System.Console.WriteLine(shown.name + " at " + shown.transform.position + ": "
-                    + shown.GetComponent<ZNetView>()?.GetZDO() + " " + shown.GetComponentInChildren<Container>()?.GetInventory());
+                    + shown.GetComponent<ZNetView>()?.GetZDO() + " " + shown.GetComponentInChildren<Container>()?.GetInventory()
+                    + (shown.GetComponentInChildren<Container>()?.IsInUse() == true ? " (open)" : ""));
+                if (shown.GetComponent<Smelter>() is Smelter converts)
+                    System.Console.WriteLine("  converts " + string.Join(", ", converts.m_conversion.Select(c => c.m_from.name + "->" + c.m_to.name)));
                 break;
             case "zone":
                 Vector2s zone = ZoneSystem.GetZone(new Vector3(float.Parse(w[1]), 0f, float.Parse(w[2])));
