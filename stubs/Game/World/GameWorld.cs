@@ -24,6 +24,7 @@ namespace StandIn
             if (s_root != null) return;
             s_root = new GameObject("_WorldPrefabs");
             s_root.SetActive(false);
+            Object.DontDestroyOnLoad(s_root);   // prefabs are assets: a new world finds them as the last one left them
 
             GameObject hammer = MakeItem("Hammer", "$item_hammer", 1, ItemDrop.ItemType.Tool);
             HammerTable = hammer.AddComponent<PieceTable>();
