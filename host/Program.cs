@@ -75,7 +75,10 @@ internal static class Program
             case "show":
                 GameObject shown = Find(w[1]);
                 System.Console.WriteLine(shown.name + " at " + shown.transform.position + ": "
-                    + shown.GetComponent<ZNetView>()?.GetZDO() + " " + shown.GetComponentInChildren<Container>()?.GetInventory());
+                    + shown.GetComponent<ZNetView>()?.GetZDO() + " " + shown.GetComponentInChildren<Container>()?.GetInventory()
+                    + (shown.GetComponentInChildren<Container>()?.IsInUse() == true ? " (open)" : ""));
+                if (shown.GetComponent<Smelter>() is Smelter converts)
+                    System.Console.WriteLine("  converts " + string.Join(", ", converts.m_conversion.Select(c => c.m_from.name + "->" + c.m_to.name)));
                 break;
             case "zone":
                 Vector2s zone = ZoneSystem.GetZone(new Vector3(float.Parse(w[1]), 0f, float.Parse(w[2])));
@@ -89,7 +92,7 @@ internal static class Program
                     ?.Interact(Player.m_localPlayer, false, w.Length > 2 && w[2] == "alt"));
                 break;
             case "destroy":
-                ZNetScene.instance.Destroy(Find(w[1]));
+                if (!StandIn.GameWorld.Remove(Find(w[1]))) ZNetScene.instance.Destroy(Find(w[1]));
                 break;
             case "key":
                 StandIn.Keys.Press((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true));

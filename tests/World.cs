@@ -26,7 +26,9 @@ namespace AwayFromHome.Tests
             }
             StandIn.Sync.IsAdmin = admin;
             StandIn.GameWorld.Start();
-            StandIn.Frames.Step();
+            // Past the forced-rescan throttle and any rescan the last world queued, so each test
+            // starts from the same timing whatever ran before it.
+            StandIn.Frames.Advance(12, 0.5f);
         }
 
         public static GameObject PlaceStone(float x, float z)

@@ -165,7 +165,9 @@ public partial class ZNet : MonoBehaviour
         m_routedRpc.SetUID(session);
     }
 
-    private static long GenerateUID() => ((long)new System.Random().Next(1, int.MaxValue) << 16) + Environment.TickCount % 65536 + 1;
+    /// <summary>Seeded, so every run of the host or the tests gets the same sessions in the same order.</summary>
+    private static readonly System.Random s_uids = new System.Random(1);
+    private static long GenerateUID() => ((long)s_uids.Next(1, int.MaxValue) << 16) + s_uids.Next(65536) + 1;
 
     public void Start()
     {
