@@ -1,7 +1,8 @@
 // Stand-in for the game's ZoneSystem (not the real game): the world in 64 m zones. Each Update keeps the
 // zones around the server's reference position and every peer's loaded, plus zones poked by code
 // (PokeLocalZone keeps one for m_zoneTTL seconds); the rest unload. ZDOs in loaded zones get scene
-// objects through ZNetScene, and lose them when their zone unloads. Ground is flat at m_groundHeight.
+// objects through ZNetScene, and lose them when their zone unloads. Ground is the zone's heightmap, else
+// flat at m_groundHeight.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -108,8 +109,12 @@ public partial class ZoneSystem : MonoBehaviour
         }
     }
 
-    /// <summary>Ground height: flat at m_groundHeight.</summary>
-    public float GetGroundHeight(Vector3 p) => m_groundHeight;
+    /// <summary>Ground height: the zone's heightmap where it has one, else flat at m_groundHeight.</summary>
+    public float GetGroundHeight(Vector3 p)
+    {
+        Heightmap hmap = Heightmap.FindHeightmap(p);
+        return hmap != null ? hmap.GetHeight(p) : m_groundHeight;
+    }
 
     /// <summary>
     /// Looks down from heightMargin above the point for solid ground; only loaded zones have any, and
