@@ -11,6 +11,7 @@ using UnityEngine;
 internal static class Program
 {
     private static readonly List<GameObject> Objects = new List<GameObject>();
+    private static readonly List<ZDOID> Ids = new List<ZDOID>();   // to find an object again once its zone reloaded
     private static int _logShown, _hudShown;
 
     private static int Main(string[] args)
@@ -55,6 +56,7 @@ internal static class Program
                     go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creatorName, w.Length > 5 ? w[5] : w[4]);
                 }
                 Objects.Add(go);
+                Ids.Add(go.GetComponent<ZNetView>().GetZDO().m_uid);
                 System.Console.WriteLine("#" + Objects.Count + " " + go.name + " at " + go.transform.position);
                 break;
             case "put":
@@ -66,7 +68,8 @@ internal static class Program
             case "show":
                 GameObject shown = Find(w[1]);
                 System.Console.WriteLine(shown.name + " at " + shown.transform.position + ": "
-                    + shown.GetComponent<ZNetView>()?.GetZDO() + " " + shown.GetComponentInChildren<Container>()?.GetInventory());
+                    + shown.GetComponent<ZNetView>()?.GetZDO() + " " + shown.GetComponentInChildren<Container>()?.GetInventory()
+                    + shown.GetComponent<Smelter>()?.GetHoverText() + shown.GetComponent<Tameable>()?.GetHoverText());
                 break;
             case "zone":
                 Vector2s zone = ZoneSystem.GetZone(new Vector3(float.Parse(w[1]), 0f, float.Parse(w[2])));
@@ -101,8 +104,17 @@ internal static class Program
             case "tick":
                 StandIn.Frames.Advance(float.Parse(w[1]));
                 break;
+            case "wait":
+                System.Threading.Thread.Sleep((int)(float.Parse(w[1]) * 1000f));
+                break;
             case "admin":
                 StandIn.Sync.IsAdmin = w[1] == "on";
+                break;
+            case "config":
+                BepInEx.Configuration.ConfigEntryBase entry = AwayFromHome.Plugin.Instance.Config[
+                    AwayFromHome.Plugin.Instance.Config.Keys.First(k => k.Key == w[1])];
+                entry.SetSerializedValue(w[2]);
+                System.Console.WriteLine(entry.Definition + " = " + entry.GetSerializedValue());
                 break;
             case "peer":
                 StandIn.Net.AddPeer(long.Parse(w[1]), w.Length > 2 ? w[2] : "Peer" + w[1]);
@@ -116,7 +128,7 @@ internal static class Program
     private static GameObject Find(string id)
     {
         return id.StartsWith("#") && int.TryParse(id.Substring(1), out int n) && n >= 1 && n <= Objects.Count
-            ? Objects[n - 1] : null;
+            ? (Objects[n - 1] != null ? Objects[n - 1] : ZNetScene.instance.FindInstance(Ids[n - 1])) : null;
     }
 
     private static void Flush()
