@@ -18,7 +18,7 @@ public partial class ZoneSystem : MonoBehaviour
     public int m_activeDistantArea = 1;
     /// <summary>Seconds a zone stays loaded after the last time something kept it.</summary>
     public float m_zoneTTL = 4f;
-    public float m_groundHeight = 30f;
+    public float m_groundHeight = 0f;
 
     /// <summary>Loaded zones and the seconds since each was last kept.</summary>
     private readonly Dictionary<Vector2s, float> m_loaded = new Dictionary<Vector2s, float>();
