@@ -421,6 +421,7 @@ namespace AwayFromHome
                 // The livestock pin used while settling is released right after the first claim
                 // pass. During the hold only EnforceLeash is applied.
                 LivestockPin.Snapshot(site.Pos, ZoneAnchor.Ring, site.Id);
+                LivestockPin.RecordHerdVerdict(site.Id);
                 ClaimResult claim = OwnershipClaim.ClaimPass(site.Pos, ZoneAnchor.Ring);
                 LivestockPin.Release();
                 // What is standing now becomes this stone's recorded size.
