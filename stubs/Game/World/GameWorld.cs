@@ -22,6 +22,7 @@ namespace StandIn
             if (s_root != null) return;
             s_root = new GameObject("_WorldPrefabs");
             s_root.SetActive(false);
+            Object.DontDestroyOnLoad(s_root);   // prefabs are assets: a scene load does not destroy them
 
             GameObject hammer = MakeItem("Hammer", "$item_hammer", 1, ItemDrop.ItemType.Tool);
             HammerTable = hammer.AddComponent<PieceTable>();
