@@ -41,7 +41,8 @@ namespace AwayFromHome.Tests
 
                 Configuration.storeWidth.Value = 4;
                 Configuration.storeHeight.Value = 2;
-                Assert.Equal((4, 2), (Store(StoneWithStore(10, 2)).GetWidth(), Store(StoneWithStore(10, 2)).GetHeight()));
+                Inventory later = Store(StoneWithStore(10, 2));
+                Assert.Equal((4, 2), (later.GetWidth(), later.GetHeight()));
 
                 // The stone is built again from its ZDO, as when its zone loads: the items in column 5 stay reachable.
                 ZDO zdo = stone.GetComponent<ZNetView>().GetZDO();
