@@ -11,6 +11,7 @@ using UnityEngine;
 internal static class Program
 {
     private static readonly List<GameObject> Objects = new List<GameObject>();
+    private static readonly List<ZDOID> Ids = new List<ZDOID>();   // to find an object again once its zone reloaded
     private static int _logShown, _hudShown;
 
     private static int Main(string[] args)
@@ -64,6 +65,7 @@ internal static class Program
                     go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creatorName, w.Length > 5 ? w[5] : w[4]);
                 }
                 Objects.Add(go);
+                Ids.Add(go.GetComponent<ZNetView>().GetZDO().m_uid);
                 System.Console.WriteLine("#" + Objects.Count + " " + go.name + " at " + go.transform.position);
                 break;
             case "put":
@@ -76,7 +78,8 @@ internal static class Program
                 GameObject shown = Find(w[1]);
                 System.Console.WriteLine(shown.name + " at " + shown.transform.position + ": "
                     + shown.GetComponent<ZNetView>()?.GetZDO() + " " + shown.GetComponentInChildren<Container>()?.GetInventory()
-                    + (shown.GetComponentInChildren<Container>()?.IsInUse() == true ? " (open)" : ""));
+                    + (shown.GetComponentInChildren<Container>()?.IsInUse() == true ? " (open)" : "")
+                    + shown.GetComponent<Smelter>()?.GetHoverText() + shown.GetComponent<Tameable>()?.GetHoverText());
                 if (shown.GetComponent<Smelter>() is Smelter converts)
                     System.Console.WriteLine("  converts " + string.Join(", ", converts.m_conversion.Select(c => c.m_from.name + "->" + c.m_to.name)));
                 break;
@@ -112,6 +115,9 @@ internal static class Program
                 break;
             case "tick":
                 StandIn.Frames.Advance(float.Parse(w[1]));
+                break;
+            case "wait":
+                System.Threading.Thread.Sleep((int)(float.Parse(w[1]) * 1000f));
                 break;
             case "admin":
                 StandIn.Sync.IsAdmin = w[1] == "on";
@@ -190,7 +196,7 @@ internal static class Program
     private static GameObject Find(string id)
     {
         return id.StartsWith("#") && int.TryParse(id.Substring(1), out int n) && n >= 1 && n <= Objects.Count
-            ? Objects[n - 1] : null;
+            ? (Objects[n - 1] != null ? Objects[n - 1] : ZNetScene.instance.FindInstance(Ids[n - 1])) : null;
     }
 
     private static void Flush()
