@@ -59,11 +59,7 @@ internal static class Program
                     ? StandIn.GameWorld.Place(w[1], float.Parse(w[2]), float.Parse(w[3]))
                     : StandIn.GameWorld.Spawn(w[1], float.Parse(w[2]), float.Parse(w[3]));
                 if (go == null) { System.Console.WriteLine("not placed"); break; }
-                if (w.Length > 4)
-                {
-                    go.GetComponent<Piece>().SetCreator(long.Parse(w[4]));
-                    go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creatorName, w.Length > 5 ? w[5] : w[4]);
-                }
+                if (w.Length > 4) StandIn.GameWorld.GiveTo(go, long.Parse(w[4]), w.Length > 5 ? w[5] : w[4]);
                 Objects.Add(go);
                 Ids.Add(go.GetComponent<ZNetView>().GetZDO().m_uid);
                 System.Console.WriteLine("#" + Objects.Count + " " + go.name + " at " + go.transform.position);

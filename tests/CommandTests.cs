@@ -6,13 +6,6 @@ namespace AwayFromHome.Tests
 {
     public class CommandTests
     {
-        private static void OthersStone(float x, float z)
-        {
-            GameObject stone = GameWorld.Spawn("AFH_KeeperStone", x, z);
-            stone.GetComponent<Piece>().SetCreator(77);
-            stone.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creatorName, "Bob");
-        }
-
         [Fact]
         public void ListShowsOnlyYourStonesAndMarksTheHeldOne()
         {
@@ -20,7 +13,7 @@ namespace AwayFromHome.Tests
             Assert.StartsWith("You have no Keeper Stones", World.Run("afh_list"));
             World.PlaceStone(2, 2);
             World.PlaceStone(500, 500);
-            OthersStone(-300, 40);
+            World.OthersStone(-300, 40);
             Frames.Advance(30, 0.5f);
             string list = World.Run("afh_list");
             Assert.Contains("2 Keeper Stone(s)", list);
@@ -34,7 +27,7 @@ namespace AwayFromHome.Tests
             World.Start(admin: true);
             Assert.StartsWith("Idle", World.Run("afh_status"));
             World.PlaceStone(2, 2);
-            OthersStone(-300, 40);
+            World.OthersStone(-300, 40);
             Frames.Advance(12, 0.5f);
             string list = World.Run("afh_admin_list");
             Assert.Contains("[1] Bob: (-300, 40)", list);

@@ -7,8 +7,6 @@ namespace AwayFromHome.Tests
 {
     public class GuardTests
     {
-        private static bool Logged(int from, string text) => Log.Lines.Skip(from).Any(l => l.Contains(text));
-
         [Fact]
         public void ASnapperOverGroundNotYetBuiltWaitsAndIsSnappedOnceItIs()
         {
@@ -38,10 +36,10 @@ namespace AwayFromHome.Tests
             World.Start();
             int from = Log.Lines.Count;
             GameWorld.Spawn("_TerrainCompiler", 10, 10);
-            Assert.False(Logged(from, "terrain compiler"));
+            Assert.False(World.Logged(from, "terrain compiler"));
             GameWorld.Spawn("_TerrainCompiler", 20, 20);
-            Assert.True(Logged(from, "two different terrain compiler ZDOs in the zone at (20.00, 0.00, 20.00)"));
-            Assert.True(Logged(from, "so vanilla will destroy the registered one - ITS ZDO WILL BE DESTROYED"));
+            Assert.True(World.Logged(from, "two different terrain compiler ZDOs in the zone at (20.00, 0.00, 20.00)"));
+            Assert.True(World.Logged(from, "so vanilla will destroy the registered one - ITS ZDO WILL BE DESTROYED"));
         }
 
         [Fact]
@@ -54,7 +52,7 @@ namespace AwayFromHome.Tests
             int from = Log.Lines.Count;
             ZNetScene.instance.CreateObject(zdo);
             Frames.Step();
-            Assert.True(Logged(from, "was instantiated twice; detached the stale first instance"));
+            Assert.True(World.Logged(from, "was instantiated twice; detached the stale first instance"));
             Assert.Same(zdo, ZDOMan.instance.GetZDO(zdo.m_uid));
             Assert.NotNull(zdo.GetByteArray(ZDOVars.s_TCData));
         }
@@ -88,7 +86,7 @@ namespace AwayFromHome.Tests
             Frames.Advance(2, 0.5f);
             Assert.Equal(3.1f, sunk.transform.position.y, 3);
             Assert.Equal(3.1f, sunk.GetComponent<ZNetView>().GetZDO().GetPosition().y, 3);
-            Assert.True(Logged(from, "Haldor(Clone) was standing 3.0m under the ground at (10,10) and has been put back on it."));
+            Assert.True(World.Logged(from, "Haldor(Clone) was standing 3.0m under the ground at (10,10) and has been put back on it."));
             Assert.Equal(0.1f, fine.transform.position.y, 3);
             Assert.Equal(1, Log.Lines.Skip(from).Count(l => l.Contains("put back on it")));
         }

@@ -15,14 +15,6 @@ namespace AwayFromHome.Tests
             Frames.Step();
         }
 
-        private static GameObject OthersStone(float x, float z, string name)
-        {
-            GameObject stone = GameWorld.Spawn("AFH_KeeperStone", x, z);
-            stone.GetComponent<Piece>().SetCreator(77);
-            if (name != null) stone.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creatorName, name);
-            return stone;
-        }
-
         private static bool Drawn(string kind, string text)
         {
             return Gui.Items.Any(i => i.Kind == kind && i.Text == text);
@@ -38,7 +30,7 @@ namespace AwayFromHome.Tests
         {
             Start(admin: true);
             World.PlaceStone(2, 2);
-            GameObject bobs = OthersStone(-300, 40, "Bob");
+            GameObject bobs = World.OthersStone(-300, 40);
             ZDOID bobsId = bobs.GetComponent<ZNetView>().GetZDO().m_uid;
             Frames.Advance(12, 0.5f);
             Keys.Press(KeyCode.F7);
@@ -119,9 +111,9 @@ namespace AwayFromHome.Tests
         public void LeashPanelIsRefusedForAnotherPlayersStone()
         {
             Start(admin: false);
-            Assert.True(GameWorld.Interact(OthersStone(-300, 40, "Bob"), alt: true));
+            Assert.True(GameWorld.Interact(World.OthersStone(-300, 40), alt: true));
             Assert.Equal("Center: This Keeper Stone belongs to Bob.", MessageHud.instance.m_shown.Last());
-            Assert.True(GameWorld.Interact(OthersStone(10, 10, null), alt: true));
+            Assert.True(GameWorld.Interact(World.OthersStone(10, 10, 77, null), alt: true));
             Assert.Equal("Center: This Keeper Stone is not yours.", MessageHud.instance.m_shown.Last());
             Frames.Step();
             Assert.Equal(ZDOID.None, KeeperUIManager.LeashPanelSite);

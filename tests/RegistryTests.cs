@@ -9,14 +9,6 @@ namespace AwayFromHome.Tests
     {
         private static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
 
-        private static GameObject OthersStone(float x, float z, long uid, string name)
-        {
-            GameObject stone = GameWorld.Spawn("AFH_KeeperStone", x, z);
-            stone.GetComponent<Piece>().SetCreator(uid);
-            Zdo(stone).Set(ZDOVars.s_creatorName, name);
-            return stone;
-        }
-
         /// <summary>The replies the server sent the peer, as "OK - text" or "FAILED - text".</summary>
         private static string[] Replies(long uid)
         {
@@ -25,8 +17,6 @@ namespace AwayFromHome.Tests
                 .Select(r => (r.m_parameters.ReadBool() ? "OK - " : "FAILED - ") + r.m_parameters.ReadString())
                 .ToArray();
         }
-
-        private static bool Logged(int from, string text) => Log.Lines.Skip(from).Any(l => l.Contains(text));
 
         private static int LogCount(string text) => Log.Lines.Count(l => l.Contains(text));
 
@@ -77,7 +67,7 @@ namespace AwayFromHome.Tests
             Configuration.verboseLogging.Value = true;
             try
             {
-                ZDO stone = Zdo(OthersStone(500, 500, 77, "Bob"));
+                ZDO stone = Zdo(World.OthersStone(500, 500));
                 ZDO abandoned = Zdo(GameWorld.Spawn("piece_chest_wood", 505, 505));
                 ZDO kept = Zdo(GameWorld.Spawn("piece_chest_wood", 495, 505));
                 GameWorld.Spawn("smelter", 510, 500);
@@ -88,14 +78,14 @@ namespace AwayFromHome.Tests
                 int from = Log.Lines.Count;
                 Frames.Advance(20, 0.5f);
                 Assert.StartsWith("Holding (500, 500) (owner: Bob): Holding.", World.Run("afh_status"));
-                Assert.True(Logged(from, "the stone at (500, 500) settled - 4 piece(s) of an expected unknown, 4 object(s) total, 0 not yet instantiated, zones all loaded; claimed 3 object(s) (includes a smelter/kiln)."));
+                Assert.True(World.Logged(from, "the stone at (500, 500) settled - 4 piece(s) of an expected unknown, 4 object(s) total, 0 not yet instantiated, zones all loaded; claimed 3 object(s) (includes a smelter/kiln)."));
                 Assert.Equal(ZDOMan.GetSessionID(), stone.GetOwner());
                 Assert.Equal(ZDOMan.GetSessionID(), abandoned.GetOwner());
                 Assert.Equal(88, kept.GetOwner());
                 Assert.Equal(4, stone.GetInt(SiteCensus.PiecesKey, 0));
                 Frames.Advance(280, 0.5f);
-                Assert.True(Logged(from, "[(500, 500)] end-of-visit state:"));
-                Assert.True(Logged(from, "smelter: 0 ore queued, 0 fuel, 0% toward the next unit (0s of 30s), keeper-owned"));
+                Assert.True(World.Logged(from, "[(500, 500)] end-of-visit state:"));
+                Assert.True(World.Logged(from, "smelter: 0 ore queued, 0 fuel, 0% toward the next unit (0s of 30s), keeper-owned"));
             }
             finally { Configuration.verboseLogging.Value = false; }
         }
@@ -104,11 +94,11 @@ namespace AwayFromHome.Tests
         public void ASiteSmallerThanItsMarkIsTakenAsARebuild()
         {
             World.Start(admin: true);
-            ZDO stone = Zdo(OthersStone(500, 500, 77, "Bob"));
+            ZDO stone = Zdo(World.OthersStone(500, 500));
             stone.Set(SiteCensus.PiecesKey, 10);
             int from = Log.Lines.Count;
             Frames.Advance(60, 0.5f);
-            Assert.True(Logged(from, "the stone at (500, 500) is fully loaded but smaller than it was (1 piece(s) of an expected 10"));
+            Assert.True(World.Logged(from, "the stone at (500, 500) is fully loaded but smaller than it was (1 piece(s) of an expected 10"));
             Assert.Equal(1, stone.GetInt(SiteCensus.PiecesKey, 0));
         }
 
@@ -119,7 +109,7 @@ namespace AwayFromHome.Tests
         {
             World.Start(admin: true);
             World.PlaceStone(2, 2);
-            OthersStone(-300, 40, 77, "Bob");
+            World.OthersStone(-300, 40);
             Frames.Advance(15, 0.5f);
             Assert.Equal(2, SiteRegistry.GetAllKnownSites().Count);
             Net.StartClient(5555);
@@ -151,7 +141,7 @@ namespace AwayFromHome.Tests
         public void LeashIsSetByTheOwnerClampedAndRefusedToAnotherPlayer()
         {
             World.Start(admin: true);
-            ZDO stone = Zdo(OthersStone(500, 500, 77, "Bob"));
+            ZDO stone = Zdo(World.OthersStone(500, 500));
             Net.AddPeer(77, "Bob");
             Net.AddPeer(88, "Carl");
             Net.SendFrom(77, "AwayFromHome_SetLeash", stone.m_uid, (int)PenShape.Square, 25f, 0f, 200f);
@@ -171,8 +161,8 @@ namespace AwayFromHome.Tests
         public void AdminRemoveTakesAnEmptyStoneRefusesAFullOneAndANonAdmin()
         {
             World.Start(admin: true);
-            GameObject full = OthersStone(-300, 40, 77, "Bob");
-            ZDO empty = Zdo(OthersStone(500, 500, 77, "Bob"));
+            GameObject full = World.OthersStone(-300, 40);
+            ZDO empty = Zdo(World.OthersStone(500, 500));
             Frames.Step();
             full.GetComponentInChildren<Container>().GetInventory().AddItem("Stone", 2);
             Net.AddPeer(88, "Carl");
@@ -197,7 +187,7 @@ namespace AwayFromHome.Tests
         public void AnOwnersSubscribedSiteIsSyncedToItsPeerOnly()
         {
             World.Start(admin: true);
-            ZDO stone = Zdo(OthersStone(500, 500, 77, "Bob"));
+            ZDO stone = Zdo(World.OthersStone(500, 500));
             Frames.Advance(15, 0.5f);
             ZNetPeer bob = Net.AddPeer(77, "Bob");
             ZNetPeer carl = Net.AddPeer(88, "Carl");
@@ -214,7 +204,7 @@ namespace AwayFromHome.Tests
         public void NoSiteIsSyncedWhileRemoteSitesAreOff()
         {
             World.Start(admin: true);
-            ZDO stone = Zdo(OthersStone(500, 500, 77, "Bob"));
+            ZDO stone = Zdo(World.OthersStone(500, 500));
             Frames.Advance(15, 0.5f);
             ZNetPeer bob = Net.AddPeer(77, "Bob");
             Net.SendFrom(77, "AwayFromHome_AnchorSectors", new Vector3(500, 0, 500));

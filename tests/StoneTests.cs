@@ -14,15 +14,6 @@ namespace AwayFromHome.Tests
 
         private static string LastHud() => MessageHud.instance.m_shown.LastOrDefault();
 
-        private static GameObject SpawnOthers(float x, float z, long uid, string name)
-        {
-            GameObject stone = GameWorld.Spawn(KeeperStone.PrefabName, x, z);
-            stone.GetComponent<Piece>().SetCreator(uid);
-            if (name != null) stone.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creatorName, name);
-            Frames.Step();
-            return stone;
-        }
-
         private static bool Registered(GameObject stone)
         {
             ZDOID id = stone.GetComponent<ZNetView>().GetZDO().m_uid;
@@ -187,8 +178,9 @@ namespace AwayFromHome.Tests
         public void AltUseOpensTheLeashPanelForTheCreatorOrAnAdminAndRefusesOthers()
         {
             World.Start();
-            GameObject bobs = SpawnOthers(30, -10, 77, "Bob");
-            GameObject nameless = SpawnOthers(30, -30, 78, null);
+            GameObject bobs = World.OthersStone(30, -10);
+            GameObject nameless = World.OthersStone(30, -30, 78, null);
+            Frames.Step();
             ZDOID bobsId = bobs.GetComponent<ZNetView>().GetZDO().m_uid;
             Assert.True(GameWorld.Interact(bobs, alt: true));
             Assert.Equal("Center: This Keeper Stone belongs to Bob.", LastHud());

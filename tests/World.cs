@@ -1,5 +1,6 @@
 // Starts the plug-in once per test run the way the host does, and a fresh world for each test.
 using System;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -40,6 +41,14 @@ namespace AwayFromHome.Tests
             Assert.NotNull(stone);
             return stone;
         }
+
+        /// <summary>A Keeper Stone of another player (no creator name when name is null), spawned at no cost.</summary>
+        public static GameObject OthersStone(float x, float z, long uid = 77, string name = "Bob")
+        {
+            return StandIn.GameWorld.GiveTo(StandIn.GameWorld.Spawn("AFH_KeeperStone", x, z), uid, name);
+        }
+
+        public static bool Logged(int from, string text) => StandIn.Log.Lines.Skip(from).Any(l => l.Contains(text));
 
         public static string Run(string line) { return global::Console.Run(line); }
     }

@@ -185,6 +185,14 @@ namespace StandIn
             return LocalPlayer.TryPlacePiece(piece, new Vector3(x, GroundHeight(x, z), z), Quaternion.Euler(0f, yaw, 0f));
         }
 
+        /// <summary>Makes the piece that player's, as placing it would: its creator, and its creator's name unless null.</summary>
+        public static GameObject GiveTo(GameObject piece, long uid, string name)
+        {
+            piece.GetComponent<Piece>().SetCreator(uid);
+            if (name != null) piece.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creatorName, name);
+            return piece;
+        }
+
         /// <summary>Makes a scene or item prefab at x, z on the ground; items lie there as a stack.</summary>
         public static GameObject Spawn(string prefab, float x, float z, int stack = 1)
         {
