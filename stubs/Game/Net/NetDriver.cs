@@ -23,14 +23,7 @@ namespace StandIn
         {
             if (ZNet.instance != null) Shutdown();
             if (ZNetScene.instance == null) new GameObject("_ZNetScene").AddComponent<ZNetScene>();
-            Sync.IsSourceOfTruth = true;
-            ZNet.SetServer(true, dedicated, sessionID);
-            s_root = new GameObject("_NetworkRoot");
-            ZNet znet = s_root.AddComponent<ZNet>();
-            // Unity runs Start once, before the next Update; it runs here so the world is up on return.
-            znet.m_started = true;
-            znet.Start();
-            return znet;
+            return Open(true, dedicated, sessionID);
         }
 
         /// <summary>
@@ -40,13 +33,21 @@ namespace StandIn
         public static ZNet StartClient(long serverUid, long sessionID = 0L)
         {
             if (ZNet.instance != null) Shutdown();
-            Sync.IsSourceOfTruth = false;
-            ZNet.SetServer(false, false, sessionID);
+            ZNet znet = Open(false, false, sessionID);
+            znet.AddPeer(new ZNetPeer(new NetSocket("server"), true) { m_uid = serverUid, m_playerName = "Server" });
+            return znet;
+        }
+
+        /// <summary>ZNet wakes in the given role, and its Start runs.</summary>
+        private static ZNet Open(bool server, bool dedicated, long sessionID)
+        {
+            Sync.IsSourceOfTruth = server;
+            ZNet.SetServer(server, dedicated, sessionID);
             s_root = new GameObject("_NetworkRoot");
             ZNet znet = s_root.AddComponent<ZNet>();
+            // Unity runs Start once, before the next Update; it runs here so the world is up on return.
             znet.m_started = true;
             znet.Start();
-            znet.AddPeer(new ZNetPeer(new NetSocket("server"), true) { m_uid = serverUid, m_playerName = "Server" });
             return znet;
         }
 
