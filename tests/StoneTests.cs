@@ -149,6 +149,8 @@ namespace AwayFromHome.Tests
             GameWorld.Spawn("Boar", 42, 40);
             Frames.Advance(40, 0.5f);
             string held = GameWorld.Hover(stone);
+            Assert.StartsWith("Keeper Stone\n(10, 10)\n", held);
+            Assert.DoesNotContain("$afh_", held);
             Assert.Contains("The keeper is here: holding", held);
             Assert.Contains("Store: 1 item(s)", held);
             Assert.Contains("2 animal(s) outside the leash", held);

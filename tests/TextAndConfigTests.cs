@@ -13,20 +13,7 @@ namespace AwayFromHome.Tests
 {
     public class TextAndConfigTests
     {
-        // --- text: hover, hammer piece name, server replies ------------------------------------
-
-        [Fact]
-        public void HoverOnAHeldStoneReadsAsEnglish()
-        {
-            World.Start(admin: true);
-            GameObject stone = World.PlaceStone(10, 10);
-            Frames.Advance(15, 0.5f);
-            string hover = GameWorld.Hover(stone);
-            Assert.StartsWith("Keeper Stone\n(10, 10)\n", hover);
-            Assert.Contains("The keeper is here: holding", hover);
-            Assert.Contains("Store: <color=#d08080>empty</color>   Leash: circle r 12 m", hover);
-            Assert.DoesNotContain("$afh_", hover);
-        }
+        // --- text: hammer piece name, server replies ------------------------------------
 
         [Fact]
         public void TheHammersPieceIsNamedKeeperStone()
