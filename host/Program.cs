@@ -142,12 +142,13 @@ internal static class Program
                 if (w.Length > 3 && w[3] == "admin") ZNet.instance.m_adminList.Add(w[1]);
                 break;
             case "send":
-                int seen = StandIn.Net.Received(long.Parse(w[1])).Count;
-                StandIn.Net.SendFrom(long.Parse(w[1]), w[2], w.Skip(3).Select(Arg).ToArray());
+                string[] from = w[1].Split('/');   // uid, or uid/claimed sender
+                int seen = StandIn.Net.Received(long.Parse(from[0])).Count;
+                StandIn.Net.SendAs(long.Parse(from[0]), long.Parse(from[from.Length - 1]), w[2], w.Skip(3).Select(Arg).ToArray());
                 StandIn.Frames.Step();
-                foreach (ZRoutedRpc.RoutedRPCData got in StandIn.Net.Received(long.Parse(w[1])).Skip(seen))
+                foreach (ZRoutedRpc.RoutedRPCData got in StandIn.Net.Received(long.Parse(from[0])).Skip(seen))
                     if (got.m_methodHash == "AwayFromHome_SiteReply".GetStableHashCode())
-                        System.Console.WriteLine("reply to " + w[1] + ": " + (got.m_parameters.ReadBool() ? "OK" : "FAILED") + " - " + got.m_parameters.ReadString());
+                        System.Console.WriteLine("reply to " + from[0] + ": " + (got.m_parameters.ReadBool() ? "OK" : "FAILED") + " - " + got.m_parameters.ReadString());
                 break;
             case "sent":
                 ZDOID sentId = Find(w[2]).GetComponent<ZNetView>().GetZDO().m_uid;
@@ -161,13 +162,9 @@ internal static class Program
                 Find(w[1]).GetComponent<TerrainComp>().ApplyLevel(float.Parse(w[2]));
                 break;
             case "reload":
-                ZNetView unloaded = Find(w[1]).GetComponent<ZNetView>();
-                ZDO reloaded = unloaded.GetZDO();
-                ZNetScene.instance.RemoveInstance(reloaded, unloaded);
-                unloaded.ResetZDO();
-                UnityEngine.Object.Destroy(unloaded.gameObject);
+                // The zone system makes the object anew from its ZDO on the next frame.
+                ZNetScene.instance.RemoveInstance(Find(w[1]).GetComponent<ZNetView>().GetZDO());
                 StandIn.Frames.Step();
-                Objects[int.Parse(w[1].Substring(1)) - 1] = ZNetScene.instance.CreateObject(reloaded);
                 break;
             case "client":
                 if (w[1] == "on" || w[1] == "off") StandIn.Sync.IsSourceOfTruth = w[1] == "off";

@@ -44,7 +44,6 @@ namespace AwayFromHome
             { "afh_ui_unknown", "unknown" },
             { "afh_ui_remove", "Remove [{0}]" },
             { "afh_ui_removing", "Requested removal of the stone at {0}." },
-            { "afh_ui_rescan", "Rescan" },
             { "afh_ui_close", "Close" },
             { "afh_ui_refused", "Refused:" },
             { "afh_ui_leash_title", "Keeper Stone leash" },

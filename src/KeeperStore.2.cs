@@ -82,58 +82,6 @@ namespace AwayFromHome
             }
         }
 
-        private void Start()
-        {
-            // An active child is adopted unchanged and is not resized; only a missing or
-            // inactive child goes through Configure below.
-            try
-            {
-                _nview = GetComponent<ZNetView>();
-                // Without a valid network view there is no zdo to tie the store to, so no store is
-                // built.
-                if (_nview == null || !_nview.IsValid())
-                {
-                    return;
-                }
-
-                // A stone never gets a second store child.
-                Transform existing = transform.Find(ChildName);
-                if (existing != (UnityEngine.Object)null && existing.gameObject.activeSelf)
-                {
-                    _container = existing.GetComponent<Container>();
-                    return;
-                }
-
-                // Parented before adding the Container, and kept inactive until it is configured.
-                GameObject child = existing != (UnityEngine.Object)null ? existing.gameObject : new GameObject(ChildName);
-                // While the child is inactive, the Container's Awake is held back until
-                // SetActive(true). By then every field below is already in place.
-                child.SetActive(false);
-                child.transform.SetParent(transform, false);
-                // An inactive child copied from the prefab template already has a Container, which
-                // is reconfigured instead of being replaced.
-                Container c = child.GetComponent<Container>();
-                if (c == null) c = child.AddComponent<Container>();
-                // A store whose saved items sit beyond the configured width is kept
-                // wide enough that none of them is out of reach.
-                // The container's items are saved in the stone's zdo, which is what
-                // StoredItemCount reads.
-                byte[] blob = new ZPackage(_nview.GetZDO().GetString(ZDOVars.s_items, "")).GetArray();
-                Configure(c, _nview, EffectiveWidth(ConfiguredWidth, ReadExtent(blob)), ConfiguredHeight);
-                // Activated only after Configure, so that the Container's Awake sees the final
-                // root and size.
-                child.SetActive(true);
-                _container = c;
-            }
-            catch (Exception e)
-            {
-                // Non-fatal: the stone still keeps the site, it just has no slots.
-                Plugin.Log.LogError(
-                    $"AwayFromHome: building the Keeper Stone's store failed (non-fatal - the stone still "
-                    + $"keeps the site, it just has no slots). Reason: {e}");
-            }
-        }
-
         /// <summary>How many item rows a Keeper Stone's zdo holds, read from its saved items.</summary>
         /// Item count of a Keeper Stone's store, read straight from the ZDO blob.
         public static int StoredItemCount(ZDO stone)

@@ -193,6 +193,61 @@ namespace AwayFromHome
             return e.PositionsKnown ? Mathf.Max(c, e.MaxX + 1) : Mathf.Max(c, WidestBefore1019);
         }
 
+        private void Start()
+        {
+            try
+            {
+                _nview = GetComponent<ZNetView>();
+                if (_nview == null || !_nview.IsValid()) return; // ghost - no ZDO, nothing to store into
+
+                Transform existingTransform = transform.Find(ChildName);
+                Container child = existingTransform != null ? existingTransform.GetComponent<Container>() : null;
+                // An active child is adopted unchanged and is not resized; only a missing or
+                // inactive child goes through Configure below.
+                if (child != null && existingTransform.gameObject.activeSelf)
+                {
+                    _container = child; // already active: leave it as it is
+                    return;
+                }
+
+                GameObject host;
+                if (existingTransform == null)
+                {
+                    host = new GameObject(ChildName);
+                    host.SetActive(false); // configure before the Container wakes
+                    host.transform.SetParent(transform, false);
+                }
+                else
+                {
+                    host = existingTransform.gameObject;
+                    host.SetActive(false);
+                }
+
+                // An inactive child copied from the prefab template already has a Container, which
+                // is reconfigured instead of being replaced.
+                Container store = child != null ? child : host.AddComponent<Container>();
+                // A store whose saved items sit beyond the configured width is kept
+                // wide enough that none of them is out of reach.
+                int effectiveWidth = EffectiveWidth(ConfiguredWidth,
+                    ReadExtent(new ZPackage(_nview.GetZDO().GetString(ZDOVars.s_items, "")).GetArray()));
+                if (effectiveWidth > ConfiguredWidth)
+                {
+                    Plugin.Log.LogInfo("AwayFromHome: a Keeper Stone has items out to column " + effectiveWidth
+                        + " - kept " + effectiveWidth + " wide (StoreWidth is " + ConfiguredWidth + "), so nothing in its store is lost.");
+                }
+                Configure(store, _nview, effectiveWidth, ConfiguredHeight);
+                // Activated only after Configure, so that the Container's Awake sees the final
+                // root and size.
+                host.SetActive(true);
+
+                _container = store;
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogError("AwayFromHome: building the Keeper Stone's store failed (non-fatal - the stone still keeps the site, it just has no slots). Reason: " + e);
+            }
+        }
+
         /// <summary>
         /// The store's inventory, reloaded from the ZDO first when possible.
         /// </summary>

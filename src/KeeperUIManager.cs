@@ -106,7 +106,7 @@ namespace AwayFromHome
 
         /// <summary>
         /// A non-admin's key press does nothing at all: players have no menu of their own.
-        /// Escape closes both windows. The leash window also closes once its stone is gone.
+        /// The leash window closes once its stone is gone.
         /// </summary>
         private void Update()
         {
@@ -119,11 +119,6 @@ namespace AwayFromHome
                     _adminRect = OpenAt(Configuration.adminWindowX.Value, Configuration.adminWindowY.Value,
                         AdminWidth, AdminHeight, (Screen.height - AdminHeight) / 2f);
                 }
-            }
-            if (Input.GetKeyDown(KeyCode.Escape))
-            {
-                _adminOpen = false;
-                CloseLeashPanel();
             }
             // Admin rights lost while the window is open (a reconnect, say) close it.
             if (_adminOpen && !Configuration.IsAdmin) _adminOpen = false;
@@ -189,10 +184,7 @@ namespace AwayFromHome
                 SiteRegistry.RequestAdminRemove(remove.Id);
             }
             GUILayout.Label(_status);
-            GUILayout.BeginHorizontal();
-            if (GUILayout.Button(AFHText.L("$afh_ui_rescan"))) SiteRegistry.RequestImmediateRescan();
             if (GUILayout.Button(AFHText.L("$afh_ui_close"))) _adminOpen = false;
-            GUILayout.EndHorizontal();
             GUI.DragWindow();
         }
 

@@ -202,8 +202,6 @@ public static partial class SiteRegistry
     /// </summary>
     public static void RequestImmediateRescan()
     {
-        // If a pass is already running, this new Rescan exits at once, so the request is
-        // dropped rather than queued.
         if (ZNet.instance == null || Plugin.Instance == null) return;
 
         if (ZNet.instance.IsServer())
@@ -296,6 +294,51 @@ public static partial class SiteRegistry
         return true;
     }
 
+    private static void RPC_AdminRemove(long sender, ZDOID id)
+    {
+        if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
+        if (ForgedSender(sender)) return;
+        try
+        {
+            // Admin rights are checked before the stone is looked up, so a non-admin learns
+            // nothing about whether the stone exists.
+            if (!IsAuthorizedAdmin(sender))
+            {
+                Plugin.Log.LogWarning($"AwayFromHome: refused an admin site-removal from a non-admin sender ({sender}).");
+                Reply(sender, false, "You are not an admin on this server.");
+                return;
+            }
+
+            var stone = ZDOMan.instance?.GetZDO(id);
+            if (stone == null)
+            {
+                Reply(sender, false, "That Keeper Stone is already gone.");
+                return;
+            }
+
+            // A stone with any stored items is refused, so its contents are never destroyed with
+            // it.
+            var stored = KeeperStore.StoredItemCount(stone);
+            if (stored > 0)
+            {
+                Reply(sender, false, $"That Keeper Stone still holds {stored} item(s) - empty it first, or knock it down in the world so the contents drop.");
+                return;
+            }
+
+            // Claim ownership before destroying, so the removal is definitive.
+            stone.SetOwner(ZDOMan.GetSessionID());
+            ZDOMan.instance.DestroyZDO(stone);
+            Reply(sender, true, "Keeper Stone removed.");
+            // On the server this queues a forced scan directly rather than sending an RPC.
+            RequestImmediateRescan();
+        }
+        catch (Exception e)
+        {
+            Plugin.Log.LogError($"AwayFromHome: {nameof(RPC_AdminRemove)} failed (non-fatal). Reason: {e}");
+            Reply(sender, false, "Server error removing the stone.");
+        }
+    }
+
     /// <summary>
     /// Ask the server to change a Keeper Stone's leash - its shape, size and orientation.
     ///
@@ -308,6 +351,64 @@ public static partial class SiteRegistry
     {
         try { ZRoutedRpc.instance?.InvokeRoutedRPC(SetLeashRpc, id, shape, halfX, halfZ, yaw); }
         catch (Exception e) { Plugin.Log.LogError($"AwayFromHome: requesting a leash change failed (non-fatal). Reason: {e}"); }
+    }
+
+    private static void RPC_SetLeash(long sender, ZDOID id, int shape, float halfX, float halfZ, float yaw)
+    {
+        if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
+        if (ForgedSender(sender)) return;
+        try
+        {
+            var stone = ZDOMan.instance?.GetZDO(id);
+            if (stone == null)
+            {
+                Reply(sender, false, "That Keeper Stone is gone.");
+                return;
+            }
+
+            // Either admin rights or being the stone's creator is enough.
+            if (!IsAuthorizedAdmin(sender) && !IsSenderTheCreator(sender, stone))
+            {
+                Reply(sender, false, "That Keeper Stone is not yours.");
+                return;
+            }
+
+            // Clamp here, where the value arrives from the wire.
+            var maxLeash = Configuration.maxLeashMeters.Value;
+
+            // Any value other than Square or Rectangle becomes Circle; for example, 7 is treated
+            // as Circle.
+            var kind = (PenShape)shape;
+            if (kind != PenShape.Square && kind != PenShape.Rectangle)
+                kind = PenShape.Circle;
+
+            // Example with a limit of 30: 45 becomes 30 and -5 becomes 0.
+            var x = Mathf.Clamp(halfX, 0f, maxLeash);
+            // Only a Rectangle has a separate second semi-axis.
+            var z = kind == PenShape.Rectangle ? Mathf.Clamp(halfZ, 0f, maxLeash) : x;
+            // A Circle stores 0; other shapes are wrapped into [0, 180), so 200 becomes 20 and -30
+            // becomes 150.
+            var radians = kind == PenShape.Circle ? 0f : Mathf.Repeat(yaw, 180f);
+
+            // The server takes ownership of the stone before writing the four values.
+            stone.SetOwner(ZDOMan.GetSessionID());
+            stone.Set("afh_leash", x);
+            stone.Set("afh_leash_shape", (int)kind);
+            // Always written, so every reader sees the same shape.
+            stone.Set("afh_leash_z", z);
+            stone.Set("afh_leash_yaw", radians);
+
+            // Built from the clamped values, so the reply describes what was actually stored.
+            var outcome = new PenArea(kind, stone.GetPosition(), x, z, radians);
+            Reply(sender, true, outcome.IsNone
+                ? "Leash removed from that Keeper Stone."
+                : "Leash set to a " + outcome.Describe() + ".");
+        }
+        catch (Exception e)
+        {
+            Plugin.Log.LogError($"AwayFromHome: {nameof(RPC_SetLeash)} failed (non-fatal). Reason: {e}");
+            Reply(sender, false, "Server error setting the leash.");
+        }
     }
 
     // ----- reply (server -> client) ---------------------------------------------------------------

@@ -11,7 +11,8 @@ namespace AwayFromHome.Tests
         private static void Start(bool admin)
         {
             World.Start(admin);
-            Keys.Press(KeyCode.Escape);
+            Gui.Click("Close");
+            Gui.Click("Close");
             Frames.Step();
         }
 
@@ -158,14 +159,14 @@ namespace AwayFromHome.Tests
         }
 
         [Fact]
-        public void PlayerInputIsHeldWhileAPanelIsOpenAndFreedOnEscape()
+        public void PlayerInputIsHeldWhileAPanelIsOpenAndFreedOnClose()
         {
             Start(admin: false);
             PlayerController controller = GameWorld.LocalPlayer.GetComponent<PlayerController>();
             GameWorld.Interact(World.PlaceStone(2, 2), alt: true);
             Frames.Step();
             Assert.False(controller.m_inputTaken);
-            Keys.Press(KeyCode.Escape);
+            Gui.Click("Close");
             Frames.Step();
             Frames.Step();
             Assert.True(controller.m_inputTaken);

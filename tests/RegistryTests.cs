@@ -170,6 +170,9 @@ namespace AwayFromHome.Tests
             ZNet.instance.m_adminList.Add("99");
             Net.SendFrom(88, "AwayFromHome_AdminRemoveSite", empty.m_uid);
             Assert.Equal("FAILED - You are not an admin on this server.", Assert.Single(Replies(88)));
+            Net.SendAs(88, 99, "AwayFromHome_AdminRemoveSite", empty.m_uid);   // Carl claims to be Dana
+            Assert.Equal(1, LogCount("dropped a request that claimed sender 99 but came in on peer 88."));
+            Assert.Empty(Replies(99));
             Net.SendFrom(99, "AwayFromHome_AdminRemoveSite", Zdo(full).m_uid);
             Assert.StartsWith("FAILED - That Keeper Stone still holds 1 item(s)", Assert.Single(Replies(99)));
             Assert.True(Zdo(full).IsValid());

@@ -46,12 +46,13 @@ namespace AwayFromHome.Tests
 
                 // The stone is built again from its ZDO, as when its zone loads: the items in column 5 stay reachable.
                 ZDO zdo = stone.GetComponent<ZNetView>().GetZDO();
+                int from = Log.Lines.Count;
                 ZNetScene.instance.RemoveInstance(zdo);
                 Frames.Step();
-                GameObject again = ZNetScene.instance.CreateObject(zdo);
                 Frames.Step();
-                inv = Store(again);
+                inv = Store(ZNetScene.instance.FindInstance(zdo).gameObject);
                 Assert.Equal((6, 2), (inv.GetWidth(), inv.GetHeight()));
+                Assert.True(World.Logged(from, "items out to column 6 - kept 6 wide (StoreWidth is 4)"));
                 Assert.Equal(5, Count(inv, "CopperOre"));
             }
             finally

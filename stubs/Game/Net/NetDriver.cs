@@ -94,18 +94,19 @@ namespace StandIn
             if (character != null) ZDOMan.instance.HandleDestroyedZDO(character.m_uid);
         }
 
-        /// <summary>The peer sends a routed call (to everybody, or to <paramref name="target"/>) over its connection.</summary>
+        /// <summary>The peer sends a routed call to everybody over its connection.</summary>
         public static void SendFrom(long uid, string method, params object[] parameters)
-            => SendFromTo(uid, ZRoutedRpc.Everybody, method, parameters);
+            => SendAs(uid, uid, method, parameters);
 
-        public static void SendFromTo(long uid, long target, string method, params object[] parameters)
+        /// <summary>The same, with the call claiming <paramref name="sender"/> as its sender.</summary>
+        public static void SendAs(long uid, long sender, string method, params object[] parameters)
         {
             ZNetPeer peer = ZNet.instance.GetPeer(uid);
             var data = new ZRoutedRpc.RoutedRPCData
             {
                 m_msgID = uid + 1,
-                m_senderPeerID = uid,
-                m_targetPeerID = target,
+                m_senderPeerID = sender,
+                m_targetPeerID = ZRoutedRpc.Everybody,
                 m_targetZDO = ZDOID.None,
                 m_methodHash = method.GetStableHashCode()
             };
