@@ -20,5 +20,16 @@ namespace AwayFromHome.Tests
             Assert.StartsWith("Idle", World.Run("afh_status"));
             Assert.False(ZoneSystem.instance.IsZoneLoaded(zone));
         }
+
+        [Fact]
+        public void ALevelledSiteSettlesOnceItsGroundIsRebuilt()
+        {
+            World.Start(admin: true);
+            GameWorld.Ground(500, 500);
+            GameWorld.Spawn("_TerrainCompiler", 505, 505).GetComponent<TerrainComp>().ApplyLevel(2f);
+            World.OthersStone(500, 500, 8080, "Gerd");
+            Frames.Advance(40, 0.5f);
+            Assert.StartsWith("Holding (500, 500) (owner: Gerd): Holding.", World.Run("afh_status"));
+        }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's rendering types (not the real engine): plain holders of state, nothing is drawn.
 // Textures keep pixels, materials keep their property values, renderers their materials and property blocks.
-// AssetBundle keeps the bundle's bytes undecoded; every asset asked of it is a blank placeholder of that name.
+// AssetBundle reads the names the placeholder bundle lists; each of those assets is a blank placeholder of that name.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -326,30 +326,26 @@ namespace UnityEngine
 
     public partial class AssetBundle : Object
     {
-        private byte[] m_bytes;
+        private HashSet<string> m_names;
         private readonly Dictionary<string, Object> m_loaded = new Dictionary<string, Object>();
 
-        /// <summary>Reads the bytes as they are (no decoding); null for an empty or missing stream.</summary>
+        /// <summary>The placeholder bundle lists its asset names, one a line; null for an empty or missing stream.</summary>
         public static AssetBundle LoadFromStream(Stream stream)
         {
             if (stream == null) return null;
-            var ms = new MemoryStream();
-            stream.CopyTo(ms);
-            return ms.Length == 0 ? null : new AssetBundle { m_bytes = ms.ToArray(), name = "bundle" };
+            string[] names = new StreamReader(stream).ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            return names.Length == 0 ? null : new AssetBundle { m_names = new HashSet<string>(names), name = "bundle" };
         }
 
-        public long Length => m_bytes?.LongLength ?? 0;
-
-        /// <summary>Each asset is a blank placeholder carrying the asked name (the same one for repeated asks).</summary>
+        /// <summary>Each asset the bundle holds is a blank placeholder carrying its name (the same one for repeated asks); null for any other name.</summary>
         public T LoadAsset<T>(string name) where T : Object
         {
+            if (!m_names.Contains(name)) return null;
             if (m_loaded.TryGetValue(typeof(T).Name + "/" + name, out Object o) && o is T hit) return hit;
             T asset = (T)Placeholder(typeof(T));
             if (asset != null) { asset.name = name; m_loaded[typeof(T).Name + "/" + name] = asset; }
             return asset;
         }
-        public Object LoadAsset(string name, Type type) => (Object)typeof(AssetBundle).GetMethod(nameof(LoadAsset), new[] { typeof(string) })
-            .MakeGenericMethod(type).Invoke(this, new object[] { name });
 
         private static Object Placeholder(Type t)
         {
@@ -357,13 +353,6 @@ namespace UnityEngine
             if (t == typeof(Material)) return new Material(Shader.Find("Standard"));
             if (t == typeof(GameObject)) return new GameObject();
             return (Object)Activator.CreateInstance(t, true);
-        }
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects) foreach (Object o in m_loaded.Values) Frames.DestroyNow(o);
-            m_loaded.Clear();
-            m_destroyed = true;
         }
     }
 

@@ -57,6 +57,12 @@ public partial class Heightmap : MonoBehaviour
 
     public void QueueRebuild() => m_queuedRebuild = true;
 
+    /// <summary>A queued rebuild is carried out on the heightmap's next frame, as the engine does.</summary>
+    private void Update()
+    {
+        if (m_queuedRebuild) Regenerate();
+    }
+
     /// <summary>Rebuilds the ground: base height plus the zone compiler's level edit.</summary>
     public void Regenerate()
     {
@@ -65,7 +71,7 @@ public partial class Heightmap : MonoBehaviour
         m_queuedRebuild = false;
     }
 
-    /// <summary>Ground height as last built (a queued edit shows only after Regenerate).</summary>
+    /// <summary>Ground height as last built (a queued edit shows after the next frame's rebuild).</summary>
     public float GetHeight(Vector3 point) => m_height;
 }
 
