@@ -88,10 +88,11 @@ namespace AwayFromHome.Tests
             // The ring draws the edited pen before anything is applied.
             GameObject outline = GameObject.Find("AFH_LeashOutline");
             Assert.NotNull(outline);
-            Vector3 expected = new PenArea(PenShape.Rectangle, stone.transform.position, 6f, 4f, 30f).PerimeterPoint(0f);
+            // The outline starts at the pen's corner (-6, 4), turned 30° about the stone at (2, 2):
+            // x = 2 - 6 cos 30° + 4 sin 30° = -1.196, z = 2 + 6 sin 30° + 4 cos 30° = 8.464.
             Vector3 drawn = outline.transform.GetChild(0).position;
-            Assert.Equal(expected.x, drawn.x, 2);
-            Assert.Equal(expected.z, drawn.z, 2);
+            Assert.Equal(-1.196f, drawn.x, 2);
+            Assert.Equal(8.464f, drawn.z, 2);
             Assert.Equal(0f, zdo.GetFloat("afh_leash_z", 0f));
             Gui.Click("Apply");
             Frames.Step();

@@ -213,7 +213,7 @@ namespace AwayFromHome.Tests
             Frames.Advance(Configuration.claimIntervalSeconds.Value + 1f, 0.25f);
 
             Vector3 stone = new Vector3(500, 0, 500);
-            Assert.InRange(Vector3.Distance(stray.transform.position, stone), 0f, LivestockPin.LeashFor(null));
+            Assert.InRange(Vector3.Distance(stray.transform.position, stone), 0f, 12f);   // the default 12 m leash
             Assert.Equal(new Vector3(505, 0, 503), inside.transform.position);
         }
 

@@ -67,7 +67,9 @@ namespace AwayFromHome.Tests
                 Assert.Equal("10 x 4.5 m", new PenArea(PenShape.Rectangle, Vector3.zero, 5f, 2.25f, 0f).DescribeLocal());
             }
             finally { CultureInfo.CurrentCulture = culture; }
-            Assert.Equal("Keeper Stone removed.", AFHText.FromWire("Keeper Stone removed."));
+            // A server reply that carries a token reads as the reader's text.
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZDOMan.GetSessionID(), "AwayFromHome_SiteReply", false, "$afh_msg_notyours");
+            Assert.Equal("This Keeper Stone is not yours.", SiteRegistry.LastReply);
         }
 
         [Fact]
