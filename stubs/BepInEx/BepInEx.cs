@@ -26,34 +26,11 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public partial class BepInDependency : Attribute
     {
-        [Flags]
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID)
-        {
-            MinimumVersion = System.Version.TryParse(MinimumDependencyVersion, out System.Version v) ? v : new System.Version(0, 0);
-        }
-        public string DependencyGUID { get; protected set; }
-        public DependencyFlags Flags { get; protected set; }
-        public System.Version MinimumVersion { get; protected set; } = new System.Version(0, 0);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public partial class BepInProcess : Attribute
     {
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-        public string ProcessName { get; protected set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public partial class BepInIncompatibility : Attribute
-    {
-        public BepInIncompatibility(string IncompatibilityGUID) { this.IncompatibilityGUID = IncompatibilityGUID; }
-        public string IncompatibilityGUID { get; protected set; }
     }
 
     public partial class PluginInfo
@@ -71,8 +48,6 @@ namespace BepInEx
         public static string GameRootPath => Directory.GetCurrentDirectory();
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string BepInExConfigPath => Path.Combine(BepInExRootPath, "config", "BepInEx.cfg");
     }
 
     public abstract partial class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -110,14 +85,5 @@ namespace BepInEx.Bootstrap
     {
         /// <summary>Every plug-in "loaded" so far, keyed by GUID (filled by BaseUnityPlugin and StandIn.Plugins).</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static List<BaseUnityPlugin> Plugins
-        {
-            get
-            {
-                var list = new List<BaseUnityPlugin>();
-                foreach (PluginInfo info in PluginInfos.Values) if (info.Instance != null) list.Add(info.Instance);
-                return list;
-            }
-        }
     }
 }

@@ -10,7 +10,6 @@ namespace BepInEx.Logging
 
     public interface ILogSource : IDisposable
     {
-        string SourceName { get; }
     }
 
     public partial class ManualLogSource : ILogSource
@@ -19,10 +18,8 @@ namespace BepInEx.Logging
         public string SourceName { get; }
 
         public void Log(LogLevel level, object data) => StandIn.Log.Write(level.ToString(), SourceName, data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
         public void Dispose() => BepInEx.Logging.Logger.Sources.Remove(this);

@@ -1,6 +1,6 @@
 // Stand-in for the game's Localization (not the real game): one word table for the selected language.
-// Localize swaps each $word for its entry (unknown words stay as written) and fills $1, $2 ... with the
-// given words. SetupLanguage starts the table afresh with the game's own words (key names), as a
+// Localize swaps each $word for its entry (unknown words stay as written).
+// SetupLanguage starts the table afresh with the game's own words (key names), as a
 // language switch does, so words added by plug-ins are gone until they add them again.
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -27,8 +27,6 @@ public partial class Localization
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
     private string m_language = "English";
 
-    public string GetSelectedLanguage() => m_language;
-
     public bool SetupLanguage(string language)
     {
         m_language = language;
@@ -47,14 +45,5 @@ public partial class Localization
     {
         if (string.IsNullOrEmpty(text)) return text;
         return Word.Replace(text, m => m_translations.TryGetValue(m.Groups[1].Value, out string s) ? s : m.Value);
-    }
-
-    public string Localize(string text, params string[] words)
-    {
-        string result = Localize(text);
-        // Highest first, so $1 does not eat the start of $10.
-        for (int i = words.Length - 1; i >= 0; i--)
-            result = result.Replace("$" + (i + 1), Localize(words[i]));
-        return result;
     }
 }

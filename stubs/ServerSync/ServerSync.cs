@@ -22,12 +22,6 @@ namespace ServerSync
         public readonly ConfigEntry<T> SourceConfig;
         public SyncedConfigEntry(ConfigEntry<T> sourceConfig) { SourceConfig = sourceConfig; ServerValue = sourceConfig.Value; }
         public override ConfigEntryBase BaseConfig => SourceConfig;
-        public T Value { get => SourceConfig.Value; set => SourceConfig.Value = value; }
-        public void AssignLocalValue(T value)
-        {
-            if (LocalBaseValue == null) Value = value;
-            else LocalBaseValue = value;
-        }
     }
 
     public abstract partial class CustomSyncedValueBase
@@ -35,7 +29,6 @@ namespace ServerSync
         public readonly string Identifier;
         public readonly Type Type;
         public int Priority;
-        public object LocalBaseValue;
         private object _boxedValue;
         public event Action ValueChanged;
 
@@ -66,23 +59,16 @@ namespace ServerSync
             Value = value;
         }
         public T Value { get => (T)BoxedValue; set => BoxedValue = value; }
-        public void AssignLocalValue(T value)
-        {
-            if (LocalBaseValue == null) Value = value;
-            else LocalBaseValue = value;
-        }
     }
 
     public partial class ConfigSync
     {
-        public static bool ProcessingServerUpdate = false;
         internal static readonly List<ConfigSync> configSyncs = new List<ConfigSync>();
 
         public readonly string Name;
         public string DisplayName;
         public string CurrentVersion;
         public string MinimumRequiredVersion;
-        public bool ModRequired = false;
 
         private readonly List<OwnConfigEntryBase> _allConfigs = new List<OwnConfigEntryBase>();
         private readonly List<CustomSyncedValueBase> _allCustomValues = new List<CustomSyncedValueBase>();
@@ -96,11 +82,7 @@ namespace ServerSync
             configSyncs.Add(this);
         }
 
-        public IEnumerable<OwnConfigEntryBase> AllConfigs => _allConfigs;
-        public IEnumerable<CustomSyncedValueBase> AllCustomValues => _allCustomValues;
-
         public bool IsSourceOfTruth => StandIn.Sync.IsSourceOfTruth;
-        public bool InitialSyncDone => true;
         public bool IsAdmin => StandIn.Sync.IsAdmin;
         /// <summary>Locked while the server's value of the locking entry says so (no locking entry: unlocked).</summary>
         public bool IsLocked

@@ -43,8 +43,6 @@ namespace StandIn
         private static readonly List<(Object obj, float at)> s_pendingDestroy = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
 
-        public static int FrameCount => Time.frameCount;
-
         /// <summary>One frame: time advances by dt, then Start, Update, coroutines, Invoke, LateUpdate, OnGUI, end of frame.</summary>
         public static void Step(float dt = 0.02f)
         {
@@ -85,23 +83,6 @@ namespace StandIn
         {
             foreach (GameObject go in LiveObjects.ToList())
                 if (!go.m_dontDestroyOnLoad && go.transform.parent == null) DestroyNow(go);
-        }
-
-        /// <summary>Destroys every object and clears clocks, keys, GUI and queued work.</summary>
-        public static void Reset()
-        {
-            foreach (GameObject go in LiveObjects.ToList()) DestroyNow(go);
-            LiveObjects.Clear();
-            s_behaviours.Clear();
-            s_routines.Clear();
-            s_scheduled.Clear();
-            s_pendingDestroy.Clear();
-            Time.time = 0f;
-            Time.realtimeSinceStartup = 0f;
-            Time.frameCount = 0;
-            Input.s_down.Clear();
-            Keys.s_pending.Clear();
-            Gui.Reset();
         }
 
         private static void ForEachRunning(string method)
@@ -388,12 +369,6 @@ namespace StandIn
         internal static void Schedule(MonoBehaviour owner, string method, float time, float repeat)
             => s_scheduled.Add(new Scheduled { Owner = owner, Method = method, Due = Time.time + Math.Max(time, 0f), Repeat = repeat });
 
-        internal static void Cancel(MonoBehaviour owner, string method)
-            => s_scheduled.RemoveAll(s => s.Owner == owner && (method == null || s.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-            => s_scheduled.Any(s => s.Owner == owner && (method == null || s.Method == method));
-
         private static void RunScheduled()
         {
             foreach (Scheduled s in s_scheduled.OrderBy(x => x.Due).ToList())
@@ -494,10 +469,8 @@ namespace StandIn
         private static Vector2? s_dragged;
         private static string s_lastLabel;
         internal static string NextControlName;
-        internal static string FocusedControl = "";
-        internal static int FocusedWindow = -1;
 
-        /// <summary>The next OnGUI's button (GUI/GUILayout) with this text returns true once.</summary>
+        /// <summary>The next OnGUI's button (GUILayout) with this text returns true once.</summary>
         public static void Click(string text) => s_clicks.Add(text);
 
         /// <summary>
@@ -510,16 +483,6 @@ namespace StandIn
         public static void Drag(string window, float x, float y) => s_drags[window] = new Vector2(x, y);
 
         public static string Dump() => Items.Count == 0 ? "(nothing drawn)" : string.Join(Environment.NewLine, Items);
-
-        internal static void Reset()
-        {
-            Items = new List<GuiItem>();
-            s_drawing = new List<GuiItem>();
-            s_clicks.Clear();
-            s_typed.Clear();
-            s_drags.Clear();
-            s_window = -1;
-        }
 
         internal static void Frame(Action onGui)
         {
@@ -547,7 +510,6 @@ namespace StandIn
             return item;
         }
 
-        internal static void Record(string kind, string text, Rect rect) => Add(kind, text, rect);
         internal static void Label(string text, Rect rect) => Add("label", text, rect);
 
         internal static Rect Window(int id, Rect rect, GUI.WindowFunction func, string title)
@@ -598,13 +560,6 @@ namespace StandIn
             }
             Add("field", name ?? label, rect, text ?? "");
             return text;
-        }
-
-        internal static bool Toggle(bool value, string text, Rect rect)
-        {
-            if (s_clicks.Remove(text ?? "")) { value = !value; GUI.changed = true; }
-            Add("toggle", text, rect, value ? "on" : "off");
-            return value;
         }
 
         /// <summary>Typing a number for the label drawn before a slider sets it (clamped).</summary>

@@ -11,17 +11,8 @@ namespace UnityEngine
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
         DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
-    public enum Space { World, Self }
-
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class DisallowMultipleComponentAttribute : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed partial class RequireComponent : Attribute
-    {
-        public Type m_Type0;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-    }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed partial class SerializeField : Attribute { }
@@ -39,13 +30,11 @@ namespace UnityEngine
 
         public virtual string name { get => m_name; set => m_name = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_id;
         public override string ToString() => IsNull(this) ? "null" : name + " (" + GetType().FullName + ")";
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
         public override int GetHashCode() => m_id;
 
         internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
-        public static implicit operator bool(Object o) => !IsNull(o);
         public static bool operator ==(Object x, Object y)
         {
             bool xNull = IsNull(x), yNull = IsNull(y);
@@ -55,25 +44,16 @@ namespace UnityEngine
 
         /// <summary>Inside a frame the object goes at the end of it (as in Unity); outside a frame at once.</summary>
         public static void Destroy(Object obj) => Frames.Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t) => Frames.Destroy(obj, t);
         public static void DestroyImmediate(Object obj) => Frames.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Frames.DestroyNow(obj);
         /// <summary>There are no scene loads here; the flag is only kept.</summary>
         public static void DontDestroyOnLoad(Object target) { if (!IsNull(target)) target.m_dontDestroyOnLoad = true; }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Frames.Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Frames.Clone(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
             => (T)Frames.Clone(original, parent, instantiateInWorldSpace, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)Frames.Clone(original, null, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)Frames.Clone(original, parent, true, position, rotation);
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object
-            => Frames.LiveObjects.Where(g => g.activeInHierarchy).SelectMany(g => g.m_components).OfType<T>()
-                .Concat(Frames.LiveObjects.Where(g => g.activeInHierarchy).OfType<T>()).ToArray();
 
         /// <summary>Copy used by Instantiate for non-GameObject assets (materials, textures, meshes).</summary>
         internal virtual Object CloneAsset()
@@ -98,16 +78,10 @@ namespace UnityEngine
             m_components.Add(transform);
             Frames.LiveObjects.Add(this);
         }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
 
         public Transform transform { get; internal set; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.m_parent == null || transform.m_parent.gameObject.activeInHierarchy);
 
@@ -131,12 +105,9 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault(c => !IsNull(c as Object));
-        public Component GetComponent(Type type) => m_components.FirstOrDefault(c => type.IsInstanceOfType(c) && !IsNull(c));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => m_components.OfType<T>().Where(c => !IsNull(c as Object)).ToArray();
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>(false).FirstOrDefault();
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
@@ -168,16 +139,9 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject?.name; set { if (m_gameObject != null) m_gameObject.name = value; } }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
-        public bool CompareTag(string t) => m_gameObject.tag == t;
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
     }
 
@@ -193,14 +157,11 @@ namespace UnityEngine
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public Transform root => m_parent == null ? this : m_parent.root;
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
         public Transform Find(string n) => m_children.FirstOrDefault(c => c.name == n);
-        public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position;
@@ -227,13 +188,9 @@ namespace UnityEngine
             get => m_parent == null ? localRotation : m_parent.rotation * localRotation;
             set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
-        public void SetPositionAndRotation(Vector3 pos, Quaternion rot) { position = pos; rotation = rot; }
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
         {
@@ -242,12 +199,8 @@ namespace UnityEngine
             return new Vector3(s.x != 0f ? local.x / s.x : 0f, s.y != 0f ? local.y / s.y : 0f, s.z != 0f ? local.z / s.z : 0f);
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public void LookAt(Transform target) => LookAt(target.position);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp) => rotation = Quaternion.LookRotation(worldPosition - position, worldUp);
-        public void Rotate(float x, float y, float z) => localRotation = localRotation * Quaternion.Euler(x, y, z);
-        public void Translate(Vector3 d) => position += rotation * d;
     }
 
     public partial class Behaviour : Component
@@ -269,21 +222,10 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         internal bool m_awoken, m_started;
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Frames.StartCoroutine(this, routine);
-        public Coroutine StartCoroutine(string methodName) => Frames.StartCoroutine(this, (IEnumerator)Frames.Call(this, methodName));
         public void StopCoroutine(Coroutine routine) => Frames.StopCoroutine(this, routine, null);
-        public void StopCoroutine(IEnumerator routine) => Frames.StopCoroutine(this, null, routine);
-        public void StopAllCoroutines() => Frames.StopCoroutine(this, null, null);
 
-        public void Invoke(string methodName, float time) => Frames.Schedule(this, methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => Frames.Schedule(this, methodName, time, repeatRate);
-        public void CancelInvoke() => Frames.Cancel(this, null);
-        public void CancelInvoke(string methodName) => Frames.Cancel(this, methodName);
-        public bool IsInvoking() => Frames.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => Frames.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

@@ -33,7 +33,6 @@ namespace UnityEngine
         public TextureFormat format { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             this.width = width;
@@ -43,26 +42,9 @@ namespace UnityEngine
             name = "";
         }
 
-        private static Texture2D s_white;
-        public static Texture2D whiteTexture
-        {
-            get
-            {
-                if (s_white == null)
-                {
-                    s_white = new Texture2D(4, 4) { name = "UnityWhite" };
-                    s_white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray());
-                }
-                return s_white;
-            }
-        }
-
         public Color[] GetPixels() => (Color[])m_pixels.Clone();
         public void SetPixels(Color[] colors) => Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length));
-        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = c; }
-        public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         /// <summary>Copies from RenderTexture.active (whose pixels nothing ever draws into).</summary>
@@ -94,7 +76,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
             => new RenderTexture(width, height, depthBuffer);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
         public static void ReleaseTemporary(RenderTexture temp) { if (!IsNull(temp)) temp.m_destroyed = true; }
         internal Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? m_pixels[y * width + x] : Color.clear;
         /// <summary>Fills with a colour, which is all a camera "render" does here.</summary>
@@ -108,23 +89,14 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
             => new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture != null ? texture.name : "" };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
     }
 
     public sealed partial class Mesh : Object
     {
         public Mesh() { name = ""; }
         public Vector3[] vertices { get; set; } = new Vector3[0];
-        public int[] triangles { get; set; } = new int[0];
         public int vertexCount => vertices.Length;
         public Bounds bounds { get; set; }
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0) { bounds = default; return; }
-            var b = new Bounds(vertices[0], Vector3.zero);
-            foreach (Vector3 v in vertices) b.Encapsulate(v);
-            bounds = b;
-        }
     }
 
     /// <summary>
@@ -162,7 +134,6 @@ namespace UnityEngine
         public int GetPropertyCount() => m_properties.Count;
         public string GetPropertyName(int index) => m_properties[index].Key;
         public ShaderPropertyType GetPropertyType(int index) => m_properties[index].Value;
-        public int FindPropertyIndex(string propertyName) => m_properties.FindIndex(p => p.Key == propertyName);
     }
 
     /// <summary>
@@ -185,33 +156,22 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = -1;
-        public string[] shaderKeywords { get => m_keywords.ToArray(); set => m_keywords = new HashSet<string>(value ?? new string[0]); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(string name) => shader != null && shader.HasProperty(name);
         public bool HasProperty(int nameID) => HasProperty(Shader.IdToName(nameID));
         private T Get<T>(string key, T fallback) => key != null && m_values.TryGetValue(key, out object v) && v is T t ? t : fallback;
 
         public Texture GetTexture(string name) => Get<Texture>(name, null);
-        public Texture GetTexture(int nameID) => GetTexture(Shader.IdToName(nameID));
         public void SetTexture(string name, Texture value) => m_values[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
         public Color GetColor(string name) => Get<Color>(name, Get(name, Vector4.zero));
-        public Color GetColor(int nameID) => GetColor(Shader.IdToName(nameID));
         public void SetColor(string name, Color value) => m_values[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
         public float GetFloat(string name) => Get(name, 0f);
-        public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
         public void SetFloat(string name, float value) => m_values[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
         public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
         public void SetTextureScale(string name, Vector2 value) => m_values[name + "_ST.scale"] = value;
         public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
         public void SetTextureOffset(string name, Vector2 value) => m_values[name + "_ST.offset"] = value;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
 
         internal override Object CloneAsset() => new Material(this);
     }
@@ -219,28 +179,17 @@ namespace UnityEngine
     public sealed partial class MaterialPropertyBlock
     {
         internal Dictionary<string, object> m_values = new Dictionary<string, object>();
-        public bool isEmpty => m_values.Count == 0;
-        public void Clear() => m_values.Clear();
         public void SetColor(string name, Color value) => m_values[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
         public Color GetColor(string name) => name != null && m_values.TryGetValue(name, out object v) && v is Color c ? c : default;
-        public Color GetColor(int nameID) => GetColor(Shader.IdToName(nameID));
-        public void SetFloat(string name, float value) => m_values[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
-        public float GetFloat(string name) => name != null && m_values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
-        public void SetTexture(string name, Texture value) => m_values[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
     }
 
     public partial class Renderer : Component
     {
         private Material[] m_materials = new Material[0];
         private readonly MaterialPropertyBlock m_block = new MaterialPropertyBlock();
-        public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         public Material sharedMaterial
         {
@@ -249,23 +198,8 @@ namespace UnityEngine
         }
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])(value ?? new Material[0]).Clone(); }
 
-        /// <summary>As in Unity, the first read gives this renderer its own copy of the shared material.</summary>
-        public Material material
-        {
-            get
-            {
-                Material m = sharedMaterial;
-                if (m == null || m.name.EndsWith(" (Instance)")) return m;
-                sharedMaterial = m = new Material(m) { name = m.name + " (Instance)" };
-                return m;
-            }
-            set => sharedMaterial = value;
-        }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
-
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.m_values = new Dictionary<string, object>(m_block.m_values);
         public void SetPropertyBlock(MaterialPropertyBlock properties) => m_block.m_values = new Dictionary<string, object>(properties?.m_values ?? new Dictionary<string, object>());
-        public bool HasPropertyBlock() => !m_block.isEmpty;
     }
 
     public partial class MeshRenderer : Renderer { }
@@ -273,40 +207,19 @@ namespace UnityEngine
     public partial class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
-    }
-
-    public partial class LineRenderer : Renderer
-    {
-        private Vector3[] m_positions = new Vector3[0];
-        public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, value); }
-        public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
-        public Vector3 GetPosition(int index) => m_positions[index];
-        public void SetPositions(Vector3[] positions) => m_positions = (Vector3[])positions.Clone();
     }
 
     public partial class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
         public int cullingMask { get; set; } = -1;
     }
 
     public partial class Camera : Behaviour
     {
-        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.tag == "MainCamera");
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float fieldOfView { get; set; } = 60f;
         public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; }

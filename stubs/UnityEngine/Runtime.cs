@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's runtime services (not the real engine): Time, Input, KeyCode, Debug, Application,
+// Stand-in for UnityEngine's runtime services (not the real engine): Time, Input, KeyCode, Debug,
 // coroutine yield types, Physics (raycasts against BoxColliders), Rigidbody, SystemInfo, SceneManager.
 using System;
 using System.Collections.Generic;
@@ -13,26 +13,14 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float realtimeSinceStartup { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
 
     public static partial class Input
     {
         internal static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKey(KeyCode key) => s_down.Contains(key) || s_held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => false;
-        public static bool GetMouseButtonDown(int button) => s_down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool anyKeyDown => s_down.Count > 0;
-        public static bool anyKey => s_down.Count > 0 || s_held.Count > 0;
-        public static Vector3 mousePosition { get; set; }
     }
 
     public enum KeyCode
@@ -56,21 +44,8 @@ namespace UnityEngine
     public static partial class Debug
     {
         public static void Log(object message) => StandIn.Log.Write("Info", "Unity Log", message);
-        public static void LogWarning(object message) => StandIn.Log.Write("Warning", "Unity Log", message);
         public static void LogError(object message) => StandIn.Log.Write("Error", "Unity Log", message);
         public static void LogException(Exception exception) => StandIn.Log.Write("Error", "Unity Log", exception);
-    }
-
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
-
-    public static partial class Application
-    {
-        public static bool isBatchMode => true;
-        public static bool isPlaying => true;
-        public static string version => "stand-in";
-        public static string productName => "stand-in";
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string persistentDataPath => System.IO.Directory.GetCurrentDirectory();
     }
 
     public static partial class Screen
@@ -91,14 +66,6 @@ namespace UnityEngine
 
     public sealed partial class WaitForEndOfFrame : YieldInstruction { }
 
-    /// <summary>Counts realtimeSinceStartup, which Frames advances together with Time.time.</summary>
-    public partial class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float m_until;
-        public WaitForSecondsRealtime(float time) { m_until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < m_until;
-    }
-
     public abstract partial class CustomYieldInstruction : System.Collections.IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -111,23 +78,6 @@ namespace UnityEngine
     {
         private int m_Mask;
         public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int mask) => new LayerMask { m_Mask = mask };
-        private static readonly List<string> s_names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-        /// <summary>Layer names: Unity's built-in ones; others are handed out in order of first use.</summary>
-        public static int NameToLayer(string name)
-        {
-            int i = s_names.IndexOf(name);
-            if (i < 0 && !string.IsNullOrEmpty(name) && s_names.Count < 32) { s_names.Add(name); i = s_names.Count - 1; }
-            return i;
-        }
-        public static string LayerToName(int layer) => layer >= 0 && layer < s_names.Count ? s_names[layer] : "";
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) mask |= 1 << l; }
-            return mask;
-        }
     }
 
     public partial struct RaycastHit
@@ -136,7 +86,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public partial class Collider : Component
@@ -144,7 +93,6 @@ namespace UnityEngine
         internal bool m_enabled = true;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         /// <summary>Ray test in the collider's own space; false when this shape does not take rays.</summary>
         internal virtual bool Intersect(Vector3 origin, Vector3 dir, out float distance, out Vector3 normal)
         {
@@ -196,11 +144,7 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
@@ -209,7 +153,6 @@ namespace UnityEngine
     public static partial class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -234,29 +177,20 @@ namespace UnityEngine
             }
             return found;
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-            => Raycast(origin, direction, out _, maxDistance, layerMask);
     }
 
     public static partial class SystemInfo
     {
         /// <summary>No graphics device here, as on a dedicated server.</summary>
         public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
-        public static string deviceName => Environment.MachineName;
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public partial struct Scene
-    {
-        public string name { get; internal set; }
-        public bool isLoaded => true;
-    }
-
+    // Only the namespace is needed (src/KeeperManager.cs has `using UnityEngine.SceneManagement;`), and an
+    // assembly has a namespace only through a type in it.
     public static partial class SceneManager
     {
-        public static Scene GetActiveScene() => new Scene { name = "main" };
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in driver for the game's networking (not the real game): starts and stops a server session the
 // way the game does (ZNet wakes and creates ZDOMan and ZRoutedRpc, then ZNet.Start runs so patches on it
-// fire), adds simulated remote peers and lets them send routed calls, and reads or sets world time.
+// fire), adds simulated remote peers and lets them send routed calls.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -85,15 +85,6 @@ namespace StandIn
             return peer;
         }
 
-        public static void RemovePeer(long uid)
-        {
-            ZNetPeer peer = ZNet.instance?.GetPeer(uid);
-            if (peer == null) return;
-            ZNet.instance.Disconnect(peer);
-            ZDO character = ZDOMan.instance?.GetZDO(peer.m_characterID);
-            if (character != null) ZDOMan.instance.HandleDestroyedZDO(character.m_uid);
-        }
-
         /// <summary>The peer sends a routed call (to everybody, or to <paramref name="target"/>) over its connection.</summary>
         public static void SendFrom(long uid, string method, params object[] parameters)
             => SendFromTo(uid, ZRoutedRpc.Everybody, method, parameters);
@@ -130,13 +121,6 @@ namespace StandIn
                 list.Add(data);
             }
             return list;
-        }
-
-        /// <summary>World time in seconds (ZNet's clock); settable to jump time.</summary>
-        public static double WorldSeconds
-        {
-            get => ZNet.instance != null ? ZNet.instance.m_netTime : 0.0;
-            set { if (ZNet.instance != null) ZNet.instance.m_netTime = value; }
         }
     }
 }

@@ -9,7 +9,6 @@ using UnityEngine;
 /// <summary>A zone (sector) coordinate.</summary>
 public partial struct Vector2s : IEquatable<Vector2s>
 {
-    public static readonly Vector2s zero = new Vector2s(0, 0);
     public int x;
     public int y;
     public Vector2s(int x, int y) { this.x = x; this.y = y; }
@@ -53,7 +52,6 @@ public static partial class ZDOVars
     public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_TCData = "TCData".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
 }
 
 public partial class ZDO
@@ -72,8 +70,6 @@ public partial class ZDO
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private readonly Dictionary<int, Vector3> m_vecs = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     private readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
 
     public bool Persistent { get; set; } = true;
@@ -134,8 +130,6 @@ public partial class ZDO
     public void Set(int hash, long value) => Put(m_longs, hash, value);
     public void Set(int hash, bool value) => Put(m_ints, hash, value ? 1 : 0);
     public void Set(int hash, string value) => Put(m_strings, hash, value);
-    public void Set(int hash, Vector3 value) => Put(m_vecs, hash, value);
-    public void Set(int hash, Quaternion value) => Put(m_quats, hash, value);
     public void Set(int hash, byte[] value) => Put(m_bytes, hash, value);
     public void Set(KeyValuePair<int, int> hashPair, ZDOID id) { Set(hashPair.Key, id.UserID); Set(hashPair.Value, (long)id.ID); }
 
@@ -144,8 +138,6 @@ public partial class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => Get(m_longs, hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public string GetString(int hash, string defaultValue = "") => Get(m_strings, hash, defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(m_vecs, hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(m_quats, hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(m_bytes, hash, defaultValue);
     public ZDOID GetZDOID(KeyValuePair<int, int> hashPair)
     {
@@ -163,9 +155,6 @@ public partial class ZDO
     public void Set(string name, long value) => Set(Key(name), value);
     public void Set(string name, bool value) => Set(Key(name), value);
     public void Set(string name, string value) => Set(Key(name), value);
-    public void Set(string name, Vector3 value) => Set(Key(name), value);
-    public void Set(string name, Quaternion value) => Set(Key(name), value);
-    public void Set(string name, byte[] value) => Set(Key(name), value);
     public void Set(string name, ZDOID id) => Set(GetHashZDOID(name), id);
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
@@ -173,14 +162,7 @@ public partial class ZDO
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string name) => GetZDOID(GetHashZDOID(name));
-
-    public bool RemoveInt(int hash) => m_ints.Remove(hash);
-    public bool RemoveFloat(int hash) => m_floats.Remove(hash);
-    public bool RemoveLong(int hash) => m_longs.Remove(hash);
 
     // Names of the keys set by name, so a printed ZDO shows its values readably.
     private static readonly Dictionary<int, string> s_names = new Dictionary<int, string>();

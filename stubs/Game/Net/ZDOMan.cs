@@ -145,19 +145,9 @@ public partial class ZDOMan
         return false;
     }
 
-    public List<ZDO> GetAllZDOsWithPrefab(string prefab)
-    {
-        int hash = prefab.GetStableHashCode();
-        return m_objectsByID.Values.Where(z => z.GetPrefab() == hash).ToList();
-    }
-
     // ----- peers and sync -----
     public void AddPeer(ZNetPeer netPeer) => m_peers.Add(new ZDOPeer { m_peer = netPeer });
     public void RemovePeer(ZNetPeer netPeer) => m_peers.RemoveAll(p => p.m_peer == netPeer);
-    public ZDOPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_peer.m_uid == uid);
-
-    public void ForceSendZDO(ZDOID id) { foreach (ZDOPeer peer in m_peers) peer.m_forceSend.Add(id); }
-    public void ForceSendZDO(long peerID, ZDOID id) => GetPeer(peerID)?.m_forceSend.Add(id);
 
     public void Update(float dt)
     {

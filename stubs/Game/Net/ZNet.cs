@@ -20,10 +20,8 @@ public partial class ZRpc
     public readonly List<KeyValuePair<string, ZPackage>> m_sent = new List<KeyValuePair<string, ZPackage>>();
 
     public ZRpc(ISocket socket) { m_socket = socket; }
-    public ISocket GetSocket() => m_socket;
 
     public void Register(string name, Action<ZRpc, ZPackage> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -115,7 +113,6 @@ public partial class ZNetPeer
     public long m_uid;
     public bool m_server;
     public Vector3 m_refPos;
-    public bool m_publicRefPos;
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
     /// <summary>ZDO ids this peer was sent by ZDOMan's sync passes, in order.</summary>
@@ -143,7 +140,6 @@ public partial class ZNet : MonoBehaviour
     public double m_netTime = 2040.0;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public readonly List<string> m_adminList = new List<string>();
-    public readonly List<string> m_bannedList = new List<string>();
     private Vector3 m_referencePosition = Vector3.zero;
     private ZDOMan m_zdoMan;
     private ZRoutedRpc m_routedRpc;
@@ -205,26 +201,19 @@ public partial class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => m_isDedicated;
     public int GetNrOfPlayers() => m_peers.Count(p => p.IsReady()) + (m_isDedicated ? 0 : 1);
 
     public DateTime GetTime() => new DateTime((long)(m_netTime * 1000.0) * 10000L);
-    public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double time) => m_netTime = time;
 
     public Vector3 GetReferencePosition() => m_referencePosition;
-    public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
 
     public List<ZNetPeer> GetPeers() => m_peers;
-    public List<ZNetPeer> GetConnectedPeers() => m_peers.Where(p => p.IsReady()).ToList();
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
     public ZNetPeer GetPeer(ZRpc rpc) => rpc == null ? null : m_peers.FirstOrDefault(p => p.m_rpc == rpc);
-    public ZNetPeer GetPeerByPlayerName(string name) => m_peers.FirstOrDefault(p => p.m_playerName == name);
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault(p => p.m_server);
-    public long GetUID() => ZDOMan.GetSessionID();
 
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
-    public bool LocalPlayerIsAdminOrHost() => m_isServer || m_adminList.Contains("local");
 
     /// <summary>A new connection that has finished its handshake (uid, name, character).</summary>
     public void AddPeer(ZNetPeer peer)

@@ -32,8 +32,6 @@ public partial class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-    public bool HasPrefab(int hash) => m_namedPrefabs.ContainsKey(hash);
 
     public void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
     public void RemoveInstance(ZDO zdo, ZNetView nview)
@@ -50,14 +48,12 @@ public partial class ZNetScene : MonoBehaviour
         nview.ResetZDO();
         Object.Destroy(nview.gameObject);
     }
-    public bool HaveInstance(ZDO zdo) => m_instances.ContainsKey(zdo);
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) && v != null ? v : null;
     public GameObject FindInstance(ZDOID id)
     {
         ZNetView v = FindInstance(ZDOMan.instance?.GetZDO(id));
         return v != null ? v.gameObject : null;
     }
-    public List<ZNetView> GetInstances() => m_instances.Values.Where(v => v != null).ToList();
 
     /// <summary>Removes the object; its ZDO too when this process owns it.</summary>
     public void Destroy(GameObject go)
@@ -102,18 +98,5 @@ public partial class ZNetScene : MonoBehaviour
             ZNetView.m_initZDO = null;
             ZNetView.m_useInitZDO = false;
         }
-    }
-
-    private static bool IsLoaded(Vector2s zone) => ZoneSystem.instance != null && ZoneSystem.instance.IsZoneLoaded(zone);
-
-    /// <summary>True when every known ZDO in the zones around the point has its instance.</summary>
-    public bool IsAreaReady(Vector3 point)
-    {
-        if (ZDOMan.instance == null) return false;
-        Vector2s zone = ZoneSystem.GetZone(point);
-        if (!IsLoaded(zone)) return false;
-        var zdos = new List<ZDO>();
-        ZDOMan.instance.FindSectorObjects(zone, 1, 0, zdos);
-        return zdos.All(z => !IsLoaded(z.GetSector()) || !HasPrefab(z.GetPrefab()) || HaveInstance(z));
     }
 }

@@ -25,10 +25,7 @@ public partial class ZPackage
 
     public ZPackage(string base64) : this(string.IsNullOrEmpty(base64) ? null : Convert.FromBase64String(base64)) { }
 
-    public void Clear() { m_stream.SetLength(0); m_stream.Position = 0; }
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
-    public int Size() => (int)m_stream.Length;
     public byte[] GetArray() => m_stream.ToArray();
     public string GetBase64() => Convert.ToBase64String(GetArray());
 
@@ -39,8 +36,6 @@ public partial class ZPackage
     public void Write(short data) => m_writer.Write(data);
     public void Write(ushort data) => m_writer.Write(data);
     public void Write(byte data) => m_writer.Write(data);
-    public void Write(sbyte data) => m_writer.Write(data);
-    public void Write(char data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public void Write(double data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
@@ -59,8 +54,6 @@ public partial class ZPackage
     public short ReadShort() => m_reader.ReadInt16();
     public ushort ReadUShort() => m_reader.ReadUInt16();
     public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
-    public char ReadChar() => m_reader.ReadChar();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();

@@ -88,12 +88,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public void Close()
-    {
-        m_openedBy = null;
-        m_inUse = false;
-    }
-
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public string GetHoverName() => m_name;

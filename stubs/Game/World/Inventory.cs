@@ -23,12 +23,10 @@ public partial class Inventory
 
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
-    public string GetName() => m_name;
     public int NrOfItems() => m_inventory.Count;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
     public ItemDrop.ItemData GetItemAt(int x, int y)
     {
@@ -67,8 +65,6 @@ public partial class Inventory
             if (name == null || Matches(item, name, quality, false)) n += item.m_stack;
         return n;
     }
-
-    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
     /// <summary>How many more of this item fit: room left on like stacks plus empty slots.</summary>
     public int FreeStackSpace(ItemDrop.ItemData item)
@@ -119,17 +115,6 @@ public partial class Inventory
         return true;
     }
 
-    /// <summary>Adds stack items of an item prefab (one carrying ItemDrop); null when they do not fit.</summary>
-    public ItemDrop.ItemData AddItem(GameObject prefab, int stack)
-    {
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null) return null;
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        item.m_stack = stack;
-        return AddItem(item) ? item : null;
-    }
-
     /// <summary>Adds stack items of the item prefab with this name, looked up in ObjectDB.</summary>
     public ItemDrop.ItemData AddItem(string name, int stack, int quality = 1, int variant = 0, long crafterID = 0L, string crafterName = "")
     {
@@ -144,13 +129,6 @@ public partial class Inventory
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
         return AddItem(item) ? item : null;
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        if (!m_inventory.Remove(item)) return false;
-        Changed();
-        return true;
     }
 
     /// <summary>Takes amount off the stack, removing it when it empties.</summary>
@@ -178,12 +156,6 @@ public partial class Inventory
             amount -= take;
             if (item.m_stack <= 0) m_inventory.Remove(item);
         }
-        Changed();
-    }
-
-    public void RemoveAll()
-    {
-        m_inventory.Clear();
         Changed();
     }
 

@@ -17,13 +17,9 @@ public partial class ItemDrop : MonoBehaviour
     public partial class SharedData
     {
         public string m_name = "";
-        public string m_description = "";
         public ItemType m_itemType = ItemType.Material;
         public int m_maxStackSize = 1;
-        public int m_maxQuality = 1;
-        public float m_weight = 1f;
         public float m_food;
-        public Sprite[] m_icons = new Sprite[0];
         public PieceTable m_buildPieces;
     }
 

@@ -17,7 +17,6 @@ public partial class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
         public bool m_recover = true;
     }
 
@@ -60,10 +59,6 @@ public partial class Piece : MonoBehaviour
         if (m_nview != null && m_nview.GetZDO() != null && m_nview.IsOwner())
             m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
     }
-
-    public long GetCreator() => m_creator;
-
-    public bool IsCreator() => Player.m_localPlayer != null && m_creator == Player.m_localPlayer.GetPlayerID();
 }
 
 /// <summary>A tool's build menu: the prefabs it can place and, after UpdateAvailable, the pieces
@@ -105,7 +100,6 @@ public partial class CraftingStation : MonoBehaviour
 public partial class CircleProjector : MonoBehaviour
 {
     public float m_radius = 5f;
-    public int m_nrOfSegments = 20;
     public GameObject m_prefab;
     public LayerMask m_mask;
 }

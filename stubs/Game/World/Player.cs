@@ -23,8 +23,6 @@ public partial class Character : MonoBehaviour, Hoverable
         s_characters.Remove(this);
     }
 
-    public virtual bool IsPlayer() => false;
-
     public string GetHoverName() => m_name;
 
     /// <summary>A tame creature shows its taming state; others just their name.</summary>
@@ -77,8 +75,6 @@ public partial class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
-    public override bool IsPlayer() => true;
-
     public void SetLocalPlayer() => m_localPlayer = this;
 
     public void SetPlayerID(long playerID, string name)
@@ -89,8 +85,6 @@ public partial class Player : Humanoid
     }
 
     public long GetPlayerID() => m_playerID;
-
-    public string GetPlayerName() => m_playerName;
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {

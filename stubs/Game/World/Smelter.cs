@@ -16,7 +16,6 @@ public partial class Smelter : MonoBehaviour
     }
 
     public string m_name = "Smelter";
-    public string m_addOreTooltip = "";
     public ItemDrop m_fuelItem;
     public int m_maxOre = 10;
     public int m_maxFuel = 10;

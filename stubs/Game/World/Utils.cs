@@ -33,12 +33,6 @@ public static partial class Utils
             return output.ToArray();
         }
     }
-
-    public static float DistanceXZ(Vector3 a, Vector3 b)
-    {
-        float dx = a.x - b.x, dz = a.z - b.z;
-        return (float)Math.Sqrt(dx * dx + dz * dz);
-    }
 }
 
 public static partial class StringExtensionMethods
@@ -65,7 +59,6 @@ public static partial class StringExtensionMethods
 [Serializable]
 public partial class EffectList
 {
-    public GameObject[] m_effectPrefabs = new GameObject[0];
     public int Played { get; private set; }
 
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
