@@ -143,12 +143,13 @@ internal static class Program
                 break;
             case "send":
                 string[] from = w[1].Split('/');   // uid, or uid/claimed sender
-                int seen = StandIn.Net.Received(long.Parse(from[0])).Count;
-                StandIn.Net.SendAs(long.Parse(from[0]), long.Parse(from[from.Length - 1]), w[2], w.Skip(3).Select(Arg).ToArray());
+                long sender = long.Parse(from[0]);
+                int seen = StandIn.Net.Received(sender).Count;
+                StandIn.Net.SendAs(sender, long.Parse(from[from.Length - 1]), w[2], w.Skip(3).Select(Arg).ToArray());
                 StandIn.Frames.Step();
-                foreach (ZRoutedRpc.RoutedRPCData got in StandIn.Net.Received(long.Parse(from[0])).Skip(seen))
+                foreach (ZRoutedRpc.RoutedRPCData got in StandIn.Net.Received(sender).Skip(seen))
                     if (got.m_methodHash == "AwayFromHome_SiteReply".GetStableHashCode())
-                        System.Console.WriteLine("reply to " + from[0] + ": " + (got.m_parameters.ReadBool() ? "OK" : "FAILED") + " - " + got.m_parameters.ReadString());
+                        System.Console.WriteLine("reply to " + sender + ": " + (got.m_parameters.ReadBool() ? "OK" : "FAILED") + " - " + got.m_parameters.ReadString());
                 break;
             case "sent":
                 ZDOID sentId = Find(w[2]).GetComponent<ZNetView>().GetZDO().m_uid;
