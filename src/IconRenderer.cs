@@ -69,11 +69,12 @@ namespace AwayFromHome
             if (sprite != null) return sprite;
 
             // Built only after the piece material rendered empty, as a new Material each time this
-            // point is reached.
+            // point is reached, and destroyed once it has been tried.
             Material unlit = BuildUnlitMaterial(material);
             if (unlit != null)
             {
                 sprite = TryRender(mesh, unlit, "unlit fallback");
+                Object.DestroyImmediate(unlit);
                 if (sprite != null) return sprite;
             }
 
@@ -162,8 +163,8 @@ namespace AwayFromHome
                 renderer.sharedMaterial = material;
                 renderer.shadowCastingMode = ShadowCastingMode.Off;
                 renderer.receiveShadows = false;
-                // Mesh centred on the origin, then moved far out of the world.
-                modelGo.transform.position = new Vector3(0f, 20000f, 0f) - bounds.center;
+                // Mesh centre, turned by the yaw below, put on the camera's target far out of the world.
+                modelGo.transform.position = new Vector3(0f, 20000f, 0f) - Quaternion.Euler(0f, 30f, 0f) * bounds.center;
                 // A 30° yaw gives a three-quarter view instead of a face-on one.
                 modelGo.transform.rotation = Quaternion.Euler(0f, 30f, 0f);
 

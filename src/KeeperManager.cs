@@ -223,7 +223,7 @@ namespace AwayFromHome
             // The rest pads short laps up to the minimum cycle, so the estimate never drops below
             // it.
             float cycle = Mathf.Max(siteCount * (Configuration.dwellSeconds.Value
-                + Configuration.settleTimeoutSeconds.Value * PollInterval),
+                + Configuration.settleTimeoutSeconds.Value),
                 Configuration.minimumCycleSeconds.Value);
             if (cycle <= SmelterSafeCycleSeconds) return;
             if (Time.realtimeSinceStartup - _lastCycleWarnAt < ObjectCapWarnInterval) return;

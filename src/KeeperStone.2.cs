@@ -84,7 +84,7 @@ namespace AwayFromHome
         {
             // Unity refuses to load a bundle that is already loaded, so a repeated call reuses the
             // cached one instead of loading it again.
-            if (IsAlive(_bundle)) return true;
+            if (IsAlive(_bundle)) return IsAlive(_mesh);
             try
             {
                 var assembly = System.Reflection.Assembly.GetExecutingAssembly();
@@ -100,8 +100,9 @@ namespace AwayFromHome
                     return false;
                 }
 
-                using (System.IO.Stream s = assembly.GetManifestResourceStream(resource))
-                    _bundle = AssetBundle.LoadFromStream(s);
+                // The stream stays open: the bundle reads its assets from it.
+                System.IO.Stream s = assembly.GetManifestResourceStream(resource);
+                _bundle = AssetBundle.LoadFromStream(s);
                 if (!IsAlive(_bundle))
                 {
                     Plugin.Log.LogError("AwayFromHome: asset bundle failed to load.");

@@ -146,7 +146,7 @@ namespace AwayFromHome
         private static bool LoadBundle()
         {
             if (IsAlive(_bundle))
-                return true;
+                return IsAlive(_mesh);
             try
             {
                 Assembly assembly = Assembly.GetExecutingAssembly();
@@ -159,12 +159,10 @@ namespace AwayFromHome
                     Plugin.Log.LogError("AwayFromHome: embedded asset bundle 'awayfromhome_kit' not found in the assembly. The Keeper Stone cannot be built.");
                     return false;
                 }
-                // The stream is disposed after loading; the loaded AssetBundle is kept in _bundle
-                // for the life of the process.
-                using (Stream stream = assembly.GetManifestResourceStream(resourceName))
-                {
-                    _bundle = AssetBundle.LoadFromStream(stream);
-                }
+                // The stream stays open: the loaded AssetBundle, kept in _bundle for the life of the
+                // process, reads its assets from it.
+                Stream stream = assembly.GetManifestResourceStream(resourceName);
+                _bundle = AssetBundle.LoadFromStream(stream);
                 if (!IsAlive(_bundle))
                 {
                     Plugin.Log.LogError("AwayFromHome: asset bundle failed to load.");

@@ -213,10 +213,10 @@ namespace AwayFromHome
 
                 Vector2s anchorZone = ZoneSystem.GetZone(sub.Pos);
                 Vector2s playerZone = ZoneSystem.GetZone(peer.m_peer.GetRefPos());
-                // Adding Ring to ActiveArea means the whole site ring already lies inside the
-                // peer's own area. With ActiveArea 2 and Ring 1, an anchor up to 3 zones away on
+                // Taking Ring from ActiveArea means the whole site ring already lies inside the
+                // peer's own area. With ActiveArea 2 and Ring 1, an anchor up to 1 zone away on
                 // both axes is left to vanilla.
-                int baseRange = ZoneCompat.ActiveArea + ZoneAnchor.Ring;
+                int baseRange = ZoneCompat.ActiveArea - ZoneAnchor.Ring;
 
                 // Only feed when this peer's own zone does not already cover the site
                 // (otherwise the vanilla query already returns it and we add nothing).

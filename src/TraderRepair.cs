@@ -85,7 +85,8 @@ namespace AwayFromHome
                 }
             }
 
-            if (trader != null)
+            // A destroyed trader compares equal to null, so the reference itself is tested.
+            if (!ReferenceEquals(trader, null))
             {
                 Watched.Remove(trader);
             }

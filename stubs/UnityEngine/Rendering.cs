@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's rendering types (not the real engine): plain holders of state, nothing is drawn.
 // Textures keep pixels, materials keep their property values, renderers their materials and property blocks.
-// AssetBundle reads the names the placeholder bundle lists; each of those assets is a blank placeholder of that name.
+// AssetBundle reads the names the placeholder bundle lists from the stream it was loaded from, at each LoadAsset; each of those assets is a blank placeholder of that name.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -239,21 +239,18 @@ namespace UnityEngine
 
     public partial class AssetBundle : Object
     {
-        private HashSet<string> m_names;
+        private Stream m_stream;
         private readonly Dictionary<string, Object> m_loaded = new Dictionary<string, Object>();
 
-        /// <summary>The placeholder bundle lists its asset names, one a line; null for an empty or missing stream.</summary>
+        /// <summary>As the engine does, the bundle keeps the stream and reads its assets from it on demand, so the stream must stay open; null for an empty or missing stream.</summary>
         public static AssetBundle LoadFromStream(Stream stream)
-        {
-            if (stream == null) return null;
-            string[] names = new StreamReader(stream).ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            return names.Length == 0 ? null : new AssetBundle { m_names = new HashSet<string>(names), name = "bundle" };
-        }
+            => stream == null || stream.Length == 0 ? null : new AssetBundle { m_stream = stream, name = "bundle" };
 
-        /// <summary>Each asset the bundle holds is a blank placeholder carrying its name (the same one for repeated asks); null for any other name.</summary>
+        /// <summary>Each asset the bundle holds (the placeholder lists their names, one a line) is a blank placeholder carrying its name (the same one for repeated asks); null for any other name.</summary>
         public T LoadAsset<T>(string name) where T : Object
         {
-            if (!m_names.Contains(name)) return null;
+            m_stream.Position = 0;   // a disposed stream throws here
+            if (!new StreamReader(m_stream).ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Contains(name)) return null;
             if (m_loaded.TryGetValue(typeof(T).Name + "/" + name, out Object o) && o is T hit) return hit;
             T asset = (T)Placeholder(typeof(T));
             if (asset != null) { asset.name = name; m_loaded[typeof(T).Name + "/" + name] = asset; }
