@@ -26,7 +26,7 @@ namespace AwayFromHome.Tests
             GameObject trader = GameWorld.Spawn("Haldor", 700, 700);
             Frames.Advance(9, 0.5f);
             Assert.Equal(0f, trader.transform.position.y);
-            Frames.Advance(1.5f, 0.5f);
+            Frames.Advance(2f, 0.5f);     // past the 10 s grace by a pass: at exactly 10 s the float clock can round either way
             Assert.Equal(0.1f, trader.transform.position.y, 3);
         }
 

@@ -192,7 +192,7 @@ namespace AwayFromHome.Tests
             World.Start(admin: true);
             ZDO stone = Zdo(World.OthersStone(500, 500));
             Frames.Advance(15, 0.5f);
-            ZNetPeer bob = Net.AddPeer(77, "Bob");
+            ZNetPeer bob = Net.AddPeer(77, "Bob", new Vector3(308, 0, 500));   // 3 zones off: the site's ring is past his own area
             ZNetPeer carl = Net.AddPeer(88, "Carl");
             Frames.Advance(1, 0.1f);
             Assert.DoesNotContain(stone.m_uid, bob.m_sentZDOs);
