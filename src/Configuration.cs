@@ -22,10 +22,13 @@ using Debug = UnityEngine.Debug;
 namespace AwayFromHome
 {
 	/// <summary>
+	/// Server-authoritative configuration: the dedicated server's values flow to every client,
+	/// and clients cannot change the ones the admin locks. The menu key and accent colour are
+	/// local and not synced.
 	/// All state is static, so there is one set of entries per process. Init fills it, and callers
 	/// read it anywhere as Configuration.someEntry.Value.
 	/// </summary>
-	public static partial class Configuration
+	public static class Configuration
 	{
 		/// <summary>
 		/// What a stone costs by default, and what must be charged when none of the configured items could

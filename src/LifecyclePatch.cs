@@ -11,7 +11,7 @@ using UnityEngine;
 namespace AwayFromHome
 {
     [HarmonyPatch]
-    public static partial class LifecyclePatch
+    public static class LifecyclePatch
     {
         private static Coroutine _scanLoop;
 

@@ -11,7 +11,7 @@ using HarmonyLib;
 namespace AwayFromHome;
 
 [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
-public partial class Plugin : BaseUnityPlugin
+public class Plugin : BaseUnityPlugin
 {
     public const string PluginGUID = "weldevex.AwayFromHome";
     public const string PluginName = "AwayFromHome";

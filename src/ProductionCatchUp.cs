@@ -12,7 +12,19 @@ using UnityEngine;
 
 namespace AwayFromHome;
 
-public static partial class ProductionCatchUp
+/// <summary>
+/// Gives a smelter or kiln at a held site the time it was owed while the site was away.
+/// </summary>
+/// <remarks>
+/// A dedicated server's world clock stops while nobody is on it, so a smelt measured
+/// against that clock does not advance while the site is unattended.
+///
+/// On each held site, every producer record this machine owns is credited with the
+/// wall-clock seconds that elapsed since the site was last tended, by moving its start
+/// time BACK that far (capped per gap). Nothing about fuel or contents is written: the
+/// game still decides when a smelt ends, what it yields, and what it consumes.
+/// </remarks>
+public static class ProductionCatchUp
 {
     // Seconds of station time a single tend may restore - gaps between tends are normally a few seconds, so an honest tend is just its own overshoot, but an unread
     // stamp left over from an older build (or a stolen ZDO) can be years. Anything owed past this is capped to it.
@@ -32,6 +44,12 @@ public static partial class ProductionCatchUp
     internal static int Repaired;
 
     private static readonly List<ZDO> Scratch = new();
+
+    /// <summary>
+    /// Cached per prefab hash, including false results and lookups that threw.
+    /// </summary>
+    // whether a prefab carries a Smelter (kilns included), cached per prefab hash since Credit walks every ZDO of a sector
+    private static readonly Dictionary<int, bool> SmelterByPrefab = new Dictionary<int, bool>();
 
     /// <summary>
     /// The answer is cached even when the lookup fails or ZNetScene is missing, so a false result
