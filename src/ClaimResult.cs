@@ -6,9 +6,21 @@ using UnityEngine;
 
 namespace AwayFromHome
 {
+    // What a claim pass found: how many records were taken over this round, and whether the
+    // sector holds a loaded smelter. One zone pass feeds both.
     /// <summary>Outcome of a claim.</summary>
-    public readonly partial struct ClaimResult
+    public readonly struct ClaimResult
     {
+        /// <summary>
+        /// default(ClaimResult) is (0, false). ClaimPass returns it on failure.
+        /// </summary>
+        public readonly int Claimed;
+        public readonly bool HasSmelter;
 
+        public ClaimResult(int claimed, bool hasSmelter)
+        {
+            Claimed = claimed;
+            HasSmelter = hasSmelter;
+        }
     }
 }

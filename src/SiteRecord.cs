@@ -6,7 +6,18 @@ using UnityEngine;
 
 namespace AwayFromHome;
 
-public sealed partial class SiteRecord
+/// <summary>One Keeper Stone the server has found standing in the world.</summary>
+public sealed class SiteRecord
 {
+    /// <summary>
+    /// Id, owner and position are copied from the stone's ZDO at scan time. OwnerId is the
+    /// creator id, 0 when the stone has none.
+    /// </summary>
+    public ZDOID Id;
+    public long OwnerId;
+    public string OwnerName;
+    public Vector3 Pos;
 
+    /// <summary>Where the stone stands, for a log line or an admin list.</summary>
+    public string Label => $"({Pos.x:0}, {Pos.z:0})";
 }

@@ -3,23 +3,6 @@ using UnityEngine;
 
 namespace AwayFromHome
 {
-    // What a claim pass found: how many records were taken over this round, and whether the
-    // sector holds a loaded smelter. One zone pass feeds both.
-    public readonly partial struct ClaimResult
-    {
-        /// <summary>
-        /// default(ClaimResult) is (0, false). ClaimPass returns it on failure.
-        /// </summary>
-        public readonly int Claimed;
-        public readonly bool HasSmelter;
-
-        public ClaimResult(int claimed, bool hasSmelter)
-        {
-            Claimed = claimed;
-            HasSmelter = hasSmelter;
-        }
-    }
-
     public static partial class OwnershipClaim
     {
         /// <summary>

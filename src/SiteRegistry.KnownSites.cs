@@ -6,22 +6,6 @@ using UnityEngine;
 
 namespace AwayFromHome
 {
-    /// <summary>One Keeper Stone the server has found standing in the world.</summary>
-    public sealed partial class SiteRecord
-    {
-        /// <summary>
-        /// Id, owner and position are copied from the stone's ZDO at scan time. OwnerId is the
-        /// creator id, 0 when the stone has none.
-        /// </summary>
-        public ZDOID Id;
-        public long OwnerId;
-        public string OwnerName;
-        public Vector3 Pos;
-
-        /// <summary>Where the stone stands, for a log line or an admin list.</summary>
-        public string Label => $"({Pos.x:0}, {Pos.z:0})";
-    }
-
     /// <summary>
     /// The server's authoritative list of standing Keeper Stones, published to clients so
     /// everyone can answer "is there a Keeper Stone near here?" without scanning.
