@@ -107,7 +107,7 @@ namespace AwayFromHome
                     }
                 }
 
-                int wrote = 0, adminSites = 0, matched = 0;
+                int flagged = 0, adminSites = 0, matched = 0;
 
                 foreach (var record in sites)
                 {
@@ -120,15 +120,15 @@ namespace AwayFromHome
                     matched++;
                     if (admin) adminSites++;
 
-                    // Stamp also returns true for a site flagged on an earlier pass, so "wrote"
+                    // Stamp also returns true for a site flagged on an earlier pass, so "flagged"
                     // counts sites that are flagged now, not only writes made on this pass.
                     if (Stamp(record.Id, admin))
                     {
-                        wrote++;
+                        flagged++;
                     }
                 }
 
-                Diagnose(sites, matched, adminSites, wrote);
+                Diagnose(sites, matched, adminSites, flagged);
             }
             catch (Exception e)
             {
@@ -215,7 +215,7 @@ namespace AwayFromHome
             return isAdmin;
         }
 
-        private static void Diagnose(IReadOnlyList<SiteRecord> sites, int matched, int exempt, int wrote)
+        private static void Diagnose(IReadOnlyList<SiteRecord> sites, int matched, int exempt, int flagged)
         {
             if (!Configuration.verboseLogging.Value) return;
 
@@ -241,7 +241,7 @@ namespace AwayFromHome
                     $"AwayFromHome [admin-bypass diag]: {sites.Count} site(s); "
                     + $"peers=[{string.Join(" | ", PeerTrace)}]; "
                     + $"owners=[{string.Join(" | ", playerBits)}]; "
-                    + $"matched={matched}, exempt={exempt}, flag-written-this-pass={wrote}.");
+                    + $"matched={matched}, exempt={exempt}, flag-written-this-pass={flagged}.");
             }
             catch (Exception e)
             {

@@ -169,7 +169,7 @@ namespace AwayFromHome
 		/// Stored through BepInEx's own converter for Unity Color; the four components are on
 		/// Unity's 0–1 scale.
 		/// </summary>
-		public static ConfigEntry<Color> uiGoldColour = null!;
+		public static ConfigEntry<Color> menuAccentColour = null!;
 		/// <summary>
 		/// The window position entries use -1 as a "not placed yet" marker; any other value is a
 		/// pixel coordinate written back when the window is dragged.
@@ -201,7 +201,7 @@ namespace AwayFromHome
 			enabled = config.Bind("1 - General", "Enabled", true,
 				"Master switch. If false, no sites are kept alive - the mod is completely inert.");
 			// Each AddConfigEntry call puts one setting under server sync. A setting that is bound
-			// but never added stays local to each machine, as menuKey and uiGoldColour do below.
+			// but never added stays local to each machine, as menuKey and menuAccentColour do below.
 			// Synced like the others, so while the lock holds, a client cannot switch the mod off
 			// for itself.
 			configSync.AddConfigEntry(enabled);
@@ -530,7 +530,7 @@ namespace AwayFromHome
 				"it by looking at it, so there is no player menu to open. Purely local - never locked, never synced.");
 			// Also never passed to configSync. The colour is local cosmetics only.
 			// The default is fully opaque (alpha 1) on Unity's 0–1 component scale.
-			uiGoldColour = config.Bind("8 - Menu", "MenuAccentColour", new Color(0.80f, 0.62f, 0.26f, 1f),
+			menuAccentColour = config.Bind("8 - Menu", "MenuAccentColour", new Color(0.80f, 0.62f, 0.26f, 1f),
 				"The menu's metal accent colour. Purely local cosmetics.");
 			// -1 centres the window horizontally; values are pixel positions from the left edge
 			// once the window has been dragged.

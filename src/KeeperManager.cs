@@ -192,7 +192,7 @@ namespace AwayFromHome
             if (max <= 0 || sites.Count == 0) return sites;
 
             var kept = new List<SiteRecord>(sites.Count);
-            var ownerless = new List<SiteRecord>();
+            var playerOwned = new List<SiteRecord>();
             int skipped = 0;
             foreach (SiteRecord s in sites)
             {
@@ -200,9 +200,9 @@ namespace AwayFromHome
                 // per-owner groups are appended after them, so visiting order can differ from
                 // discovery order.
                 if (s.OwnerId == 0 || AdminSites.IsAdminOwned(s.Id, s.OwnerId)) { kept.Add(s); continue; }
-                ownerless.Add(s);
+                playerOwned.Add(s);
             }
-            foreach (IGrouping<long, SiteRecord> perOwner in ownerless.GroupBy(s => s.OwnerId))
+            foreach (IGrouping<long, SiteRecord> perOwner in playerOwned.GroupBy(s => s.OwnerId))
             {
                 // Ordering by Id.ID makes the kept subset stable across laps. With max 2, an owner
                 // with 5 stones gets the two lowest ids tended and adds 3 to skipped.

@@ -84,12 +84,12 @@ namespace AwayFromHome
                     holder = existing.gameObject;
                     holder.SetActive(false);
                 }
-                Container pose = holder.GetComponent<Container>();
-                if (pose == null) pose = holder.AddComponent<Container>();
+                Container container = holder.GetComponent<Container>();
+                if (container == null) container = holder.AddComponent<Container>();
                 // The template gets the plain configured size because a prefab holds no saved
                 // items.
-                Configure(pose, prefab.GetComponent<ZNetView>(), ConfiguredWidth, ConfiguredHeight);
-                _template = pose;
+                Configure(container, prefab.GetComponent<ZNetView>(), ConfiguredWidth, ConfiguredHeight);
+                _template = container;
             }
             catch (Exception e)
             {

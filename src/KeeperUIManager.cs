@@ -133,7 +133,7 @@ namespace AwayFromHome
             if (!IsOpen) return;
             // Styles are built here because GUI.skin can be read only during OnGUI; the colour is
             // read every time, so a changed config entry shows at once.
-            Color accent = Configuration.uiGoldColour.Value;
+            Color accent = Configuration.menuAccentColour.Value;
             if (_windowStyle == null)
             {
                 _windowStyle = new GUIStyle(GUI.skin.window);

@@ -31,7 +31,7 @@ namespace AwayFromHome
                 SectorSubscription.OnZNetStart();
                 SiteRegistry.OnZNetStart();
                 Commands.OnZNetStart();
-                KeeperManager.Start();                 // reconcile the site factory channel (no-op off the host)
+                KeeperManager.Start();                 // starts the keeper's loop (it stands down off the server)
                 // The scan loop runs only on the server. It is run as a coroutine on the plugin's
                 // object.
                 if (ZNet.instance != null && ZNet.instance.IsServer() && Plugin.Instance != null)
@@ -49,7 +49,7 @@ namespace AwayFromHome
         {
             try
             {
-                KeeperManager.Stop();   // reconcile the site factory channel
+                KeeperManager.Stop();   // stops the keeper's loop and releases the site it holds
                 if (_scanLoop != null) { Plugin.Instance.StopCoroutine(_scanLoop); _scanLoop = null; }
             }
             catch (Exception ex)

@@ -84,21 +84,21 @@ namespace AwayFromHome
             // cached as false for the rest of the session.
             if (TameableByPrefab.TryGetValue(prefab, out cached)) return cached;
 
-            bool yes = false;
+            bool livestock = false;
             try
             {
                 GameObject prefabObject = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
                 // GetComponent checks only the prefab's root object, and the result is cached even
                 // when it is false.
-                yes = prefabObject != null && prefabObject.GetComponent<Tameable>() != null;
+                livestock = prefabObject != null && prefabObject.GetComponent<Tameable>() != null;
             }
             catch (Exception ex)
             {
                 Plugin.Log.LogError("AwayFromHome: could not tell whether a prefab was livestock " +
                                     "(treated as not). Reason: " + ex);
             }
-            TameableByPrefab[prefab] = yes;
-            return yes;
+            TameableByPrefab[prefab] = livestock;
+            return livestock;
         }
 
         // Tamed, or on its way there (it has been fed).

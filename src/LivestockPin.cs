@@ -227,9 +227,9 @@ namespace AwayFromHome
         {
             // 1.2 and 1.8 lie inside ReturnRadius, so they are always tried.
             float[] rings = { 1.2f, 1.8f, ReturnRadius, 3.5f, 5f, 7f, 10f };
-            // centerFloor is a radius limit: the pen's outer radius, or ReturnRadius when there is
+            // searchRadius is a radius limit: the pen's outer radius, or ReturnRadius when there is
             // no pen.
-            float centerFloor = _pen.IsNone ? ReturnRadius : _pen.OuterRadius;   // the pen's own edge for shaped ones
+            float searchRadius = _pen.IsNone ? ReturnRadius : _pen.OuterRadius;   // the pen's own edge for shaped ones
             foreach (float r in rings)
             {
                 // Rings stop once a radius exceeds both that limit and 2 m. With an outer radius
@@ -238,7 +238,7 @@ namespace AwayFromHome
                 // Rings up to ReturnRadius are tried even in a smaller pen. Past that, the search
                 // stops at the first ring beyond both. Example: a 3 m circle tries 1.2, 1.8 and 2,
                 // then stops at 3.5. Points outside the pen are dropped by Contains below.
-                if (r > centerFloor && r > ReturnRadius) break;
+                if (r > searchRadius && r > ReturnRadius) break;
                 // r 1.2 gives 5, which is raised to the minimum of 6; r 5 gives 20; r 10 gives 40.
                 // About four points per metre of radius, never fewer than 6. Radius 1.2 gives
                 // round(4.8)=5, raised to 6. Radius 10 gives 40.
@@ -266,8 +266,8 @@ namespace AwayFromHome
             // Nothing free. The centre is used without a clearance check, at ground height when
             // found, else at the stone's own height.
             Vector3 fallback = _pen.Centre;
-            float cf;
-            if (FloorAt(fallback, fallback.y, out cf)) fallback.y = cf;
+            float centreGround;
+            if (FloorAt(fallback, fallback.y, out centreGround)) fallback.y = centreGround;
             return fallback;
         }
 
@@ -377,10 +377,10 @@ namespace AwayFromHome
             _herdOutsideCount = 0;
             if (_pen.IsNone || ZDOMan.instance == null) return;
             // With three tracked animals, one working and fed and two standing 4 m and 6 m
-            // outside, owned is 0 and unclaimed is 2, so the herd is judged outside with the
-            // nearest at 4.0 m; one more animal 0.3 m out would count as owned and prevent the
+            // outside, inside is 0 and outside is 2, so the herd is judged outside with the
+            // nearest at 4.0 m; one more animal 0.3 m out would count as inside and prevent the
             // verdict.
-            int owned = 0, unclaimed = 0;
+            int inside = 0, outside = 0;
             float nearestOut = float.MaxValue;
             foreach (ZDOID id in Tracked)
             {
@@ -389,19 +389,19 @@ namespace AwayFromHome
                 // A working, fed animal counts neither as inside nor as outside.
                 if (IsWorkingAndFed(zdo)) continue;
                 float out_by = _pen.HowFarOutside(zdo.GetPosition());
-                if (out_by <= StrayTolerance) { owned++; continue; }
-                unclaimed++;
+                if (out_by <= StrayTolerance) { inside++; continue; }
+                outside++;
                 if (out_by < nearestOut) nearestOut = out_by;
             }
             // A lone animal outside with none inside is not enough; it stays a stray for Sweep to
             // return.
-            if (owned == 0 && unclaimed >= MisplacedHerdMinimum)
+            if (inside == 0 && outside >= MisplacedHerdMinimum)
             {
                 _herdOutside = true;
-                _herdOutsideCount = unclaimed;
+                _herdOutsideCount = outside;
                 Plugin.Log.LogWarning(
-                    $"AwayFromHome: all {unclaimed} kept animal(s) at the stone at ({_pen.Centre.x:0}, {_pen.Centre.z:0}) stand outside its " +
-                    $"{_pen.Describe()} leash (the nearest {nearestOut:0.0}m out) and none inside - that is a stone away from its pen, not {unclaimed} escapes, " +
+                    $"AwayFromHome: all {outside} kept animal(s) at the stone at ({_pen.Centre.x:0}, {_pen.Centre.z:0}) stand outside its " +
+                    $"{_pen.Describe()} leash (the nearest {nearestOut:0.0}m out) and none inside - that is a stone away from its pen, not {outside} escapes, " +
                     $"so nothing is moved this visit. The owner can move the stone into the pen or widen its leash (Shift+E); the stone shows a warning until then.");
             }
         }
@@ -414,12 +414,12 @@ namespace AwayFromHome
                 ZDO stone = ZDOMan.instance?.GetZDO(siteId);
                 if (stone == null || !stone.IsValid()) return;
                 // A herd not judged outside records 0, the value that clears the stone's warning.
-                int now = _herdOutside ? _herdOutsideCount : 0;
+                int verdict = _herdOutside ? _herdOutsideCount : 0;
                 // The unchanged-value check comes before the ownership check, so a settled stone
                 // costs no owner lookup and no write on any peer.
-                if (stone.GetInt(HerdOutsideKey, 0) == now) return;   // settled: no write, no sync traffic
+                if (stone.GetInt(HerdOutsideKey, 0) == verdict) return;   // settled: no write, no sync traffic
                 if (stone.GetOwner() != ZDOMan.GetSessionID()) return;   // not the stone's owner: the owner writes
-                stone.Set(HerdOutsideKey, now);
+                stone.Set(HerdOutsideKey, verdict);
             }
             catch (Exception ex)
             {

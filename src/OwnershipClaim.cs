@@ -42,7 +42,7 @@ public static partial class OwnershipClaim
 
             long me = ZDOMan.GetSessionID();
             int claimed = 0;
-            bool smelterOwnedByMe = false;
+            bool hasSmelter = false;
 
             for (int i = 0; i < Scratch.Count; i++)
             {
@@ -54,10 +54,10 @@ public static partial class OwnershipClaim
                 // whether or not this pass claims that object.
                 // The smelter check needs the loaded instance; the claim check needs nothing
                 // more than the record.
-                if (!smelterOwnedByMe && ZNetScene.instance != null)
+                if (!hasSmelter && ZNetScene.instance != null)
                 {
                     ZNetView view = ZNetScene.instance.FindInstance(zdo);
-                    if (view != null && view.GetComponent<Smelter>() != null) smelterOwnedByMe = true;
+                    if (view != null && view.GetComponent<Smelter>() != null) hasSmelter = true;
                 }
 
                 if (!zdo.HasOwner() || IsAbandoned(zdo.GetOwner(), me))
@@ -71,7 +71,7 @@ public static partial class OwnershipClaim
                 }
             }
 
-            return new ClaimResult(claimed, smelterOwnedByMe);
+            return new ClaimResult(claimed, hasSmelter);
         }
         catch (Exception ex)
         {

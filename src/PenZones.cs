@@ -59,8 +59,8 @@ namespace AwayFromHome
             // is inside, not outside.
             // Rotating by -Yaw turns the offset into the pen's own axes, where the box is
             // axis-aligned.
-            Vector3 l = Quaternion.Euler(0f, -Yaw, 0f) * d;
-            return Mathf.Abs(l.x) <= HalfX && Mathf.Abs(l.z) <= HalfZ;
+            Vector3 local = Quaternion.Euler(0f, -Yaw, 0f) * d;
+            return Mathf.Abs(local.x) <= HalfX && Mathf.Abs(local.z) <= HalfZ;
         }
 
         /// <summary>
@@ -77,14 +77,14 @@ namespace AwayFromHome
             if (Shape == PenShape.Circle)
                 return Mathf.Max(0f, d.magnitude - HalfX);
 
-            Vector3 l = Quaternion.Euler(0f, -Yaw, 0f) * d;
-            float over = Mathf.Max(0f, Mathf.Abs(l.x) - HalfX);
-            float overZ = Mathf.Max(0f, Mathf.Abs(l.z) - HalfZ);
+            Vector3 local = Quaternion.Euler(0f, -Yaw, 0f) * d;
+            float overX = Mathf.Max(0f, Mathf.Abs(local.x) - HalfX);
+            float overZ = Mathf.Max(0f, Mathf.Abs(local.z) - HalfZ);
             // Distance to the nearest edge or corner. Example: halves 5 and 5, local point (7, 9)
             // gives sqrt(2²+4²)≈4.47. Inside on one axis leaves only the other.
             // This is the distance to the nearest box point. For halves of 2 and a local point of (5,
-            // 0, 6), ax is 3 and az is 4, so the result is 5; any point inside returns 0.
-            return Mathf.Sqrt(over * over + overZ * overZ);
+            // 0, 6), overX is 3 and overZ is 4, so the result is 5; any point inside returns 0.
+            return Mathf.Sqrt(overX * overX + overZ * overZ);
         }
 
         /// <summary>
@@ -102,9 +102,9 @@ namespace AwayFromHome
 
             if (Shape == PenShape.Circle)
             {
-                float a = t * Mathf.PI * 2f;
+                float angle = t * Mathf.PI * 2f;
                 // Sin on x and cos on z put t=0 at +Z and t=0.25 at +X.
-                return Centre + new Vector3(Mathf.Sin(a) * HalfX, 0f, Mathf.Cos(a) * HalfX);
+                return Centre + new Vector3(Mathf.Sin(angle) * HalfX, 0f, Mathf.Cos(angle) * HalfX);
             }
 
             // Walk the outline at uniform arc length. HalfX runs along this pen's local X.
@@ -113,7 +113,7 @@ namespace AwayFromHome
             float perimeter = (width + depth) * 2f;
             // Starts at local (-HalfX, HalfZ) and walks +X first. Example: a 10 x 6 pen has
             // perimeter 32. t=0.5 gives d=16 and the point (5, -3), opposite the start.
-            // u walks the perimeter 2(w+h). For a 4 by 2 box, t = 0.5 gives u = 6, which is 2 m
+            // d walks the perimeter, 2(width+depth). For a 4 by 2 box, t = 0.5 gives d = 6, which is 2 m
             // along the bottom edge from its right end.
             float d = t * perimeter;
 

@@ -150,10 +150,10 @@ public static class ProductionCatchUp
                     if (owed > MaxCreditSeconds) owed = MaxCreditSeconds;
 
                     // never credit past the station's own start: pushing startTime below zero would start it running from before the world's epoch.
-                    double canonical = startTime / 1e7;
-                    // canonical is startTime in seconds. Capping owed to it keeps startTime - owed
+                    double startSeconds = startTime / 1e7;
+                    // startSeconds is startTime in seconds. Capping owed to it keeps startTime - owed
                     // at 0 or above.
-                    if (owed > canonical) owed = canonical;
+                    if (owed > startSeconds) owed = startSeconds;
                     if (owed <= 1) continue;
 
                     // An earlier startTime makes the station see more elapsed world time at its

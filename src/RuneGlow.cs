@@ -81,11 +81,11 @@ public class RuneGlow : MonoBehaviour
                 // Without a mask the glow would light the whole model, not just the runes,
                 // so the emission is zeroed and the pulse stays off.
                 // write black explicitly, since skipping the write would leave whatever emission the material happens to have set
-                MaterialPropertyBlock z = new MaterialPropertyBlock();
+                MaterialPropertyBlock blackBlock = new MaterialPropertyBlock();
                 // Read first so other entries already in the block are kept.
-                _renderer.GetPropertyBlock(z);
-                z.SetColor(_propId, Color.black);
-                _renderer.SetPropertyBlock(z);
+                _renderer.GetPropertyBlock(blackBlock);
+                blackBlock.SetColor(_propId, Color.black);
+                _renderer.SetPropertyBlock(blackBlock);
                 Plugin.Log.LogInfo("AwayFromHome: no emissive mask on the Keeper Stone, so the " +
                                    "rune pulse is off - an unmasked glow would light the whole model " +
                                    "instead of the runes.");
@@ -128,7 +128,7 @@ public class RuneGlow : MonoBehaviour
         {
             // Wave runs 0 to 1 over 7 s. At time plus phase 1.75 it is 1, giving intensity
             // 0.85. At 5.25 it is 0, giving 0.2.
-            // w eases from 0 to 1 and back once per period, and Lerp maps it into the 0.2 to 0.85
+            // wave eases from 0 to 1 and back once per period, and Lerp maps it into the 0.2 to 0.85
             // range.
             float wave = (Mathf.Sin((Time.time + _phase) * (2f * Mathf.PI / PeriodSeconds)) + 1f) * 0.5f;
             float intensity = Mathf.Lerp(_minIntensity, _maxIntensity, wave);

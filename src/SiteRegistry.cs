@@ -388,7 +388,7 @@ public static partial class SiteRegistry
             var z = kind == PenShape.Rectangle ? Mathf.Clamp(halfZ, 0f, maxLeash) : x;
             // A Circle stores 0; other shapes are wrapped into [0, 180), so 200 becomes 20 and -30
             // becomes 150.
-            var radians = kind == PenShape.Circle ? 0f : Mathf.Repeat(yaw, 180f);
+            var degrees = kind == PenShape.Circle ? 0f : Mathf.Repeat(yaw, 180f);
 
             // The server takes ownership of the stone before writing the four values.
             stone.SetOwner(ZDOMan.GetSessionID());
@@ -396,10 +396,10 @@ public static partial class SiteRegistry
             stone.Set("afh_leash_shape", (int)kind);
             // Always written, so every reader sees the same shape.
             stone.Set("afh_leash_z", z);
-            stone.Set("afh_leash_yaw", radians);
+            stone.Set("afh_leash_yaw", degrees);
 
             // Built from the clamped values, so the reply describes what was actually stored.
-            var outcome = new PenArea(kind, stone.GetPosition(), x, z, radians);
+            var outcome = new PenArea(kind, stone.GetPosition(), x, z, degrees);
             Reply(sender, true, outcome.IsNone
                 ? "Leash removed from that Keeper Stone."
                 : "Leash set to a " + outcome.Describe() + ".");

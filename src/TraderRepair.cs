@@ -119,8 +119,8 @@ namespace AwayFromHome
                 // For example, ground 30.0 with offset 0.1 gives a target of 30.1. A trader at
                 // 29.4 has dropped 0.7 and is snapped; one at 29.8 has dropped 0.3 and is left
                 // alone.
-                float offset = ground + snap.m_offset;
-                float drop = offset - pos.y;
+                float target = ground + snap.m_offset;
+                float drop = target - pos.y;
                 if (drop < BuriedThreshold)
                 {
                     // Not buried; keep watching.
