@@ -47,19 +47,19 @@ namespace AwayFromHome
                 foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
                 {
                     // This compares as Unity objects so a destroyed prefab also counts as null.
-                    if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+                    if (prefab == null)
                     {
                         continue;
                     }
                     CraftingStation station = prefab.GetComponent<CraftingStation>();
                     GameObject marker = station != null ? station.m_areaMarker : null;
-                    if ((UnityEngine.Object)marker == (UnityEngine.Object)null)
+                    if (marker == null)
                     {
                         continue;
                     }
                     CircleProjector projector = marker.GetComponent<CircleProjector>();
-                    if ((UnityEngine.Object)projector == (UnityEngine.Object)null
-                        || (UnityEngine.Object)projector.m_prefab == (UnityEngine.Object)null)
+                    if (projector == null
+                        || projector.m_prefab == null)
                     {
                         continue;
                     }
@@ -101,7 +101,7 @@ namespace AwayFromHome
             }
             // No marker is built here, so _marker stays null and later calls retry this check
             // cheaply.
-            if (_segmentPrefab == (UnityEngine.Object)null)
+            if (_segmentPrefab == null)
             {
                 // Nothing to copy: drawing this circle is purely cosmetic and the leash works.
                 return false;
@@ -143,7 +143,7 @@ namespace AwayFromHome
         {
             try
             {
-                if (Pen.IsNone || SegmentPrefab == (UnityEngine.Object)null)
+                if (Pen.IsNone || SegmentPrefab == null)
                 {
                     return;
                 }
@@ -223,7 +223,7 @@ namespace AwayFromHome
 
             foreach (GameObject go in _segments)
             {
-                if (go != (UnityEngine.Object)null)
+                if (go != null)
                 {
                     UnityEngine.Object.Destroy(go);
                 }

@@ -52,7 +52,7 @@ namespace AwayFromHome
                 }
                 foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
                 {
-                    if (prefab == (UnityEngine.Object)null)
+                    if (prefab == null)
                     {
                         continue;
                     }
@@ -61,7 +61,7 @@ namespace AwayFromHome
                     Container c = prefab.GetComponent<Container>();
                     // The first container with a background wins, in the order of ZNetScene's
                     // prefab list.
-                    if (c == (UnityEngine.Object)null || c.m_bkg == (UnityEngine.Object)null)
+                    if (c == null || c.m_bkg == null)
                     {
                         continue;
                     }

@@ -49,7 +49,7 @@ namespace AwayFromHome
             // The order of m_conversion decides which ore is given first.
             foreach (Smelter.ItemConversion ic in s.m_conversion)
             {
-                if (ic == null || ic.m_from == (UnityEngine.Object)null)
+                if (ic == null || ic.m_from == null)
                 {
                     continue;
                 }
@@ -64,7 +64,7 @@ namespace AwayFromHome
                     continue;
                 }
                 ItemDrop.ItemData item = inv.GetItem(name, -1, false);
-                if (item != null && item.m_dropPrefab != (UnityEngine.Object)null
+                if (item != null && item.m_dropPrefab != null
                     && s.IsItemAllowed(item.m_dropPrefab.name))
                 {
                     return item;
@@ -119,12 +119,12 @@ namespace AwayFromHome
                     }
                     // A zdo with no loaded instance on this peer is skipped.
                     ZNetView view = ZNetScene.instance.FindInstance(zdo);
-                    if (view == (UnityEngine.Object)null)
+                    if (view == null)
                     {
                         continue;
                     }
                     Smelter s = view.GetComponentInChildren<Smelter>();
-                    if (s != (UnityEngine.Object)null)
+                    if (s != null)
                     {
                         _producers.Add(s);
                     }
@@ -169,12 +169,12 @@ namespace AwayFromHome
             bool producer = false;
             try
             {
-                GameObject go = ZNetScene.instance != (UnityEngine.Object)null
+                GameObject go = ZNetScene.instance != null
                     ? ZNetScene.instance.GetPrefab(prefab)
                     : null;
                 // This also counts a Smelter on an inactive child of the prefab.
                 // The true argument includes inactive children in the search.
-                producer = go != (UnityEngine.Object)null && go.GetComponentInChildren<Smelter>(true) != (UnityEngine.Object)null;
+                producer = go != null && go.GetComponentInChildren<Smelter>(true) != null;
             }
             catch (Exception e)
             {

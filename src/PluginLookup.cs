@@ -34,7 +34,6 @@ public static class PluginLookup
 
     public static bool IsLoaded(string guid)
     {
-        BepInEx.PluginInfo info;
-        return TryFind(guid, out info);
+        return TryFind(guid, out _);
     }
 }

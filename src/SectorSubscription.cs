@@ -77,7 +77,7 @@ public static class SectorSubscription
         // Without a routed RPC system nothing is registered, and the server accepts no
         // subscriptions this session.
         // Registered on every instance, but the handler acts only on the server.
-        ZRoutedRpc.instance.Register<Vector3>(RpcName, new Action<long, Vector3>(RPC_AnchorSectors));
+        ZRoutedRpc.instance.Register<Vector3>(RpcName, RPC_AnchorSectors);
     }
 
     /// <summary>
@@ -89,7 +89,7 @@ public static class SectorSubscription
         try
         {
             // The null-conditional makes this a no-op before the routed RPC system exists.
-            ZRoutedRpc.instance?.InvokeRoutedRPC(RpcName, new object[] { pos });
+            ZRoutedRpc.instance?.InvokeRoutedRPC(RpcName, pos);
         }
         catch (Exception e)
         {

@@ -171,7 +171,7 @@ namespace AwayFromHome
         {
             try
             {
-                ZRoutedRpc.instance?.InvokeRoutedRPC(AdminRemoveRpc, new object[] { id });
+                ZRoutedRpc.instance?.InvokeRoutedRPC(AdminRemoveRpc, id);
             }
             catch (Exception e)
             {
@@ -206,7 +206,7 @@ namespace AwayFromHome
             {
                 // Sent to the requesting peer only, not broadcast.
                 // Addressed to the requesting peer only.
-                ZRoutedRpc.instance?.InvokeRoutedRPC(sender, ReplyRpc, new object[] { ok, message });
+                ZRoutedRpc.instance?.InvokeRoutedRPC(sender, ReplyRpc, ok, message);
             }
             catch (Exception e)
             {
