@@ -117,7 +117,7 @@ namespace AwayFromHome
                 var scene = ZNetScene.instance;
                 // With no ZNetScene, for example before a world is loaded, the prefab counts as
                 // missing. Running the command from the main menu therefore always reports NO.
-                GameObject prefab = scene != null ? scene.GetPrefab("AFH_KeeperStone") : null;
+                GameObject prefab = scene != null ? scene.GetPrefab(KeeperStone.PrefabName) : null;
                 Say(args, "ZNetScene knows 'AFH_KeeperStone': " + (prefab != null ? "YES" : "NO") + $" (hash {KeeperStone.PrefabHash})");
                 // Every later check reads the prefab, so the dump stops here rather than printing
                 // a cascade of nulls.

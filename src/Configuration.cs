@@ -352,11 +352,11 @@ namespace AwayFromHome
 				"rotation short, not a security boundary, and never was.");
 			configSync.AddConfigEntry(adminBypass);
 
-			// The 4 in the description is joined in as text only; Bind enforces no item count or
+			// MaxCostEntries in the description is joined in as text only; Bind enforces no item count or
 			// format here, and validating the string is left to the code that parses it.
 			keeperStoneCost = config.Bind("1 - General", "KeeperStoneCost", DefaultKeeperStoneCost,
 				"What a Keeper Stone costs to build: item prefab names and amounts, written Name:amount and " +
-				"separated by commas, up to " + 4 + " items (the build panel has no room " +
+				"separated by commas, up to " + KeeperStone.MaxCostEntries + " items (the build panel has no room " +
 				"for more). Example: Mushroom:10,Stone:10,SurtlingCore:5. Use the PREFAB name, not the name shown " +
 				"in game (MushroomYellow, SurtlingCore, FineWood); a name the game does not know, an amount below " +
 				"1 and a repeated item are skipped with a warning in the log, and if nothing usable is left the " +
@@ -409,29 +409,29 @@ namespace AwayFromHome
 					new AcceptableValueRange<float>(0f, 200f)));
 			configSync.AddConfigEntry(maxLeashMeters);
 
-			storeWidth = config.Bind("1 - General", "StoreWidth", 4,
+			storeWidth = config.Bind("1 - General", "StoreWidth", KeeperStore.DefaultWidth,
 				new ConfigDescription(
-					"How many columns a Keeper Stone's store has (default " + 4 + ", 1 to " + 8 + "). " +
+					"How many columns a Keeper Stone's store has (default " + KeeperStore.DefaultWidth + ", " + KeeperStore.MinSize + " to " + KeeperStore.MaxSize + "). " +
 					"Raising it widens every stone's store, the ones already built included, the next time each one " +
 					"loads. Lowering it never cuts a column off a stone that has something in it: that stone stays " +
 					"as wide as its furthest stack until it is emptied, and only new or empty stones get the " +
 					"narrower store, so nothing is ever deleted by this setting. RESTART THE SERVER after changing " +
 					"it: a vacuum mod (Wonderland) reads each chest's size once at startup, and until a restart it " +
 					"would keep using the old one.",
-					new AcceptableValueRange<int>(1, 8)));
+					new AcceptableValueRange<int>(KeeperStore.MinSize, KeeperStore.MaxSize)));
 			configSync.AddConfigEntry(storeWidth);
 			// Runs KeeperStore.RefreshTemplate whenever the entry's Value changes, which includes
 			// a change arriving from the server. Width and height each have their own handler, so
 			// changing both refreshes twice.
 			storeWidth.SettingChanged += (_, __) => KeeperStore.RefreshTemplate();
 
-			storeHeight = config.Bind("1 - General", "StoreHeight", 2,
+			storeHeight = config.Bind("1 - General", "StoreHeight", KeeperStore.DefaultHeight,
 				new ConfigDescription(
-					"How many rows a Keeper Stone's store has (default " + 2 + ", 1 to " + 8 + "). " +
+					"How many rows a Keeper Stone's store has (default " + KeeperStore.DefaultHeight + ", " + KeeperStore.MinSize + " to " + KeeperStore.MaxSize + "). " +
 					"Lowering it is safe: a stone that holds items in a lower row shows that row until it is " +
 					"empty, exactly as a vanilla chest does. RESTART THE SERVER after changing it, for the same " +
 					"reason as StoreWidth.",
-					new AcceptableValueRange<int>(1, 8)));
+					new AcceptableValueRange<int>(KeeperStore.MinSize, KeeperStore.MaxSize)));
 			configSync.AddConfigEntry(storeHeight);
 			// Same handler as StoreWidth, so either dimension changing rebuilds the template from
 			// the current values.
@@ -566,10 +566,10 @@ namespace AwayFromHome
 		/// refuses a client whose version is below MinimumRequiredVersion, so raise it only when an
 		/// older client can no longer be served correctly.
 		/// </summary>
-		public static ConfigSync configSync = new("weldevex.AwayFromHome")
+		public static ConfigSync configSync = new(Plugin.PluginGUID)
 		{
 			DisplayName = "Away From Home",
-			CurrentVersion = "1.0.19",
+			CurrentVersion = Plugin.PluginVersion,
 			MinimumRequiredVersion = "1.0.19"
 		};
 	}

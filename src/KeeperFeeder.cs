@@ -241,7 +241,7 @@ namespace AwayFromHome
 
             Vector3 animal = target.transform.position;
             // The squared distance is compared with 8 m squared.
-            if ((animal - transform.position).sqrMagnitude <= 8f * 8f) return ParkOnGround(ahead);
+            if ((animal - transform.position).sqrMagnitude <= StoneReach * StoneReach) return ParkOnGround(ahead);
 
             Vector3 away = transform.position - animal;
             away.y = 0f;

@@ -332,7 +332,7 @@ namespace AwayFromHome
                 if (remote) SectorSubscription.Renew(site.Pos);
 
                 // Renewal every 5s applies only when remote is true.
-                float nextRenew = Time.realtimeSinceStartup + 5f;
+                float nextRenew = Time.realtimeSinceStartup + SectorSubscription.RenewSeconds;
 
                 // 2. Wait until the site has settled, or until the settle timeout.
                 float deadline = Time.realtimeSinceStartup + Configuration.settleTimeoutSeconds.Value;
@@ -358,7 +358,7 @@ namespace AwayFromHome
                     if (remote && Time.realtimeSinceStartup >= nextRenew)
                     {
                         SectorSubscription.Renew(site.Pos);
-                        nextRenew = Time.realtimeSinceStartup + 5f;
+                        nextRenew = Time.realtimeSinceStartup + SectorSubscription.RenewSeconds;
                     }
 
                     LivestockPin.HoldStill(site.Pos, ZoneAnchor.Ring);
@@ -446,7 +446,7 @@ namespace AwayFromHome
                     if (remote && Time.realtimeSinceStartup >= nextRenew)
                     {
                         SectorSubscription.Renew(site.Pos);
-                        nextRenew = Time.realtimeSinceStartup + 5f;
+                        nextRenew = Time.realtimeSinceStartup + SectorSubscription.RenewSeconds;
                     }
                     if (Time.realtimeSinceStartup >= nextClaim)
                     {

@@ -79,7 +79,7 @@ namespace AwayFromHome
         /// Charged when the configured text yields no usable requirement; its own parse problems
         /// are never reported.
         /// </summary>
-        private const string DefaultCost = "Mushroom:10,Stone:10,SurtlingCore:5";
+        private const string DefaultCost = Configuration.DefaultKeeperStoneCost;
         /// <summary>
         /// Last logged summary of input, resulting cost and problems; ApplyCost compares against it
         /// so repeated calls with the same outcome stay quiet.

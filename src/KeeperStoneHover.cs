@@ -33,7 +33,7 @@ namespace AwayFromHome
 
         public string GetHoverName()
         {
-            return AFHText.L("$afh_stone_name");
+            return AFHText.L(KeeperStone.NameToken);
         }
 
         public float GetHoverOffset()
@@ -49,7 +49,7 @@ namespace AwayFromHome
                 // the tooltip falls back to the bare name.
                 if (_nview == null || _nview.GetZDO() == null)
                 {
-                    return AFHText.L("$afh_stone_name");
+                    return AFHText.L(KeeperStone.NameToken);
                 }
                 string creator = _nview.GetZDO().GetString(ZDOVars.s_creatorName, "");
                 Vector3 position = transform.position;
@@ -72,7 +72,7 @@ namespace AwayFromHome
                 {
                     activity = AFHText.L("$afh_hover_waiting");
                 }
-                string text = AFHText.L("$afh_stone_name") + "\n" + coords + "\n" + activity;
+                string text = AFHText.L(KeeperStone.NameToken) + "\n" + coords + "\n" + activity;
                 if (!string.IsNullOrEmpty(creator))
                 {
                     text = text + "\n" + AFHText.L("$afh_hover_raised", new string[] { creator });
@@ -88,7 +88,7 @@ namespace AwayFromHome
                 text = text + "\n" + storeLine + "   " + AFHText.L("$afh_hover_leash", new string[] { pen.DescribeLocal() });
                 // Read from the stone's ZDO with a default of 0, so a warning line appears only
                 // for a positive count.
-                int herdOutside = _nview.GetZDO().GetInt("afh_herd_outside", 0);
+                int herdOutside = _nview.GetZDO().GetInt(LivestockPin.HerdOutsideKey, 0);
                 if (herdOutside > 0)
                 {
                     text = text + "\n<color=#e07070>" + AFHText.L("$afh_hover_herdoutside", new string[] { herdOutside.ToString() }) + "</color>";
@@ -115,7 +115,7 @@ namespace AwayFromHome
             catch (Exception e)
             {
                 Plugin.Log.LogError("AwayFromHome: Keeper Stone hover text failed (non-fatal). Reason: " + e);
-                return AFHText.L("$afh_stone_name");
+                return AFHText.L(KeeperStone.NameToken);
             }
         }
 

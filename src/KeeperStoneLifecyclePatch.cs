@@ -23,7 +23,7 @@ namespace AwayFromHome
             try
             {
                 if (piece == null) return true;
-                if (Utils.GetPrefabName(piece.gameObject) != "AFH_KeeperStone") return true;
+                if (Utils.GetPrefabName(piece.gameObject) != KeeperStone.PrefabName) return true;
 
                 // A limit of 0 or less allows any number, and admins skip the check only while
                 // adminBypass is on.
@@ -57,7 +57,7 @@ namespace AwayFromHome
             try
             {
                 if (__instance == null) return;
-                if (Utils.GetPrefabName(__instance.gameObject) != "AFH_KeeperStone") return;
+                if (Utils.GetPrefabName(__instance.gameObject) != KeeperStone.PrefabName) return;
                 SiteRegistry.RequestImmediateRescan();
             }
             catch (Exception e)
@@ -76,7 +76,7 @@ namespace AwayFromHome
             try
             {
                 if (__instance == null) return;
-                if (Utils.GetPrefabName(__instance.gameObject) != "AFH_KeeperStone") return;
+                if (Utils.GetPrefabName(__instance.gameObject) != KeeperStone.PrefabName) return;
                 SiteRegistry.RequestImmediateRescan();
             }
             catch (Exception e)

@@ -123,7 +123,7 @@ namespace AwayFromHome
             // Pointing the Container at the stone's ZNetView is what makes it read and write the
             // stone's ZDO instead of needing its own.
             c.m_rootObjectOverride = root;
-            c.m_name = "$afh_stone_name";
+            c.m_name = KeeperStone.NameToken;
             c.m_width = width;
             c.m_height = height;
             c.m_privacy = Container.PrivacySetting.Public;
@@ -189,7 +189,7 @@ namespace AwayFromHome
         {
             // Configured 4 with MaxX 6 gives 7; unknown positions with configured 2 give
             // WidestBefore1019, that is 4; a configured 0 is first raised to 1.
-            int c = Mathf.Max(1, configured);
+            int c = Mathf.Max(MinSize, configured);
             return e.PositionsKnown ? Mathf.Max(c, e.MaxX + 1) : Mathf.Max(c, WidestBefore1019);
         }
 

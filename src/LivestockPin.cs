@@ -207,7 +207,7 @@ namespace AwayFromHome
             // The probe stands at the expected floor height, not at the candidate's own y.
             Vector3 probe = new Vector3(at.x, floorY, at.z);
             float found;
-            if (!ZoneSystem.instance.GetSolidHeight(probe, out found, 2)) return false;
+            if (!ZoneSystem.instance.GetSolidHeight(probe, out found, ReturnRayHeadroom)) return false;
             // With floorY 30, ground found at 31.2 is accepted (1.2 ≤ 1.5) and ground at 32 is
             // refused.
             if (Mathf.Abs(found - floorY) > MaxFloorStep) return false;
@@ -275,7 +275,7 @@ namespace AwayFromHome
         private static bool IsSpotClear(Vector3 at, ZDOID moving)
         {
             // 1.21 is 1.1 squared, compared against squared distances to avoid a square root.
-            const float MinSeparationSq = 1.21f;
+            const float MinSeparationSq = ReturnClearance * ReturnClearance;
             // Only tracked animals count as obstacles, judged by their ZDO positions. Sweep writes
             // a moved animal's new ZDO position, so later returns in the same sweep avoid that
             // spot.

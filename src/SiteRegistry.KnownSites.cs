@@ -104,7 +104,7 @@ namespace AwayFromHome
                     // index is passed by ref so each call resumes where the last one stopped; true
                     // ends the loop, and false yields a frame so a large world is walked across
                     // several frames.
-                    done = ZDOMan.instance.GetAllZDOsWithPrefabIterative("AFH_KeeperStone", zdos, ref index);
+                    done = ZDOMan.instance.GetAllZDOsWithPrefabIterative(KeeperStone.PrefabName, zdos, ref index);
                 }
                 catch (Exception e)
                 {

@@ -392,11 +392,11 @@ public static partial class SiteRegistry
 
             // The server takes ownership of the stone before writing the four values.
             stone.SetOwner(ZDOMan.GetSessionID());
-            stone.Set("afh_leash", x);
-            stone.Set("afh_leash_shape", (int)kind);
+            stone.Set(LivestockPin.LeashKey, x);
+            stone.Set(LivestockPin.ShapeKey, (int)kind);
             // Always written, so every reader sees the same shape.
-            stone.Set("afh_leash_z", z);
-            stone.Set("afh_leash_yaw", degrees);
+            stone.Set(LivestockPin.DepthKey, z);
+            stone.Set(LivestockPin.YawKey, degrees);
 
             // Built from the clamped values, so the reply describes what was actually stored.
             var outcome = new PenArea(kind, stone.GetPosition(), x, z, degrees);
