@@ -1,4 +1,4 @@
-// Stand-in for the game's small helpers (not the real game): Utils (prefab names, zlib), the stable
+// Stand-in for the game's small helpers (not the real game): Utils (prefab names, gzip), the stable
 // string hash, EffectList and the Hoverable / Interactable contracts.
 using System;
 using System.IO;
